@@ -1,0 +1,58 @@
+/*
+ * Runs GameHost as the game would be started, in a fresh game folder, and keeps what it printed.
+ */
+using System.Diagnostics;
+
+namespace BigWalkVR.Tests;
+
+internal sealed class GameHostRun
+{
+    public static string RepositoryRoot { get; } = FindRoot();
+    public static string HostDirectory => Path.GetDirectoryName(typeof(GameHost.HostOptions).Assembly.Location)!;
+
+    public string GameRoot { get; }
+    public string Output { get; private set; } = "";
+    public int ExitCode { get; private set; }
+
+    public GameHostRun(string? gameRoot = null)
+    {
+        GameRoot = gameRoot ?? Directory.CreateTempSubdirectory("bigwalkvr-game-").FullName;
+    }
+
+    public GameHostRun Run(IDictionary<string, string>? environment = null, params string[] arguments)
+    {
+        var startInfo = new ProcessStartInfo(Path.Combine(HostDirectory, "GameHost"))
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+            WorkingDirectory = GameRoot
+        };
+        startInfo.ArgumentList.Add("--game-dir");
+        startInfo.ArgumentList.Add(GameRoot);
+        foreach(var argument in arguments) startInfo.ArgumentList.Add(argument);
+        startInfo.EnvironmentVariables.Remove("BIGWALKVR_RENDERDOC_DLL");
+        startInfo.EnvironmentVariables.Remove("BIGWALKVR_FORCE_D3D11_RELAUNCHED");
+        foreach(var pair in environment ?? new Dictionary<string, string>()) startInfo.EnvironmentVariables[pair.Key] = pair.Value;
+        using var process = Process.Start(startInfo)!;
+        var error = process.StandardError.ReadToEndAsync();
+        Output = process.StandardOutput.ReadToEnd() + error.Result;
+        if(!process.WaitForExit(120_000)) process.Kill(true);
+        ExitCode = process.ExitCode;
+        return this;
+    }
+
+    public int Count(string text)
+    {
+        var count = 0;
+        for(var index = Output.IndexOf(text, StringComparison.Ordinal); index >= 0; index = Output.IndexOf(text, index + 1, StringComparison.Ordinal)) count++;
+        return count;
+    }
+
+    private static string FindRoot()
+    {
+        var directory = AppContext.BaseDirectory;
+        while(!Directory.Exists(Path.Combine(directory, "stubs", "GameHost"))) directory = Path.GetDirectoryName(directory)!;
+        return directory;
+    }
+}
