@@ -786,7 +786,7 @@ namespace BigWalkVR
 		/// <summary>
 		/// Unknown (0) means nothing has been sent yet; Neutral means no gesture.
 		/// </summary>
-		private enum GestureState
+		internal enum GestureState
 		{
 			Unknown,
 			Neutral,

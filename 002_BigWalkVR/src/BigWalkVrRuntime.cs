@@ -63,6 +63,8 @@ internal static class BigWalkVrRuntime
         VrInteraction.Install(harmony);
         VrViewTakeover.Install(harmony);
         VrGrabbing.Install(harmony);
+        VrSignTextInput.Install(harmony);
+        VrDesktopWindow.Install(harmony);
     }
 
     internal static void Start()
@@ -140,7 +142,7 @@ internal static class BigWalkVrRuntime
         CameraCapture.ExitWorld();
     }
 
-    private static void DisableCrosshair()
+    internal static void DisableCrosshair()
     {
         var crosshair = Crosshair.instance;
         if (crosshair is null) return;

@@ -10,7 +10,10 @@
  */
 using Enviro;
 using HarmonyLib;
+using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using UnityEngine;

@@ -171,6 +171,7 @@ internal sealed class VrGrabbing
     /// </summary>
     private bool gripStateInitialized;
     private bool calibratingOffset;
+    private bool calibrateOffsetWasPressed;
     private float nextCowbellShakeTime;
     /// <summary>
     /// True once upward hand speed has dropped low enough; a flick completes a reload only after
@@ -480,6 +481,13 @@ internal sealed class VrGrabbing
             bool otherGrabSuppressed = holdingHand == TrackedControllerRole.LeftHand
                 ? rightGrabSuppressed
                 : leftGrabSuppressed;
+            // A press of the calibrate button freezes the held prop; the next saves the hand's grip.
+            bool calibratePressed = leftController.CalibrateOffsetPressed || rightController.CalibrateOffsetPressed;
+            if (calibratePressed && !calibrateOffsetWasPressed && holdPose.IsValid)
+            {
+                if (calibratingOffset) CompleteOffsetCalibration(player, holdPose);
+                else BeginOffsetCalibration(player);
+            }
             // A transfer needs a press edge on the other hand within 0.1 m of any enabled solid
             // collider of the held prop; e.g. 0.08 m gives 0.0064 < 0.01 and the prop changes
             // hands.
@@ -498,7 +506,7 @@ internal sealed class VrGrabbing
                 UpdateCowbellShake(player, holdMotion);
                 UpdateFlareReload(holdMotion);
                 // With tracking lost the prop stays where it was last placed instead of jumping.
-                if (holdPose.IsValid)
+                if (holdPose.IsValid && !calibratingOffset)
                     UpdateHeldPose(player, holdPose);
                 // Only a release edge drops, so a grip seen released on both frames does nothing.
                 if (!holdGripPressed && holdGripWasPressed)
@@ -510,6 +518,7 @@ internal sealed class VrGrabbing
         // measured frame to frame.
         leftGripWasPressed = leftGripPressed;
         rightGripWasPressed = rightGripPressed;
+        calibrateOffsetWasPressed = leftController.CalibrateOffsetPressed || rightController.CalibrateOffsetPressed;
     }
 
     /// <summary>

@@ -138,7 +138,7 @@ internal sealed class VrInteraction
 
         if (triggerStateInitialized)
         {
-            if (!leftDistanceGrabTriggerConsumed && !leftTextInputHeld)
+            if (!leftDistanceGrabTriggerConsumed)
             {
                 UpdateHand(player, leftTarget, leftPressed, leftTriggerWasPressed,
                     leftHoldingProp, rightUseHeld, grabbing,
@@ -152,7 +152,7 @@ internal sealed class VrInteraction
                 return;
             }
 
-            if (!rightDistanceGrabTriggerConsumed && !rightTextInputHeld)
+            if (!rightDistanceGrabTriggerConsumed)
             {
                 UpdateHand(player, rightTarget, rightPressed, rightTriggerWasPressed,
                     rightHoldingProp, leftUseHeld, grabbing,

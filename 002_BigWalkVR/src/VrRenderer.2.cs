@@ -450,21 +450,6 @@ internal sealed class VrRenderer
         return Quaternion.Euler(0f, originYaw, 0f);
     }
 
-    private void ConfigureXrCamera(Vector3 headPosition, Quaternion headRotation)
-    {
-        xrCamera.CopyFrom(sourceCamera);
-        xrCamera.transform.SetLocalPositionAndRotation(headPosition, headRotation);
-        xrCamera.targetTexture = null;
-        xrCamera.cullingMask |= int.MinValue | CameraCapture.MenuCullingMask;
-        if (!CameraCapture.IsWorld)
-        {
-            xrCamera.clearFlags = CameraClearFlags.Skybox;
-        }
-        xrCamera.fieldOfView = openVr.VerticalFieldOfView;
-        xrCamera.nearClipPlane = 0.01f;
-        xrCamera.enabled = true;
-    }
-
     private void UpdateTrackedHands(
         VrControllerState leftController,
         VrControllerState rightController)

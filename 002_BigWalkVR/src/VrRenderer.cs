@@ -347,7 +347,7 @@ internal sealed partial class VrRenderer
     /// poses applied before they render. For the XR camera, the head pose is read again from
     /// Unity's XR input tracking, replacing the one set earlier in the frame.
     /// </summary>
-    private void UpdateCameraBeforeRender(ScriptableRenderContext context, Camera camera)
+    internal void UpdateCameraBeforeRender(ScriptableRenderContext context, Camera camera)
     {
         if (camera != xrCamera)
         {
@@ -386,7 +386,7 @@ internal sealed partial class VrRenderer
     /// Reuses the controller states cached by RenderFrame instead of polling OpenVR; does nothing
     /// outside the world or without a player.
     /// </summary>
-    private void ApplyTrackedPoses()
+    internal void ApplyTrackedPoses()
     {
         if (!CameraCapture.IsWorld || WorldManager.localPlayerCharacter == null) return;
         UpdateTrackedHands(latestLeftController, latestRightController);
@@ -485,7 +485,7 @@ internal sealed partial class VrRenderer
     /// mover. The character's listener is only read in the second case, and that case requires a
     /// non-null character.
     /// </summary>
-    private void UpdateAudioListener()
+    internal void UpdateAudioListener()
     {
         var characterDream = CameraCapture.IsWorld
             ? WorldManager.localPlayerCharacter
@@ -586,7 +586,7 @@ internal sealed partial class VrRenderer
     /// Each valid controller drives both the world arm and the local arm spline for its side; side
     /// is -1 for left and +1 for right and flips the shoulder and elbow offsets.
     /// </summary>
-    private void UpdateTrackedHands(VrControllerState leftController, VrControllerState rightController)
+    internal void UpdateTrackedHands(VrControllerState leftController, VrControllerState rightController)
     {
         if (WorldManager.localPlayerCharacter == null) return;
         var player = WorldManager.localPlayerCharacter;
@@ -608,7 +608,7 @@ internal sealed partial class VrRenderer
     /// Untracked hands are sent with zero position and identity rotation plus a false tracked flag;
     /// the holding hand from grabbing is sent alongside.
     /// </summary>
-    private void UpdateNetworkPose(PlayerCharacter player, Quaternion headRotation,
+    internal void UpdateNetworkPose(PlayerCharacter player, Quaternion headRotation,
         VrControllerState leftController, VrControllerState rightController)
     {
         var leftTracked = leftController.PoseIsValid;
@@ -902,7 +902,7 @@ internal sealed partial class VrRenderer
     /// following the head. When only keyboard canvases changed, the other menus stay still and just
     /// the keyboard is moved.
     /// </summary>
-    private void UpdateWorldSpaceMenus(HmdMatrix34 headMatrix)
+    internal void UpdateWorldSpaceMenus(HmdMatrix34 headMatrix)
     {
         // The pause menu closes once the player has moved 2 m horizontally from where it was
         // opened; squared lengths are compared, so 2 m becomes 4.

@@ -47,7 +47,11 @@ internal static class VrSettingsMenu
     internal static bool SnapTurn => snapTurn.Value;
     internal static int SnapDegrees => snapDegrees.Value;
     internal static int SmoothSpeed => smoothSpeed.Value;
-    internal static DevCameraMode CameraModeValue => (DevCameraMode)cameraMode.Value;
+    internal static DevCameraMode CameraModeValue => IdentityCaptureActive ? DevCameraMode.FirstPerson : (DevCameraMode)cameraMode.Value;
+    // The identity capture forces the first-person dev camera without touching the saved setting.
+    internal static bool IdentityCaptureActive { get; private set; }
+    internal static void BeginIdentityCaptureOverride() => IdentityCaptureActive = true;
+    internal static void EndIdentityCaptureOverride() => IdentityCaptureActive = false;
     internal static TrackedControllerRole CameraHandRole => leftHandCamera.Value ? TrackedControllerRole.LeftHand : TrackedControllerRole.RightHand;
     internal static int CameraStabilizationPercent => cameraStabilization.Value;
     internal static int FirstPersonFieldOfView => firstPersonFov.Value;

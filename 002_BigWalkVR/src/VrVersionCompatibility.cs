@@ -54,7 +54,7 @@ internal static class VrVersionCompatibility
         if (!NetworkServer.active || value.code != Authenticated && value.code != PasswordRequired) return;
 
         // Piggyback on the existing Authenticated and Password Required responses without changing their meaning or Mirror's reader.
-        value.message = (value.message ?? string.Empty) + MarkerPrefix + PluginInfo.Version + "]";
+        value.message = (value.message ?? string.Empty) + MarkerPrefix + BigWalkVrPlugin.Version + "]";
     }
 
     private static void ReceiveHostVersion(HouseAuthenticator.AuthResponseMessage msg)
@@ -73,7 +73,7 @@ internal static class VrVersionCompatibility
         string status = GetStatusText();
         VrLog.Info(hostVersion == null
             ? "Host Big Walk VR mod not detected."
-            : $"Host Big Walk VR {hostVersion}; local version {PluginInfo.Version}.");
+            : $"Host Big Walk VR {hostVersion}; local version {BigWalkVrPlugin.Version}.");
         SetStatusText(passwordStatus, status);
         SetStatusText(connectingStatus, status);
     }
@@ -133,12 +133,12 @@ internal static class VrVersionCompatibility
 
     private static string GetStatusText()
     {
-        string local = $"<color=#285F8F>Client v{PluginInfo.Version}</color>";
+        string local = $"<color=#285F8F>Client v{BigWalkVrPlugin.Version}</color>";
         if (!responseReceived) return $"Big Walk VR versions:  {local}  |  <color=#6B4E8A>Host checking...</color>";
         if (hostVersion == null) return $"Big Walk VR versions:  {local}  |  <color=#6B4E8A>Host not detected</color>  |  <color=#9A5700>Sync may be limited</color>";
 
         string host = $"<color=#6B4E8A>Host v{hostVersion}</color>";
-        int comparison = Version.Parse(PluginInfo.Version).CompareTo(Version.Parse(hostVersion));
+        int comparison = Version.Parse(BigWalkVrPlugin.Version).CompareTo(Version.Parse(hostVersion));
         if (comparison == 0) return $"Big Walk VR versions:  {local}  |  {host}  |  <color=#2E7D32>Versions match</color>";
         return $"Big Walk VR versions:  {local}  |  {host}  |  <color=#9A5700>{(comparison < 0 ? "Client" : "Host")} is outdated</color>";
     }

@@ -119,7 +119,7 @@ internal static class WorldAudioSpatializer
 	private static void ConfigureSpatialSource(AudioSource source, Transform emitter)
 	{
 		Transform listener = AudioManager.Instance.ListenerController.Listener.transform;
-		SteamAudioSource audio = SteamAudioRuntime.Attach(source, emitter);
+		SteamAudioSourceFilter audio = SteamAudioRuntime.Attach(source, emitter);
 		audio.SetDirection(listener.InverseTransformPoint(emitter.position));
 	}
 

@@ -27,7 +27,7 @@ internal static class XrRenderPipeline
   /// </summary>
   private static bool glassMaterialsUpdated = false;
 
-  internal static void Initialize()
+  internal static void Initialize(HarmonyLib.Harmony harmony)
   {
     // Single throws unless exactly one GrabGlassRendererFeature asset is loaded.
     Resources.FindObjectsOfTypeAll<GrabGlassRendererFeature>().Single().SetActive(false);

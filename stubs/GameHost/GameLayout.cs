@@ -25,6 +25,10 @@ internal sealed class GameLayout
             PluginDirectory = Path.Combine(bepInEx, "plugins", "BigWalkVR")
         };
         Directory.CreateDirectory(Path.Combine(bepInEx, "config"));
+        // The installer's session marker, which the plugin deletes on a clean exit.
+        var session = Path.Combine(gameRoot, "UserData", "BigWalkVRInstaller");
+        Directory.CreateDirectory(session);
+        File.WriteAllText(Path.Combine(session, "GameSession.lock"), "");
         var host = AppContext.BaseDirectory;
         CopyFiles(host, layout.PatcherDirectory, "BigWalkVR.Preloader.dll", "BigWalkVR.CrashMonitor*");
         CopyTree(Path.Combine(host, "BigWalkVR.Runtime"), Path.Combine(layout.PatcherDirectory, "BigWalkVR.Runtime"));

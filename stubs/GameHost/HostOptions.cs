@@ -7,6 +7,13 @@ namespace GameHost;
 public sealed class HostOptions
 {
     public string GameDirectory { get; private set; } = Path.Combine(Environment.CurrentDirectory, "game");
+    public int Frames { get; private set; } = 120;
+    public int WorldFrame { get; private set; } = -1;
+    public string? InputFile { get; private set; }
+    public string? CallsFile { get; private set; }
+    public int HostPort { get; private set; }
+    public int JoinPort { get; private set; }
+    public bool Vanilla { get; private set; }
 
     public static HostOptions Parse(string[] args)
     {
@@ -14,10 +21,20 @@ public sealed class HostOptions
         for(var index = 0; index < args.Length; index++)
         {
             var value = index + 1 < args.Length ? args[index + 1] : null;
+            var used = value != null;
             switch(args[index])
             {
-                case "--game-dir" when value != null: options.GameDirectory = Path.GetFullPath(value); index++; break;
+                case "--game-dir" when used: options.GameDirectory = Path.GetFullPath(value!); break;
+                case "--frames" when used: options.Frames = int.Parse(value!); break;
+                case "--world" when used: options.WorldFrame = int.Parse(value!); break;
+                case "--input" when used: options.InputFile = Path.GetFullPath(value!); break;
+                case "--calls" when used: options.CallsFile = Path.GetFullPath(value!); break;
+                case "--host" when used: options.HostPort = int.Parse(value!); break;
+                case "--join" when used: options.JoinPort = int.Parse(value!); break;
+                case "--vanilla": options.Vanilla = true; used = false; break;
+                default: used = false; break;
             }
+            if(used) index++;
         }
         return options;
     }

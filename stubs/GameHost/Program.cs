@@ -1,18 +1,24 @@
 /*
  * GameHost: stands in for the game's player and BepInEx's loader. It lays out a game folder, runs
  * the preloader as BepInEx's preloader does (an exception from a patcher is logged and the host
- * goes on), then hands over to the plugin host. Its own arguments are the game's command line, so
- * the plugin's flags reach the code through Environment.GetCommandLineArgs().
+ * goes on), creates the plugin with its Log and Config and calls Load, builds the main menu, enters
+ * the world on request, steps Unity's loop for the given number of frames and quits. Its own
+ * arguments are the game's command line, so the plugin's flags reach the code through
+ * Environment.GetCommandLineArgs().
  */
 using System.Reflection;
 using System.Text.Json;
 using BepInEx;
 using BepInEx.Preloader.Core.Patching;
+using BepInEx.Unity.IL2CPP;
+using UnityEngine;
 
 namespace GameHost;
 
 internal static class Program
 {
+    private const float FrameSeconds = 1f / 90f;
+
     private static int Main(string[] args)
     {
         var options = HostOptions.Parse(args);
@@ -21,6 +27,21 @@ internal static class Program
         Paths.GameRootPath = layout.GameRoot;
         Paths.BepInExRootPath = layout.BepInExRoot;
         RunPreloader(layout);
+        var plugin = options.Vanilla ? null : LoadPlugin(layout);
+        var input = options.InputFile == null ? null : HeadsetInput.Load(options.InputFile);
+        var driver = options.CallsFile == null ? null : TestDriver.Load(options.CallsFile, plugin?.GetType().Assembly);
+        MenuScene.Build();
+        for(var frame = 0; frame < options.Frames; frame++)
+        {
+            input?.Apply(frame);
+            if(frame == options.WorldFrame) WorldScene.Enter(options);
+            GameNetwork.Poll();
+            driver?.Run(frame);
+            EngineLoop.Step(FrameSeconds);
+        }
+        EngineLoop.Quit();
+        GameNetwork.Stop();
+        Console.WriteLine($"[GameHost] quit after {options.Frames} frames");
         return 0;
     }
 
@@ -41,5 +62,23 @@ internal static class Program
                 Console.WriteLine($"[GameHost] patcher {info?.GUID} failed: {exception.GetType().FullName}: {exception.Message}");
             }
         }
+    }
+
+    private static BasePlugin? LoadPlugin(GameLayout layout)
+    {
+        var assembly = Assembly.LoadFrom(layout.PluginAssembly);
+        var type = assembly.GetTypes().Single(type => typeof(BasePlugin).IsAssignableFrom(type) && type.GetCustomAttribute<BepInPlugin>() != null);
+        var info = type.GetCustomAttribute<BepInPlugin>()!;
+        Console.WriteLine($"[GameHost] loading plugin {info.GUID} {info.Version}");
+        var plugin = (BasePlugin)Activator.CreateInstance(type)!;
+        try
+        {
+            plugin.Load();
+        }
+        catch(Exception exception)
+        {
+            Console.WriteLine($"[GameHost] plugin {info.GUID} failed to load: {exception}");
+        }
+        return plugin;
     }
 }

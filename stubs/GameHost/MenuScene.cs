@@ -1,0 +1,6 @@
+namespace GameHost;
+
+internal static class MenuScene
+{
+    public static void Build() { }
+}
