@@ -272,7 +272,7 @@ namespace BigWalkVR
 			hasPose = false;
 			preview.SetActive(mode == DevCameraMode.Handheld);
 			((Component)desktopCamera).gameObject.SetActive(true);
-			previousMirrorMode = display.GetPreferredMirrorBlitMode();
+			if (!mirrorModeChanged) previousMirrorMode = display.GetPreferredMirrorBlitMode();
 			display.SetPreferredMirrorBlitMode(-6);
 			mirrorModeChanged = true;
 		}

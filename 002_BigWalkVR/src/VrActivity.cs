@@ -2,13 +2,9 @@
  * Tracks whether the headset player is physically active in the world. Moving the head or a hand
  * beyond small thresholds from where it was last active, or using any controller input, counts
  * as activity. After two minutes without any, the player is logged as idle, and the next activity
- * logs the return. While the player is active, Windows is asked to keep the system and display
- * awake, because a headset session sends no desktop input and the PC would otherwise go to sleep
- * mid-game. Reset, run outside the world and without a player, ends tracking and drops the
- * request.
+ * logs the return. Reset, run outside the world and without a player, ends tracking.
  */
 using System;
-using System.Runtime.InteropServices;
 using UnityEngine;
 
 namespace BigWalkVR;
@@ -18,9 +14,6 @@ internal sealed class VrActivity
     private const float IdleSeconds = 120f;
     private const float MoveThreshold = 0.02f;
     private const float TurnThreshold = 3f;
-    private const uint ContinuousState = 0x80000000;
-    private const uint SystemRequired = 0x1;
-    private const uint DisplayRequired = 0x2;
     private PlayerCharacter player;
     private Vector3 headPosition;
     private Quaternion headRotation = Quaternion.identity;
@@ -28,10 +21,6 @@ internal sealed class VrActivity
     private Vector3 rightPosition;
     private float lastActiveTime;
     private bool idle;
-    private bool keepingAwake;
-
-    [DllImport("kernel32.dll")]
-    private static extern uint SetThreadExecutionState(uint flags);
 
     /// <summary>
     /// Poses are in tracking space. Each is compared with the pose at the last activity, so slow
@@ -63,14 +52,12 @@ internal sealed class VrActivity
         else if (!idle && now - lastActiveTime >= IdleSeconds)
         {
             idle = true;
-            VrLog.Info($"Headset player idle for {IdleSeconds:F0} s; the PC may sleep again.");
+            VrLog.Info($"Headset player idle for {IdleSeconds:F0} s.");
         }
-        SetKeepAwake(!idle);
     }
 
     internal void Reset()
     {
-        SetKeepAwake(false);
         player = null;
         idle = false;
     }
@@ -79,16 +66,4 @@ internal sealed class VrActivity
         controller.StateIsValid && (controller.TriggerPressed || controller.GripPressed
             || controller.JoystickPressed || controller.JumpPressed || controller.MenuPressed
             || controller.Joystick.sqrMagnitude > 0.25f);
-
-    /// <summary>
-    /// Only changes are passed on; the request holds on the main thread until it is changed.
-    /// Other systems have no such call, so there it only tracks.
-    /// </summary>
-    private void SetKeepAwake(bool awake)
-    {
-        if (awake == keepingAwake) return;
-        keepingAwake = awake;
-        if (OperatingSystem.IsWindows())
-            SetThreadExecutionState(awake ? ContinuousState | SystemRequired | DisplayRequired : ContinuousState);
-    }
 }

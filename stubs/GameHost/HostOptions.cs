@@ -14,6 +14,10 @@ public sealed class HostOptions
     public int HostPort { get; private set; }
     public int JoinPort { get; private set; }
     public bool Vanilla { get; private set; }
+    public bool Unload { get; private set; }
+    public int LeaveFrame { get; private set; } = -1;
+    public string? ItemOffsetsFile { get; private set; }
+    public string? Password { get; private set; }
 
     public static HostOptions Parse(string[] args)
     {
@@ -31,7 +35,11 @@ public sealed class HostOptions
                 case "--calls" when used: options.CallsFile = Path.GetFullPath(value!); break;
                 case "--host" when used: options.HostPort = int.Parse(value!); break;
                 case "--join" when used: options.JoinPort = int.Parse(value!); break;
+                case "--password" when used: options.Password = value; break;
                 case "--vanilla": options.Vanilla = true; used = false; break;
+                case "--unload": options.Unload = true; used = false; break;
+                case "--leave" when used: options.LeaveFrame = int.Parse(value!); break;
+                case "--item-offsets" when used: options.ItemOffsetsFile = Path.GetFullPath(value!); break;
                 default: used = false; break;
             }
             if(used) index++;

@@ -26,23 +26,39 @@ internal static class Program
         var layout = GameLayout.Create(options.GameDirectory);
         Paths.GameRootPath = layout.GameRoot;
         Paths.BepInExRootPath = layout.BepInExRoot;
+        if(options.ItemOffsetsFile != null) File.Copy(options.ItemOffsetsFile, Path.Combine(layout.PluginDirectory, "BigWalkVR.ItemOffsets.json"), true);
         RunPreloader(layout);
         var plugin = options.Vanilla ? null : LoadPlugin(layout);
+        PrintPatches("after load");
         var input = options.InputFile == null ? null : HeadsetInput.Load(options.InputFile);
         var driver = options.CallsFile == null ? null : TestDriver.Load(options.CallsFile, plugin?.GetType().Assembly);
         MenuScene.Build();
+        GameNetwork.Connect(options);
         for(var frame = 0; frame < options.Frames; frame++)
         {
             input?.Apply(frame);
             if(frame == options.WorldFrame) WorldScene.Enter(options);
             GameNetwork.Poll();
+            if(frame == options.LeaveFrame) GameNetwork.Stop();
             driver?.Run(frame);
             EngineLoop.Step(FrameSeconds);
         }
-        EngineLoop.Quit();
+        if(options.Unload && plugin != null)
+        {
+            PrintPatches("before unload");
+            plugin.Unload();
+            PrintPatches("after unload");
+        }
         GameNetwork.Stop();
+        EngineLoop.Quit();
         Console.WriteLine($"[GameHost] quit after {options.Frames} frames");
         return 0;
+    }
+
+    private static void PrintPatches(string when)
+    {
+        var methods = HarmonyLib.Harmony.GetAllPatchedMethods().Select(method => $"{method.DeclaringType?.Name}.{method.Name}").OrderBy(name => name).ToList();
+        Console.WriteLine($"[GameHost] {methods.Count} patched methods {when}: {string.Join(", ", methods)}");
     }
 
     private static void RunPreloader(GameLayout layout)

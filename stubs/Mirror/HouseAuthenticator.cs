@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's Mirror authenticator (namespace Mirror.Authenticators): the client sends
- * an auth request once connected, the server answers code 100 ("Success") through the generated
- * writer, and the client proceeds when it reads code 100. Also declares the Il2CppMirror namespace
+ * an auth request (with a password once the player has typed one) once connected, the server
+ * answers through the generated writer code 100 ("Success"), or 150 while its password is set and
+ * not given by a remote client, and the client proceeds on 100 and shows the password menu on 150. Also declares the Il2CppMirror namespace
  * (the interop name of Mirror under IL2CPP) that BigWalkVR.cs imports.
  */
 using System;
@@ -13,6 +14,7 @@ namespace Mirror.Authenticators
     {
         public partial class AuthRequestMessage
         {
+            public string password;
         }
 
         public partial class AuthResponseMessage
@@ -22,6 +24,7 @@ namespace Mirror.Authenticators
         }
 
         internal static readonly HouseAuthenticator instance = new HouseAuthenticator();
+        public static string serverPassword;
 
         public void OnStartServer() => NetworkServer.RegisterHandler<AuthRequestMessage>(OnAuthRequestMessage);
 
@@ -29,12 +32,16 @@ namespace Mirror.Authenticators
 
         public void OnClientAuthenticate() => NetworkClient.Send(new AuthRequestMessage());
 
+        public static void SubmitPassword(string password) => NetworkClient.Send(new AuthRequestMessage { password = password });
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnAuthRequestMessage(NetworkConnectionToClient conn, AuthRequestMessage msg, int channelId)
         {
             Console.WriteLine($"[Game] HouseAuthenticator.OnAuthRequestMessage connection {conn.connectionId}");
-            conn.isAuthenticated = true;
-            conn.Send(new AuthResponseMessage { code = 100, message = "Success" });
+            conn.isAuthenticated = conn.connectionId == 0 || string.IsNullOrEmpty(serverPassword) || msg.password == serverPassword;
+            conn.Send(conn.isAuthenticated
+                ? new AuthResponseMessage { code = 100, message = "Success" }
+                : new AuthResponseMessage { code = 150, message = "Password required" });
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -42,6 +49,7 @@ namespace Mirror.Authenticators
         {
             Console.WriteLine($"[Game] HouseAuthenticator.OnAuthResponseMessage {msg.code} {msg.message}");
             if (msg.code == 100) NetworkClient.OnAuthenticated();
+            else if (msg.code == 150) MainMenuManager.instance.ShowPasswordMenu();
         }
     }
 }

@@ -147,8 +147,8 @@ namespace Mirror
         {
             Writer<HouseAuthenticator.AuthResponseMessage>.write = (writer, value) => _Write_HouseAuthenticator_AuthResponseMessage(writer, value);
             Reader<HouseAuthenticator.AuthResponseMessage>.read = _Read_HouseAuthenticator_AuthResponseMessage;
-            Writer<HouseAuthenticator.AuthRequestMessage>.write = (writer, value) => { };
-            Reader<HouseAuthenticator.AuthRequestMessage>.read = reader => new HouseAuthenticator.AuthRequestMessage();
+            Writer<HouseAuthenticator.AuthRequestMessage>.write = (writer, value) => writer.WriteString(value.password);
+            Reader<HouseAuthenticator.AuthRequestMessage>.read = reader => new HouseAuthenticator.AuthRequestMessage { password = reader.ReadString() };
             Writer<CommandMessage>.write = _Write_CommandMessage;
             Reader<CommandMessage>.read = _Read_CommandMessage;
             Writer<RpcMessage>.write = _Write_RpcMessage;

@@ -1,10 +1,10 @@
 /*
  * Stand-in for Mirror's NetworkClient: the client side, either a host's own client (messages go
  * straight to the server in the same process) or a client joined over the loopback transport.
- * After the authenticator accepts it, it becomes ready and raises OnConnectedEvent (the world adds
- * its player there). Spawn messages bind scene objects by scene id or create prefab objects from
- * the registered spawn handlers; RPCs reach the addressed behaviour; a disconnect stops and
- * removes every spawned object.
+ * After the authenticator accepts it and the world is loaded, it becomes ready and raises
+ * OnConnectedEvent (the world adds its player there). Spawn messages bind scene objects by scene
+ * id or create prefab objects from the registered spawn handlers; RPCs reach the addressed
+ * behaviour; a disconnect stops and removes every spawned object.
  */
 using System;
 using System.Collections.Generic;
@@ -71,9 +71,16 @@ namespace Mirror
             HouseAuthenticator.instance.OnClientAuthenticate();
         }
 
+        // Ready waits for the world (its manager listens to OnConnectedEvent): a client that joins
+        // from the menu calls Ready once it has loaded the world.
         internal static void OnAuthenticated()
         {
             connection.isAuthenticated = true;
+            if (OnConnectedEvent != null) Ready();
+        }
+
+        public static void Ready()
+        {
             ready = true;
             Send(new ReadyMessage());
             OnConnectedEvent?.Invoke();

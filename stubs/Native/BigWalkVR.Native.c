@@ -59,7 +59,7 @@ EXPORT void ShutdownVr(void)
     Headset *h = headset();
     h->initialized = 0;
     memset(h->tracked, 0, sizeof h->tracked);
-    say("OpenVR session ended after %u frames", h->frame_index);
+    say("OpenVR session ended after %u frames; SPI packets queued %llu, returned %llu", h->frame_index, h->spi_queued, h->spi_consumed);
 }
 
 EXPORT int UpdateTracking(void)

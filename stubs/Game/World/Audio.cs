@@ -112,7 +112,7 @@ namespace AudioSystem
     {
         public AudioSourceController _stingerASC;
 
-        // The menu's opening stinger: a 2D sound whose controller is held while it plays.
+        // The menu's opening stinger: a 2D sound whose controller is held while it plays, then let go.
         public void PlayStinger(AudioClip clip)
         {
             Console.WriteLine($"[Game] MenuAudio.PlayStinger {clip.name}");
@@ -125,7 +125,6 @@ namespace AudioSystem
         {
             if (_stingerASC == null || _stingerASC.AudioSource.isPlaying) return;
             Console.WriteLine("[Game] MenuAudio stinger finished");
-            UnityEngine.Object.Destroy(_stingerASC.gameObject);
             _stingerASC = null;
         }
     }

@@ -198,11 +198,11 @@ public partial class PeckEffectTextInput : PeckEffect
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetSignTextClosed(bool submit)
     {
-        Console.WriteLine($"[Game] PeckEffectTextInput.SetSignTextClosed {name} submit {submit}");
         isInputting = false;
         SignTextInput input = SignTextInput.instance;
+        if (submit && input != null && input.inputField != null) text = input.inputField.text;
+        Console.WriteLine($"[Game] PeckEffectTextInput.SetSignTextClosed {name} submit {submit}: '{text}'");
         if (input == null) return;
-        if (submit && input.inputField != null) text = input.inputField.text;
         input.gameObject.SetActive(false);
     }
 

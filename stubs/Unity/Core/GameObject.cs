@@ -123,6 +123,8 @@ namespace UnityEngine
             }
             var component = (Component)Create(componentType);
             Attach(component);
+            // A TextMesh requires a MeshRenderer, which Unity adds with it.
+            if (component is TextMesh && GetComponent<MeshRenderer>() == null) AddComponent<MeshRenderer>();
             if (component is MonoBehaviour behaviour) EngineLoop.Added(behaviour);
             return component;
         }

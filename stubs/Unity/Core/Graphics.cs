@@ -366,7 +366,7 @@ namespace UnityEngine
     public partial class Shader : Object
     {
         private static readonly Dictionary<string, int> propertyIds = new Dictionary<string, int>();
-        private static readonly string[] builtIn = { "UI/Default", "Sprites/Default", "Hidden/Internal-Colored", "Universal Render Pipeline/" };
+        private static readonly string[] builtIn = { "UI/Default", "Sprites/Default", "Hidden/Internal-Colored", "Skybox/Procedural", "Universal Render Pipeline/" };
 
         internal Shader(string name)
         {
@@ -619,9 +619,7 @@ namespace UnityEngine
 
     public static partial class Graphics
     {
-        public static void ExecuteCommandBuffer(CommandBuffer buffer)
-        {
-        }
+        public static void ExecuteCommandBuffer(CommandBuffer buffer) => buffer.Execute();
     }
 
     public static partial class GL

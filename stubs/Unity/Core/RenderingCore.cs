@@ -1,6 +1,6 @@
 /*
  * Stand-in for the core of UnityEngine.Rendering (render pipeline events and assets, command
- * buffers that record nothing visible, volumes and their parameters, the rendering enums),
+ * buffers that draw nothing but run their native plugin events when executed, volumes and their parameters, the rendering enums),
  * UnityEngine.Experimental.Rendering.GraphicsFormat and UnityEngine.ComputeBuffer.
  * RenderPipelineManager's events are fields of Il2CppSystem.Action, as the interop exposes them;
  * the EngineLoop raises them for every camera it renders.
@@ -62,9 +62,7 @@ namespace UnityEngine.Rendering
 
     public partial struct ScriptableRenderContext
     {
-        public void ExecuteCommandBuffer(CommandBuffer commandBuffer)
-        {
-        }
+        public void ExecuteCommandBuffer(CommandBuffer commandBuffer) => commandBuffer.Execute();
     }
 
     public static partial class RenderPipelineManager
@@ -85,21 +83,37 @@ namespace UnityEngine.Rendering
     }
 
     // Records the calls (by name) so a test or log can see what was issued; nothing is drawn.
+    // Executing the buffer calls its plugin events as the render thread would.
     public partial class CommandBuffer
     {
         internal readonly List<string> commands = new List<string>();
+        private readonly List<(IntPtr Callback, int EventId, IntPtr Data)> pluginEvents = new List<(IntPtr, int, IntPtr)>();
 
         public string name { get; set; } = "";
 
-        public void Clear() => commands.Clear();
+        public void Clear()
+        {
+            commands.Clear();
+            pluginEvents.Clear();
+        }
 
-        public void Release() => commands.Clear();
+        public void Release() => Clear();
+
+        internal unsafe void Execute()
+        {
+            foreach (var (callback, eventId, data) in pluginEvents)
+                ((delegate* unmanaged[Cdecl]<int, IntPtr, void>)callback)(eventId, data);
+        }
 
         public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) => commands.Add("SetGlobalTexture " + Shader.PropertyName(nameID));
 
         public void SetGlobalTexture(string name, RenderTargetIdentifier value) => commands.Add("SetGlobalTexture " + name);
 
-        public void IssuePluginEventAndData(IntPtr callback, int eventID, IntPtr data) => commands.Add("IssuePluginEventAndData " + eventID);
+        public void IssuePluginEventAndData(IntPtr callback, int eventID, IntPtr data)
+        {
+            commands.Add("IssuePluginEventAndData " + eventID);
+            pluginEvents.Add((callback, eventID, data));
+        }
 
         public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) => commands.Add("SetViewProjectionMatrices");
 

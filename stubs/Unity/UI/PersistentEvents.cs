@@ -1,8 +1,9 @@
 /*
  * Stand-in for UnityEvent's persistent (editor-set) listeners, which the UI's events carry: a
- * target object and a method name, counted by GetPersistentEventCount, run on Invoke, and kept by
- * the copy Instantiate makes of a UI component (with the target moved to its copy, while runtime
- * listeners are dropped, as in Unity). GameHost adds them where the game's scenes have them.
+ * target object, a method name and an optional fixed argument, counted by GetPersistentEventCount,
+ * run on Invoke, and kept by the copy Instantiate makes of a UI component (with the target moved
+ * to its copy, while runtime listeners are dropped, as in Unity). GameHost adds them where the
+ * game's scenes have them.
  */
 using System;
 using System.Collections.Generic;
@@ -15,10 +16,12 @@ namespace UnityEngine.Events
     {
         public Object target;
         public string methodName;
+        public object argument;
 
-        // Runs target.methodName, passing the event's argument if the method takes one.
-        public void Run(object argument)
+        // Runs target.methodName, passing its own argument (or else the event's) if the method takes one.
+        public void Run(object eventArgument)
         {
+            var argument = this.argument ?? eventArgument;
             if (target == null) return;
             var method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 .First(m => m.Name == methodName && m.GetParameters().Length <= 1);
@@ -37,9 +40,9 @@ namespace UnityEngine.Events
 
         public string GetPersistentMethodName(int index) => persistentCalls[index].methodName;
 
-        public void AddPersistentListener(Object target, string methodName)
+        public void AddPersistentListener(Object target, string methodName, object argument = null)
         {
-            var call = new PersistentCall { target = target, methodName = methodName };
+            var call = new PersistentCall { target = target, methodName = methodName, argument = argument };
             persistentCalls.Add(call);
             AddListener(new UnityAction(() => call.Run(null)));
         }
@@ -47,7 +50,7 @@ namespace UnityEngine.Events
         internal UnityEvent CopyPersistent(Dictionary<Object, Object> map)
         {
             var copy = (UnityEvent)Activator.CreateInstance(GetType());
-            foreach (var call in persistentCalls) copy.AddPersistentListener(call.Remap(map), call.methodName);
+            foreach (var call in persistentCalls) copy.AddPersistentListener(call.Remap(map), call.methodName, call.argument);
             return copy;
         }
     }

@@ -37,7 +37,7 @@ namespace TMPro
 
     public partial class TextMeshProUGUI : TMP_Text { }
 
-    public partial class TMP_InputField : Selectable, ISubmitHandler
+    public partial class TMP_InputField : Selectable, ISubmitHandler, IPointerClickHandler
     {
         public partial class SubmitEvent : UnityEvent<string> { }
         public partial class OnChangeEvent : UnityEvent<string> { }
@@ -71,6 +71,8 @@ namespace TMPro
         }
 
         public void ActivateInputField() => isFocused = true;
+
+        public void OnPointerClick(PointerEventData eventData) => ActivateInputField();
 
         public void DeactivateInputField(bool clearSelection = false)
         {

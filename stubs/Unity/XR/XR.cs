@@ -78,7 +78,11 @@ namespace UnityEngine.XR
 
         public int GetPreferredMirrorBlitMode() => mirrorBlitMode;
 
-        public void SetPreferredMirrorBlitMode(int blitMode) => mirrorBlitMode = blitMode;
+        public void SetPreferredMirrorBlitMode(int blitMode)
+        {
+            if (blitMode != mirrorBlitMode) Console.WriteLine($"[Unity] XR mirror view blit mode {blitMode}");
+            mirrorBlitMode = blitMode;
+        }
     }
 
     public partial class XRInputSubsystem : IntegratedSubsystem
