@@ -2,12 +2,11 @@
  * The game's networking as GameHost runs it. A host starts the server with its own client once the
  * world is built (port 0 is single player; --password makes it ask for one). A joining player
  * connects from the main menu through the game's NetworkMinder with the connecting screen showing,
- * types --password into the password menu when asked, becomes ready once the world is loaded, and
- * joins again at the same port if its host goes away. Messages move once a frame on the main
- * thread over the loopback transport; while networked, frames are paced to 90 a second so both
- * processes share one clock. It prints each change of a menu's version status text, of a player's
- * drawn pose (every half second: body yaw, head, hands in body space, gestures, held prop) and of
- * a flying prop's release.
+ * types --password into the password menu when asked and becomes ready once the world is loaded.
+ * Messages move once a frame on the main thread over the loopback transport; while networked,
+ * frames are paced to 90 a second so both processes share one clock, and it prints each change of a
+ * menu's version status text, of a player's drawn pose (every half second: body yaw, look, hands
+ * in body space, gestures, held prop) and of a flying prop's release.
  */
 using System.Diagnostics;
 using Mirror;
@@ -24,7 +23,7 @@ internal static class GameNetwork
     private static readonly Stopwatch clock = new();
     private static readonly Dictionary<string, string> shown = new();
     private static double nextFrame;
-    private static bool started, wasReady;
+    private static bool started;
     private static int joinPort, frame;
     private static string? password;
     private static ConnectingMenu? connectingMenu;
@@ -85,14 +84,7 @@ internal static class GameNetwork
             submit!.onClick.Invoke();
         }
         LoopbackTransport.Poll();
-        if(NetworkClient.ready) wasReady = true;
-        else if(wasReady && joinPort > 0 && !NetworkClient.active)
-        {
-            wasReady = false;
-            Console.WriteLine("[GameHost] the host has gone; joining again");
-            NetworkMinder.JoinGame(joinPort);
-        }
-        if(++frame % 45 == 0) Report();
+        if(clock.IsRunning && ++frame % 45 == 0) Report();
     }
 
     public static void Stop()
@@ -112,13 +104,13 @@ internal static class GameNetwork
     private static void Report()
     {
         static string Vector(Vector3 value) => FormattableString.Invariant($"({value.x:F2}, {value.y:F2}, {value.z:F2})");
-        static float Signed(float angle) => angle > 180f ? angle - 360f : angle;
+        static float Signed(float angle) => MathF.Round(angle > 180f ? angle - 360f : angle) + 0f;
         foreach(var player in PlayerCharacter.allPlayerCharacters.Where(player => player != null))
         {
-            var (body, head, gestures) = (player.kernal, player.registry.headBone.eulerAngles, player.gestures);
+            var (body, head, gestures) = (player.kernal, player.cameraTransform.eulerAngles, player.gestures);
             string Hand(LimbSpline arm) => Vector(body.InverseTransformPoint(arm.endTransform.position));
             Show(player.name, FormattableString.Invariant(
-                $"{(player.isLocalPlayer ? "local" : "remote")} {player.name} netId {player.netId}: body yaw {Signed(body.eulerAngles.y):F0}, head pitch {Signed(head.x):F0} yaw {Signed(head.y):F0}, ") +
+                $"{(player.isLocalPlayer ? "local" : "remote")} {player.name} netId {player.netId}: body yaw {Signed(body.eulerAngles.y):F0}, looking pitch {Signed(head.x):F0} yaw {Signed(head.y):F0}, ") +
                 $"left hand {Hand(player.arms.leftArmLimbSpline)}, right hand {Hand(player.arms.rightArmLimbSpline)}, " +
                 $"wave {gestures.leftWave}/{gestures.rightWave}, point {gestures.leftPoint}/{gestures.rightPoint}, " +
                 $"holding {(player.hands.heldProp != null ? player.hands.heldProp.name : "nothing")}");

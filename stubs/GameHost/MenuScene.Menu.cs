@@ -6,6 +6,7 @@
  * menu. Also the UI building helpers and the settings menu, which the world's pause menu shares.
  * Canvases are 1920x1080 with their centre at the origin; buttons print "[Game] <menu> <button>".
  */
+using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using TMPro;
@@ -14,6 +15,9 @@ using UnityEngine.EventSystems;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
+
+// The menu rules' tests build their menus with these helpers.
+[assembly: InternalsVisibleTo("BigWalkVR.Tests")]
 
 namespace GameHost;
 

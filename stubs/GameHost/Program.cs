@@ -57,7 +57,8 @@ internal static class Program
 
     private static void PrintPatches(string when)
     {
-        var methods = HarmonyLib.Harmony.GetAllPatchedMethods().Select(method => $"{method.DeclaringType?.Name}.{method.Name}").OrderBy(name => name).ToList();
+        var methods = HarmonyLib.Harmony.GetAllPatchedMethods().Where(method => HarmonyLib.Harmony.GetPatchInfo(method)!.Owners.Count > 0)
+            .Select(method => $"{method.DeclaringType?.Name}.{method.Name}").OrderBy(name => name).ToList();
         Console.WriteLine($"[GameHost] {methods.Count} patched methods {when}: {string.Join(", ", methods)}");
     }
 

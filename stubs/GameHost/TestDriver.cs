@@ -1,12 +1,15 @@
 /*
  * Makes the calls an outside test driver would make on the plugin's test API. A calls file holds
- * one call a line, "<frame> <Type>.<Method> [arguments...]", e.g. "200 VrRenderTestOverrides.BeginCapturePose Summit";
+ * one call a line, "<frame> <Type>.<Method> [arguments...]", e.g. "200 VrRenderTestOverrides.BeginCapturePose MusicGarden";
  * "#" starts a comment. Arguments are converted to the method's parameter types; each result is
  * printed as "[GameHost] call <Type>.<Method> -> <json>", an exception as "... threw <type>: <message>".
+ * "<frame> show <GameObject name>" prints where that object is in the world, in the form
+ * "[GameHost] show <name> at (x, y, z) turned (pitch, yaw, roll) time <realtimeSinceStartup>".
  */
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
+using UnityEngine;
 
 namespace GameHost;
 
@@ -25,6 +28,11 @@ internal sealed class TestDriver
             var line = raw.Split('#')[0].Trim();
             if(line.Length == 0) continue;
             var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if(parts[1] == "show")
+            {
+                driver.calls.Add((int.Parse(parts[0]), "show", string.Join(' ', parts[2..]), Array.Empty<string>()));
+                continue;
+            }
             var dot = parts[1].LastIndexOf('.');
             driver.calls.Add((int.Parse(parts[0]), parts[1][..dot], parts[1][(dot + 1)..], parts[2..]));
         }
@@ -35,6 +43,11 @@ internal sealed class TestDriver
     {
         foreach(var call in calls.Where(call => call.Frame == frame))
         {
+            if(call.Type == "show")
+            {
+                Show(call.Method);
+                continue;
+            }
             var name = $"{call.Type}.{call.Method}";
             try
             {
@@ -53,5 +66,20 @@ internal sealed class TestDriver
                 Console.WriteLine($"[GameHost] call {name} threw {inner.GetType().FullName}: {inner.Message}");
             }
         }
+    }
+
+    private static void Show(string name)
+    {
+        var target = GameObject.Find(name);
+        if(target == null)
+        {
+            Console.WriteLine($"[GameHost] show {name}: not found");
+            return;
+        }
+        var position = target.transform.position;
+        var angles = target.transform.eulerAngles;
+        static float Signed(float angle) => angle > 180f ? angle - 360f : angle;
+        Console.WriteLine(FormattableString.Invariant(
+            $"[GameHost] show {name} at ({position.x:F3}, {position.y:F3}, {position.z:F3}) turned ({Signed(angles.x):F2}, {Signed(angles.y):F2}, {Signed(angles.z):F2}) time {Time.realtimeSinceStartup:F4}"));
     }
 }

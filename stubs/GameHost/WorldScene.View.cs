@@ -102,22 +102,26 @@ internal static partial class WorldScene
 
         private static string Body()
         {
-            var rig = Named("BigWalkVR Rig");
-            var player = WorldManager.localPlayerCharacter;
-            if (rig == null || player == null) return "no rig or player";
-            var arms = player.arms;
-            var devCamera = Named("BigWalkVR Dev Camera");
-            var desktop = Named("BigWalkVR Dev Camera Desktop Output");
-            return Invariant($"rig {At(rig.transform.position)} yaw {rig.transform.eulerAngles.y:F0}; head {At(Named("BigWalkVR XR Camera")!.transform.position)}; ") +
+            string Arms(PlayerArms arms) =>
                 $"hands L {At(arms.leftArmLimbSpline.endTransform.position)} R {At(arms.rightArmLimbSpline.endTransform.position)}, " +
-                $"local L {At(arms.localLeftArmSpline.endTransform.position)} R {At(arms.localRightArmSpline.endTransform.position)}, " +
-                $"elbows L {At(arms.leftArmLimbSpline.handleTransform.position)} R {At(arms.rightArmLimbSpline.handleTransform.position)}, " +
+                $"elbows L {At(arms.leftArmLimbSpline.handleTransform.position)} R {At(arms.rightArmLimbSpline.handleTransform.position)}";
+            var remote = PlayerCharacter.allPlayerCharacters.Where(player => player != null && !player.isLocalPlayer)
+                .Select(player => $"; remote {player.name} {Arms(player.arms)}");
+            var rig = Named("BigWalkVR Rig");
+            var local = WorldManager.localPlayerCharacter;
+            if (rig == null || local == null) return "no rig or player" + string.Concat(remote);
+            var arms = local.arms;
+            var devCamera = Named("BigWalkVR Dev Camera");
+            var desktop = Shown("BigWalkVR Dev Camera Desktop Output");
+            return Invariant($"rig {At(rig.transform.position)} yaw {rig.transform.eulerAngles.y:F0}; head {At(Named("BigWalkVR XR Camera")!.transform.position)}; ") +
+                $"{Arms(arms)}, local L {At(arms.localLeftArmSpline.endTransform.position)} R {At(arms.localRightArmSpline.endTransform.position)}, " +
                 $"arms {(arms.leftArmLimbSpline.meshRenderer.forceRenderingOff ? "hidden" : "shown")}; " +
                 $"tooltip models L {Shown("BigWalkVR Tutorial Left Controller")} R {Shown("BigWalkVR Tutorial Right Controller")}, " +
                 $"callouts {Shown("BigWalkVR Left Trigger Tooltip")}; calibration model {Shown("BigWalkVR Calibration Controller")}; " +
                 (devCamera != null && devCamera.activeInHierarchy
-                    ? Invariant($"dev camera {At(devCamera.transform.position)} fov {Named("BigWalkVR Dev Capture Camera")!.GetComponent<Camera>().fieldOfView:F1}, desktop {Shown(desktop)}")
-                    : $"dev camera off, desktop {Shown(desktop)}");
+                    ? Invariant($"dev camera {At(devCamera.transform.position)} fov {Named("BigWalkVR Dev Capture Camera")!.GetComponent<Camera>().fieldOfView:F1}, ") +
+                        $"preview {Shown("BigWalkVR Handheld Camera Preview")}, desktop {desktop}"
+                    : $"dev camera off, desktop {desktop}") + string.Concat(remote);
         }
 
         private static string Materials()
@@ -127,9 +131,9 @@ internal static partial class WorldScene
                     (material.GetTexture("_BumpMap") is { } bump ? $" bump {bump.name}" : ""));
             var foliage = Resources.FindObjectsOfTypeAll<Material>().Where(material => material.name.StartsWith("Birch"))
                 .Select(material => $"{material.name} keywords [{string.Join(" ", material.shaderKeywords.OrderBy(keyword => keyword))}]");
-            var lods = Resources.FindObjectsOfTypeAll<LODGroup>().Select(group => $"{group.name} {group.fadeMode}{(group.animateCrossFading ? " animated" : "")}");
+            var lods = Resources.FindObjectsOfTypeAll<LODGroup>().Select(group => $"{group.name} {(group.fadeMode == LODFadeMode.None ? "no fade" : "cross-fade")}{(group.animateCrossFading ? " animated" : "")}");
             return $"{string.Join(", ", glass)}; {string.Join(", ", foliage)}; LODs {string.Join(", ", lods)}; " +
-                $"occlusion {XRSystem.s_OcclusionMeshMaterial?.shader?.name ?? "none"}";
+                $"occlusion {XRSystem.s_OcclusionMeshMaterial?.shader?.name ?? "none"}; sky {RenderSettings.skybox?.name ?? "none"}";
         }
 
         private static string Quality()
@@ -147,9 +151,7 @@ internal static partial class WorldScene
 
         private static GameObject? Named(string name) => Resources.FindObjectsOfTypeAll<GameObject>().LastOrDefault(o => o.name == name);
 
-        private static string Shown(string name) => Shown(Named(name));
-
-        private static string Shown(GameObject? gameObject) => gameObject == null ? "none" : gameObject.activeInHierarchy ? "on" : "off";
+        private static string Shown(string name) => Named(name) is { } gameObject ? gameObject.activeInHierarchy ? "on" : "off" : "none";
 
         private static string At(Vector3 value) => Invariant($"({value.x:F2}, {value.y:F2}, {value.z:F2})");
 

@@ -43,7 +43,7 @@ internal static partial class WorldScene
         Prop.Create("Cannonball", new Vector3(0f, 0.5f, 0.6f), 0.08f).group = PropGroup.cannonBall;
 
         Child<BoxCollider>("Shelf Home", null, new Vector3(0.5f, 1.3f, 0.1f)).gameObject.AddComponent<PropHome>();
-        var lamp = Child<PeckSwitch>("Lamp Switch", null, new Vector3(0.7f, 1.2f, 0f));
+        var lamp = Child<PeckSwitch>("Lamp Switch", null, new Vector3(0.6f, 1.2f, -0.4f));
         lamp.gameObject.AddComponent<BoxCollider>().size = Vector3.one * 0.1f;
         lamp.upSwitch = Child<PeckSwitch>("Lamp Switch Up", null, lamp.transform.position);
         lamp.upSwitch.specificState = 0;
@@ -81,6 +81,7 @@ internal static partial class WorldScene
     {
         public Camera? Camera;
         private string view = "", hold = "";
+        private readonly string[] beams = { "", "" };
 
         private static string Vector(Vector3 value) => FormattableString.Invariant($"({value.x:F2}, {value.y:F2}, {value.z:F2})");
 
@@ -99,6 +100,15 @@ internal static partial class WorldScene
             var player = WorldManager.localPlayerCharacter;
             var prop = player != null ? player.hands.heldProp : null;
             if(player == null) return;
+            for(var index = 0; index < 2; index++)
+            {
+                var side = index == 0 ? "left" : "right";
+                var laser = GameObject.Find($"BigWalkVR {(index == 0 ? "Left" : "Right")} Distance Grab Laser");
+                var line = laser != null ? laser.GetComponent<LineRenderer>() : null;
+                var prompt = GameObject.Find($"BigWalkVR {(index == 0 ? "Left" : "Right")} Interaction Bubble Trigger Prompt") != null ? ", TRIGGER prompt" : "";
+                Print(ref beams[index], (line == null ? $"{side} beam off" :
+                    $"{side} beam from {Vector(line.GetPosition(0))} to {Vector(line.GetPosition(1))} {(line.material.color.r < 1f ? "on a target" : "on nothing")}") + prompt);
+            }
             var grasper = player.hands.grasper;
             Print(ref hold, prop == null ? "holding nothing" : $"holding {prop.name} at {Vector(grasper.position)}, prop in hand at " +
                 $"{Vector(grasper.InverseTransformPoint(prop.kernal.position))} turned {Angles(Quaternion.Inverse(grasper.rotation) * prop.kernal.rotation)}");

@@ -2,12 +2,15 @@
  * Runs GameHost as the game would be started, in a fresh game folder, and keeps what it printed.
  */
 using System.Diagnostics;
+using Xunit;
+
+// GameHost runs are timed at 90 frames a second and share two cores: one at a time keeps them honest.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BigWalkVR.Tests;
 
 internal sealed class GameHostRun
 {
-    public static string RepositoryRoot { get; } = FindRoot();
     public static string HostDirectory => Path.GetDirectoryName(typeof(GameHost.HostOptions).Assembly.Location)!;
 
     public string GameRoot { get; }
@@ -47,12 +50,5 @@ internal sealed class GameHostRun
         var count = 0;
         for(var index = Output.IndexOf(text, StringComparison.Ordinal); index >= 0; index = Output.IndexOf(text, index + 1, StringComparison.Ordinal)) count++;
         return count;
-    }
-
-    private static string FindRoot()
-    {
-        var directory = AppContext.BaseDirectory;
-        while(!Directory.Exists(Path.Combine(directory, "stubs", "GameHost"))) directory = Path.GetDirectoryName(directory)!;
-        return directory;
     }
 }

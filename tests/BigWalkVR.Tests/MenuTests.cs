@@ -5,7 +5,7 @@
  * (0, 1.7, 0), 1.2 m wide for 1920 canvas units; the keyboard hangs 0.72 m lower, 1.15 m wide for
  * 1100 units. GameHost's menu report prints what is laid out.
  */
-using System.Globalization;
+using GameHost;
 using UnityEngine;
 using Xunit;
 
@@ -136,6 +136,157 @@ public class MenuTests
         Assert.Contains("[Game] LocalizedText.Change 195°/s", again.Output);
         Assert.Contains("[Info] Added VR settings to the pause menu.", again.Output);
         Assert.Contains("pause controls [Reset height, Grab, Use / distance grab, Crouch / sit]", again.Output);
+    }
+}
+
+// The menu rules in process, on menus built with GameHost's UI helpers.
+[Collection("Native headset")]
+public class MenuRuleTests
+{
+    public MenuRuleTests() => VrLog.Initialize(new BepInEx.Logging.ManualLogSource("MenuRuleTests"));
+
+    private static Canvas WorldCanvas(string name, Camera camera, float z, int sortingOrder = 0)
+    {
+        var canvas = MenuScene.CanvasAt(name, null, sortingOrder);
+        (canvas.renderMode, canvas.worldCamera) = (RenderMode.WorldSpace, camera);
+        canvas.transform.position = new Vector3(0f, 0f, z);
+        canvas.transform.localScale = Vector3.one * 0.001f;
+        return canvas;
+    }
+
+    [Fact]
+    public void CapturedCanvasesGetTheirStateBackOnCloseAndReset()
+    {
+        foreach (var camera in Resources.FindObjectsOfTypeAll<Camera>()) camera.enabled = false;
+        var (hud, pause) = (MenuScene.CanvasAt("Hud", null), MenuScene.CanvasAt("Pause", null));
+        var inactive = new GameObject("Managers");
+        inactive.SetActive(false);
+        var world = inactive.AddComponent<WorldManager>();
+        world.playerCameraReferences.playerCamera = new GameObject("Player Camera").AddComponent<Camera>();
+        world.playerCameraReferences.playerCamera.enabled = false;
+        var manager = inactive.AddComponent<WorldMenuManager>();
+        manager.pauseMenuHost = MenuScene.Rect("Host Pause", pause.transform, 0, 0, 100, 100).AddComponent<PauseMenu>();
+        CameraCapture.CaptureWorld(world);
+        Assert.False(hud.enabled || pause.enabled);
+        // Without a server the client's pause menu is the current one, and there is none.
+        CameraCapture.CaptureWorldMenu(manager);
+        Assert.False(CameraCapture.IsWorldMenuOpen || CameraCapture.Canvases.Count > 0);
+        manager.pauseMenuClient = manager.pauseMenuHost;
+        CameraCapture.CaptureWorldMenu(manager);
+        Assert.True(pause.enabled && CameraCapture.IsWorldMenuOpen);
+        (pause.renderMode, pause.worldCamera) = (RenderMode.WorldSpace, world.playerCameraReferences.playerCamera);
+        pause.transform.localScale = Vector3.one * 0.001f;
+        pause.transform.position = Vector3.forward;
+        CameraCapture.RestoreWorldMenu();
+        Assert.Equal((false, RenderMode.ScreenSpaceOverlay, (Camera?)null, Vector3.one, Vector3.zero),
+            (pause.enabled, pause.renderMode, pause.worldCamera, pause.transform.localScale, pause.transform.position));
+        CameraCapture.Reset();
+        Assert.True(hud.enabled && pause.enabled);
+        // Outside the world a canvas with no captured camera takes the first enabled one but the XR camera.
+        new GameObject("BigWalkVR XR Camera").AddComponent<Camera>();
+        var menuCamera = new GameObject("Menu Camera").AddComponent<Camera>();
+        CameraCapture.AddOverlayCanvas(hud);
+        CameraCapture.Update();
+        Assert.Equal(menuCamera, CameraCapture.Current);
+        CameraCapture.Reset();
+    }
+
+    [Fact]
+    public void PointerClicksOnReleaseOverThePressedTargetPreferringTheTopCanvas()
+    {
+        var camera = new GameObject("Pointer Camera").AddComponent<Camera>();
+        var menu = WorldCanvas("Menu", camera, 2f);
+        var clicks = new List<string>();
+        MenuScene.ButtonAt("A", menu.transform, "A", -300, 0, 200, 200, "Test", () => clicks.Add("A"));
+        MenuScene.ButtonAt("B", menu.transform, "B", 300, 0, 200, 200, "Test", () => clicks.Add("B"));
+        // A canvas drawn over the menu, farther away and without a raycaster of its own, covers A.
+        var top = WorldCanvas("Top", camera, 3f, 10);
+        UnityEngine.Object.DestroyImmediate(top.GetComponent<UnityEngine.UI.GraphicRaycaster>());
+        MenuScene.ButtonAt("C", top.transform, "C", -450, 0, 200, 200, "Test", () => clicks.Add("C"));
+        CameraCapture.AddOverlayCanvas(top);
+        var pointer = new VrUiPointer(-100, Color.cyan);
+        var clicked = new List<string>();
+        pointer.Clicked += target => clicked.Add(target.name);
+        pointer.Initialize(new GameObject("Rig"), "Pointer", 5);
+        void Point(float x, bool trigger) => pointer.Update(Vector3.zero, Quaternion.LookRotation(new Vector3(x, 0f, 2f)), camera, menu, trigger);
+        Point(0.3f, true);
+        Point(-0.3f, false);
+        Point(-0.3f, true);
+        Point(-0.3f, false);
+        Point(0.3f, true);
+        Point(0.3f, false);
+        Point(0.3f, true);
+        pointer.SetUnavailable();
+        Point(0.3f, false);
+        Assert.Equal(new[] { "C", "B" }, clicks);
+        Assert.Equal(clicks, clicked);
+        // The platform keyboard stays shut for fields on the pointer's canvases only.
+        var harmony = new HarmonyLib.Harmony("MenuRuleTests");
+        VrUiPointer.Install(harmony);
+        var headsetField = MenuScene.FieldAt("Headset Field", menu.transform, 0, 300, 200, 80, 0);
+        var desktopField = MenuScene.FieldAt("Desktop Field", MenuScene.CanvasAt("Desktop", null).transform, 0, 0, 200, 80, 0);
+        headsetField.OpenVirtualInputField();
+        desktopField.OpenVirtualInputField();
+        harmony.UnpatchAll(harmony.Id);
+        Assert.Equal((false, true), (headsetField.isFocused, desktopField.isFocused));
+        pointer.Destroy();
+        CameraCapture.Reset();
+    }
+
+    [Fact]
+    public void SignSessionKeepsTheGameFromClosingItAndPutsThePanelBack()
+    {
+        var harmony = new HarmonyLib.Harmony("MenuRuleTests");
+        VrSignTextInput.Install(harmony);
+        var canvas = MenuScene.CanvasAt("Sign Canvas", null);
+        MenuScene.Rect("Title", canvas.transform, 0, 200, 100, 50);
+        var panel = MenuScene.ImageAt("Sign Panel", canvas.transform, 0, 0, 800, 300).gameObject;
+        var input = panel.AddComponent<SignTextInput>();
+        input.inputField = MenuScene.FieldAt("Sign Field", panel.transform, 0, 0, 700, 80, 30);
+        panel.SetActive(false);
+        var sign = new GameObject("Sign").AddComponent<PeckEffectTextInput>();
+        sign.Peck(new PeckContext(null!, null!));
+        var rect = panel.GetComponent<RectTransform>();
+        Assert.Equal(((Transform?)null, new Vector2(580f, 600f)), (rect.parent, rect.sizeDelta));
+        Assert.Equal(panel.GetComponent<Canvas>(), Assert.Single(CameraCapture.Canvases));
+        Assert.True(VrSignTextInput.ActiveField == input.inputField);
+        // The game can neither close the sign nor open the platform keyboard for its field.
+        sign.SetSignTextClosed(true);
+        input.inputField.OpenVirtualInputField();
+        Assert.True(sign.isInputting && panel.activeSelf && !input.inputField.isFocused);
+        VrSignTextInput.Cancel();
+        harmony.UnpatchAll(harmony.Id);
+        Assert.False(sign.isInputting || panel.activeSelf || VrSignTextInput.ActiveField != null || CameraCapture.Canvases.Count > 0);
+        Assert.Equal((canvas.transform, 1, new Vector2(800f, 300f)), (rect.parent, rect.GetSiblingIndex(), rect.sizeDelta));
+    }
+
+    [Fact]
+    public void SnapDegreesStopAtTheEndsGameRowsKeepTheirOwnActionsAndCameraRowsFollowTheMode()
+    {
+        var path = Path.GetTempFileName();
+        var harmony = new HarmonyLib.Harmony("MenuRuleTests");
+        VrSettingsMenu.Install(new BepInEx.Configuration.ConfigFile(path, false), harmony);
+        var inactive = new GameObject("Main Menu");
+        inactive.SetActive(false);
+        var menu = inactive.AddComponent<MainMenuManager>().settingsMenu = MenuScene.BuildSettingsMenu(MenuScene.CanvasAt("Settings", null).transform, true);
+        inactive.SetActive(true);
+        var category = menu.GetComponentsInChildren<SettingsCatagory>(true).Single(category => category.name == "BigWalkVR Settings");
+        SettingsRow Row(int type) => category.GetComponentsInChildren<SettingsRow>(true).Single(row => (int)row.settingsType == type);
+        Row(102).ActionCycle(2);
+        File.Delete(path);
+        Row(102).ActionCycle(1);
+        Assert.Equal((90, false, false), (VrSettingsMenu.SnapDegrees, Row(102).rightButton.interactable, File.Exists(path)));
+        Row(102).ActionCycle(-9);
+        Assert.Equal((15, false), (VrSettingsMenu.SnapDegrees, Row(102).leftButton.interactable));
+        menu.catagoryGraphics.rows[0].ActionCycle(1);
+        Assert.Equal(1, menu.catagoryGraphics.rows[0].valueIndex);
+        Row(104).ActionSelect(2);
+        Assert.Equal(new[] { 101, 102, 103, 104, 107, 108 }, category.rows.Select(row => (int)row.settingsType));
+        Assert.Equal((false, true), (Row(105).gameObject.activeSelf, Row(107).gameObject.activeSelf));
+        Row(107).slider.value = 100f;
+        harmony.UnpatchAll(harmony.Id);
+        Assert.Equal(100, VrSettingsMenu.FirstPersonFieldOfView);
+        Assert.Contains("FirstPersonFov = 100", File.ReadAllText(path));
     }
 }
 

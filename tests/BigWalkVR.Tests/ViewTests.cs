@@ -3,17 +3,130 @@
  * tooltips, tracked arms, render pipeline fixes, stereo shader data, frame timing, quality
  * baseline), then the rules they rest on run in process against the native headset stand-in: dev
  * camera hand, tracking and mode switching, a tooltip load error, arm reach, frame index and
- * percentile rules.
+ * percentile rules, and when the occlusion material is replaced.
  */
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using BepInEx.Configuration;
 using UnityEngine;
+using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.XR;
 using Xunit;
 
 namespace BigWalkVR.Tests;
+
+// One long headset world run (single pass instanced, handheld dev camera, foliage fading off, a
+// grab with offset calibration, a quality profile) beside a short multipass one with default settings.
+public sealed class ViewRuns
+{
+    internal GameHostRun Headset { get; } = new();
+    internal GameHostRun Multipass { get; } = new();
+
+    public ViewRuns()
+    {
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(Headset.GameRoot, "BepInEx", "config")).FullName, "com.circuit.bigwalkvr.cfg"),
+            "[BigWalkVR]\nDevCameraMode = 1\nDisableFoliageDithering = true\n");
+        File.WriteAllText(Path.Combine(Headset.GameRoot, "input.txt"),
+            "0 head 0 1.7 0 | left -0.2 1.1 0.3 | right 0.2 1.1 0.3\n600 right 0 1.1 0.6\n610-900 right grip\n650 right calibrate\n750 right calibrate\n");
+        File.WriteAllText(Path.Combine(Headset.GameRoot, "calls.txt"), "10 VrQualityPreset.BeginProfile Preset\n400 VrQualityPreset.BeginProfile Preset\n");
+        var spi = new Dictionary<string, string> { ["BIGWALKVR_RENDER_MODE"] = "spi" };
+        var multipass = Task.Run(() => Multipass.Run(spi, "-bigwalkvr-vr", "-force-d3d11", "-bigwalkvr-multipass", "--world", "20", "--frames", "150"));
+        Headset.Run(spi, "-bigwalkvr-vr", "-force-d3d11", "--world", "20", "--frames", "1950", "--input", "input.txt", "--calls", "calls.txt");
+        multipass.Wait();
+    }
+
+    internal static string Report(GameHostRun run, string part) =>
+        run.Output.Split('\n').First(line => line.StartsWith($"[GameHost] view {part}: ")).Split(": ", 2)[1].TrimEnd('\r');
+}
+
+public class ViewRunTests(ViewRuns runs) : IClassFixture<ViewRuns>
+{
+    private string Headset(string part) => ViewRuns.Report(runs.Headset, part);
+
+    [Fact]
+    public void DevCameraRendersTheRightHandsViewToPreviewAndDesktopAndHandsTheMirrorBack()
+    {
+        Assert.EndsWith("dev camera (0.20, 1.12, 0.34) fov 60.0, preview on, desktop on", Headset("+100 body"));
+        Assert.EndsWith("dev camera (0.00, 1.12, 0.64) fov 60.0, preview on, desktop on", Headset("+700 body"));
+        Assert.Equal(1, runs.Headset.Count("[Unity] XR mirror view blit mode -6"));
+        Assert.True(runs.Headset.Output.IndexOf("[Unity] XR mirror view blit mode 0") > runs.Headset.Output.IndexOf("[GameHost] view +1900"));
+        Assert.EndsWith("dev camera off, desktop off", ViewRuns.Report(runs.Multipass, "+100 body"));
+        Assert.Equal(0, runs.Multipass.Count("XR mirror view"));
+    }
+
+    [Fact]
+    public void TooltipsShowForTwentySecondsWithTheArmsHiddenAndTheCalibrationModelWhileCalibrating()
+    {
+        Assert.Equal((1, 1), (runs.Headset.Count("[Headset] render model ready for the left hand"), runs.Headset.Count("[Headset] render model ready for the right hand")));
+        Assert.Contains("arms hidden; tooltip models L on R on, callouts on; calibration model none", Headset("+100 body"));
+        Assert.Contains("arms hidden; tooltip models L on R on, callouts on; calibration model on", Headset("+700 body"));
+        Assert.Contains("arms hidden; tooltip models L on R on, callouts on; calibration model off", Headset("+1700 body"));
+        Assert.Contains("arms shown; tooltip models L off R off, callouts off", Headset("+1900 body"));
+    }
+
+    [Fact]
+    public void RenderPipelineMakesGlassTransparentLitStopsFoliageFadingOnRequestAndKeepsTheOcclusionShader()
+    {
+        const string glass = "hhGlass_window Universal Render Pipeline/Lit alpha 0.18 queue 3000, hhGlass_maproomWater Universal Render Pipeline/Lit alpha 0.45 queue 3000 bump BrushedMetalNormal; ";
+        Assert.StartsWith(glass + "Birch Leaves keywords [], Birch Impostor keywords []; LODs Birch no fade, House cross-fade animated; occlusion Assets/XrOcclusionMesh.shader", Headset("+1900 materials"));
+        Assert.StartsWith(glass + "Birch Leaves keywords [TVE_DITHER TVE_DITHER_SHADOW], Birch Impostor keywords [TVE_DITHER TVE_DITHER_SHADOW]; LODs Birch cross-fade animated",
+            ViewRuns.Report(runs.Multipass, "+100 materials"));
+        Assert.Equal((1, 0), (runs.Headset.Count("[Game] FloraSystem.RefreshTemplates"), runs.Multipass.Count("[Game] FloraSystem.RefreshTemplates")));
+    }
+
+    [Fact]
+    public void StereoDataIsQueuedAndReturnedForEveryXrRenderOnlyInSinglePassInstancedMode()
+    {
+        Assert.Contains("[Info] Rendering mode: single pass instanced.", runs.Headset.Output);
+        Assert.Contains("SPI packets queued 1950, returned 1950", runs.Headset.Output);
+        Assert.DoesNotContain("[Error]", runs.Headset.Output);
+        Assert.Contains("[Info] Rendering mode: multipass or explicit SPI diagnostic.", runs.Multipass.Output);
+        Assert.Contains("SPI packets queued 0, returned 0", runs.Multipass.Output);
+    }
+
+    [Fact]
+    public void FrameTimingLogsOneSummaryAfterNinetyWarmUpFramesAndFourHundredFiftySamples()
+    {
+        var output = runs.Headset.Output;
+        Assert.Equal(1, runs.Headset.Count("[Info] VR performance: app CPU p50 "));
+        Assert.InRange(output.IndexOf("[Info] VR performance:"), output.IndexOf("[GameHost] view +500 body"), output.IndexOf("[GameHost] view +600 body"));
+        Assert.Matches(@"app GPU p50 0\.00 ms, p95 0\.00 ms; frame interval p95 [0-9.]+ ms; dropped [0-9]+/450\.", output);
+    }
+
+    [Fact]
+    public void QualityBaselineIsCapturedOnceTheWorldXrCameraExistsAndRestoredOnLeaving()
+    {
+        var output = runs.Headset.Output;
+        Assert.Contains("[GameHost] call VrQualityPreset.BeginProfile threw System.InvalidOperationException: A populated World XR rig is required", output);
+        Assert.Equal(1, runs.Headset.Count("[Info] Captured quality baseline with 1 Flora shadow templates."));
+        Assert.True(output.IndexOf("[Info] Captured world camera for VR") < output.IndexOf("[Info] Captured quality baseline"));
+        const string baseline = "render scale 1.00 xr 1.00, shadows 2048 x1, post False High, SSAO True, glass pass False, water 384/7/2, enviro High Clouds, flora density 1.00, LOD bias 1.00, flora shadows 150/150";
+        Assert.Equal(baseline, Headset("+100 quality"));
+        Assert.Equal("render scale 0.75 xr 0.75, shadows 1024 x2, post False Low, SSAO False, glass pass False, water 256/4/4, enviro Low Clouds, flora density 0.50, LOD bias 0.75, flora shadows 50/150",
+            Headset("+500 quality"));
+        Assert.Equal(baseline.Replace("post False High", "post -"), Headset("at quit quality"));
+    }
+
+    [Fact]
+    public void TrackedArmsReachTheControllersAndRemotePlayersSeeThemPosedTheSameWay()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+        listener.Stop();
+        var (host, joiner) = (new GameHostRun(), new GameHostRun());
+        File.WriteAllText(Path.Combine(host.GameRoot, "input.txt"), "0 head 0 1.7 0 | left -0.2 1.1 0.3 | right 0.2 1.1 0.3\n100-200 left -0.2 1.1..1.5 0.3..0.6\n");
+        var hosting = Task.Run(() => host.Run(null, "-bigwalkvr-vr", "-force-d3d11", "--host", port, "--world", "20", "--frames", "500", "--input", "input.txt"));
+        joiner.Run(null, "--join", port, "--world", "40", "--frames", "450");
+        hosting.Wait();
+        const string arms = "hands L (-0.20, 1.40, 0.60) R (0.20, 1.00, 0.30), elbows L (-0.42, 1.35, 0.30) R (0.44, 1.15, 0.15)";
+        Assert.Contains(arms + ", local L (-0.20, 1.40, 0.60) R (0.20, 1.00, 0.30)", ViewRuns.Report(host, "+300 body"));
+        Assert.EndsWith("remote Player 1 " + arms, ViewRuns.Report(joiner, "+400 body"));
+    }
+}
 
 [Collection("Native headset")]
 public class ViewTests
@@ -141,6 +254,19 @@ public class ViewTests
         var percentile = typeof(VrPerformanceMonitor).GetMethod("Percentile", Private)!;
         var samples = Enumerable.Range(0, 450).Select(value => (float)value).ToArray();
         Assert.Equal((224f, 427f), ((float)percentile.Invoke(null, new object[] { samples, 0.5f })!, (float)percentile.Invoke(null, new object[] { samples, 0.95f })!));
+    }
+
+    [Fact]
+    public void TheOcclusionMaterialIsReplacedOnlyWhenItLosesTheLoadedShader()
+    {
+        var shader = AssetBundle.LoadFromFile(typeof(ViewTests).Assembly.Location).LoadAsset<Shader>("Assets/XrOcclusionMesh.shader");
+        typeof(XrRenderPipeline).GetField("occlusionShader", Private)!.SetValue(null, shader);
+        XRSystem.s_OcclusionMeshMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+        XrRenderPipeline.UpdateOcclusionMeshShader();
+        var material = XRSystem.s_OcclusionMeshMaterial;
+        Assert.Equal(shader, material.shader);
+        XrRenderPipeline.UpdateOcclusionMeshShader();
+        Assert.Same(material, XRSystem.s_OcclusionMeshMaterial);
     }
 
     [DllImport("BigWalkVR.Native")] private static extern void HostReset();
