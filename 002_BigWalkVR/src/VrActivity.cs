@@ -65,5 +65,6 @@ internal sealed class VrActivity
     private static bool HasInput(VrControllerState controller) =>
         controller.StateIsValid && (controller.TriggerPressed || controller.GripPressed
             || controller.JoystickPressed || controller.JumpPressed || controller.MenuPressed
+            || controller.CalibrateOffsetPressed
             || controller.Joystick.sqrMagnitude > 0.25f);
 }

@@ -1088,6 +1088,7 @@ internal sealed partial class VrRenderer
     private void RestoreMenuSky()
     {
         if (!menuSkyActive) return;
+        if (RenderSettings.skybox != menuSkyMaterial) previousSkybox = RenderSettings.skybox;
         RenderSettings.skybox = previousSkybox;
         previousSkybox = null;
         menuSkyActive = false;

@@ -8,6 +8,7 @@ public sealed class HostOptions
 {
     public string GameDirectory { get; private set; } = Path.Combine(Environment.CurrentDirectory, "game");
     public int Frames { get; private set; } = 120;
+    public float FrameSeconds { get; private set; } = 1f / 90f;
     public int WorldFrame { get; private set; } = -1;
     public string? InputFile { get; private set; }
     public string? CallsFile { get; private set; }
@@ -30,6 +31,7 @@ public sealed class HostOptions
             {
                 case "--game-dir" when used: options.GameDirectory = Path.GetFullPath(value!); break;
                 case "--frames" when used: options.Frames = int.Parse(value!); break;
+                case "--frame-seconds" when used: options.FrameSeconds = float.Parse(value!, System.Globalization.CultureInfo.InvariantCulture); break;
                 case "--world" when used: options.WorldFrame = int.Parse(value!); break;
                 case "--input" when used: options.InputFile = Path.GetFullPath(value!); break;
                 case "--calls" when used: options.CallsFile = Path.GetFullPath(value!); break;

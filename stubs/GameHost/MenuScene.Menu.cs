@@ -147,7 +147,7 @@ internal static partial class MenuScene
         }
         menu.catagoryGeneral = Category("General", 300, Options(SettingsType.squelch, "SQUELCH", "OFF", "LOW", "HIGH"));
         menu.catagoryGraphics = Category("Graphics", 200, Arrows(SettingsType.lod, "LEVEL OF DETAIL"),
-            Arrows((SettingsType)4, "RENDER SCALE"), Options((SettingsType)5, "SHADOWS", "LOW", "HIGH"),
+            Arrows(SettingsType.renderScale, "RENDER SCALE"), Options((SettingsType)5, "SHADOWS", "LOW", "HIGH"),
             Options((SettingsType)6, "FOG", "OFF", "ON"), Slider((SettingsType)7, "FIELD OF VIEW", 60, 110),
             Options((SettingsType)8, "VSYNC", "OFF", "ON"));
         ButtonAt("Reset", menu.catagoryGraphics.transform, "RESET", 0, -420, 300, 70).onClick.AddPersistentListener(menu, "ActionResetControls");

@@ -17,8 +17,6 @@ namespace GameHost;
 
 internal static class Program
 {
-    private const float FrameSeconds = 1f / 90f;
-
     private static int Main(string[] args)
     {
         var options = HostOptions.Parse(args);
@@ -41,7 +39,7 @@ internal static class Program
             GameNetwork.Poll();
             if(frame == options.LeaveFrame) GameNetwork.Stop();
             driver?.Run(frame);
-            EngineLoop.Step(FrameSeconds);
+            EngineLoop.Step(options.FrameSeconds);
         }
         if(options.Unload && plugin != null)
         {

@@ -3,6 +3,7 @@
  * assets (a "High"/"Low" pair per family), the Crest ocean, the screen-space AO pass, the foliage
  * (Flora system with templates, scene density settings, tree LOD groups whose leaf and impostor
  * materials dither, beside a house LOD group that is no foliage) and the map room's water glass.
+ * Before building, it prints the sky and the XR camera's clear mode the menus left behind.
  * A report prints what the view holds every 100 world frames and once more at quit, after the
  * plugin has shut down.
  */
@@ -23,6 +24,7 @@ internal static partial class WorldScene
 {
     static partial void BuildView()
     {
+        Console.WriteLine($"[GameHost] view menu sky: {RenderSettings.skybox?.name ?? "none"}, XR camera clears {ViewReport.XrClear()}");
         var bundlePath = Path.Combine(Paths.GameRootPath, "world_shaders");
         File.WriteAllText(bundlePath, "");
         var shaders = AssetBundle.LoadFromFile(bundlePath);
@@ -133,7 +135,7 @@ internal static partial class WorldScene
                 .Select(material => $"{material.name} keywords [{string.Join(" ", material.shaderKeywords.OrderBy(keyword => keyword))}]");
             var lods = Resources.FindObjectsOfTypeAll<LODGroup>().Select(group => $"{group.name} {(group.fadeMode == LODFadeMode.None ? "no fade" : "cross-fade")}{(group.animateCrossFading ? " animated" : "")}");
             return $"{string.Join(", ", glass)}; {string.Join(", ", foliage)}; LODs {string.Join(", ", lods)}; " +
-                $"occlusion {XRSystem.s_OcclusionMeshMaterial?.shader?.name ?? "none"}; sky {RenderSettings.skybox?.name ?? "none"}";
+                $"occlusion {XRSystem.s_OcclusionMeshMaterial?.shader?.name ?? "none"}; sky {RenderSettings.skybox?.name ?? "none"}, XR camera clears {XrClear()}";
         }
 
         private static string Quality()
@@ -148,6 +150,8 @@ internal static partial class WorldScene
                 Invariant($"flora density {FloraSceneSettings.Instance.densitySettings.GlobalDensity.value:F2}, LOD bias {QualitySettings.lodBias:F2}, ") +
                 $"flora shadows {string.Join("/", FloraSystem.Instance.templates.Select(template => template.maxShadowDistance))}";
         }
+
+        internal static string XrClear() => Named("BigWalkVR XR Camera")?.GetComponent<Camera>().clearFlags.ToString() ?? "-";
 
         private static GameObject? Named(string name) => Resources.FindObjectsOfTypeAll<GameObject>().LastOrDefault(o => o.name == name);
 

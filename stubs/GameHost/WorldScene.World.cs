@@ -63,6 +63,8 @@ internal static partial class WorldScene
         var view = Child<PeckEffectTelescope>("Telescope View", eyepiece.transform, Vector3.zero);
         view.setHeadFixed = true;
         view.fixedYCenter = 5f;
+        view.fixedHeadRange = 10f;
+        SettingsWardrobe.toggleCrouchHanger.value = 1; // the player's game setting: crouch toggles
         new GameObject("Starting Pocket").AddComponent<StartingPocket>().Prop = Prop.Create("Pocket Watch", new Vector3(0f, -10f, 0f));
         new GameObject("GameHost World Report").AddComponent<WorldReport>().Camera = camera;
     }
@@ -75,12 +77,13 @@ internal static partial class WorldScene
         return typeof(T) == typeof(Transform) ? (T)(Component)child.transform : child.AddComponent<T>();
     }
 
-    // Prints, when they change, the player camera and the XR camera in world space and what the
-    // local player holds: where the hand (grasper) is and how the prop sits in it.
+    // Prints, when they change, the player camera and the XR camera in world space, the optical
+    // (binocular/telescope) view camera and its lenses, and what the local player holds: where the
+    // hand (grasper) is, how the prop sits in it and whether it is hidden.
     private sealed class WorldReport : MonoBehaviour
     {
         public Camera? Camera;
-        private string view = "", hold = "";
+        private string view = "", hold = "", optics = "";
         private readonly string[] beams = { "", "" };
 
         private static string Vector(Vector3 value) => FormattableString.Invariant($"({value.x:F2}, {value.y:F2}, {value.z:F2})");
@@ -97,6 +100,10 @@ internal static partial class WorldScene
             var xr = GameObject.Find("BigWalkVR XR Camera");
             Print(ref view, $"world view: PlayerCamera {(Camera != null && Camera.enabled ? "on" : "off")} at {(Camera != null ? Vector(Camera.transform.position) : "none")}, " +
                 (xr == null ? "no XR camera" : $"XR camera at {Vector(xr.transform.position)} turned {Angles(xr.transform.rotation)}"));
+            var lens = GameObject.Find("BigWalkVR Optical View Camera")?.GetComponent<Camera>();
+            var lenses = FindObjectsOfType<MeshFilter>().Count(filter => filter.name.StartsWith("BigWalkVR Optical View") && filter.sharedMesh.vertices.Length > 0);
+            Print(ref optics, lens == null || !lens.enabled ? "optical view off" : $"optical view from {Vector(lens.transform.position)} turned " +
+                $"{Angles(lens.transform.rotation)}, field of view {lens.fieldOfView:F0}, lenses {lenses}");
             var player = WorldManager.localPlayerCharacter;
             var prop = player != null ? player.hands.heldProp : null;
             if(player == null) return;
@@ -111,7 +118,8 @@ internal static partial class WorldScene
             }
             var grasper = player.hands.grasper;
             Print(ref hold, prop == null ? "holding nothing" : $"holding {prop.name} at {Vector(grasper.position)}, prop in hand at " +
-                $"{Vector(grasper.InverseTransformPoint(prop.kernal.position))} turned {Angles(Quaternion.Inverse(grasper.rotation) * prop.kernal.rotation)}");
+                $"{Vector(grasper.InverseTransformPoint(prop.kernal.position))} turned {Angles(Quaternion.Inverse(grasper.rotation) * prop.kernal.rotation)}" +
+                (prop.renderers.All(renderer => !renderer.enabled) ? ", hidden" : ""));
         }
 
         private static void Print(ref string last, string text)

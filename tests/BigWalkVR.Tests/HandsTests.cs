@@ -2,7 +2,8 @@
  * The hands in the world, driven through GameHost by headset input files: grabbing near and at a
  * distance, holding with saved, authored and free grips, passing, placing, throwing, carrying
  * another player, the cowbell and flare gestures, using switches, targets and held props, sign
- * editing, grip calibration and the grab self-test; then the rules these rest on, in process.
+ * editing, grip calibration and the grab self-test, the binocular and telescope view, walking,
+ * turning, posture and escaping a carry; then the rules these rest on, in process.
  * World layout (WorldScene.World.cs): the player stands at the origin facing +z; a hand at
  * tracking (x, y, z) is at world (x, y - 0.1, z); the props stand in a row at y 1, z 0.6.
  */
@@ -19,9 +20,10 @@ public class HandsTests
 {
     private const string Rest = "0 head 0 1.7 0 | left -0.2 1.1 0.3 | right 0.2 1.1 0.3\n";
 
-    internal static GameHostRun World(string input, int frames, string? offsets = null, params string[] more)
+    internal static GameHostRun World(string input, int frames, string? offsets = null, params string[] more) => World(new GameHostRun(), input, frames, offsets, more);
+
+    internal static GameHostRun World(GameHostRun run, string input, int frames, string? offsets = null, params string[] more)
     {
-        var run = new GameHostRun();
         var arguments = new List<string> { "-bigwalkvr-vr", "-force-d3d11", "--world", "10", "--frames", frames.ToString(), "--input", Path.Combine(run.GameRoot, "input.txt") };
         File.WriteAllText(arguments[^1], Rest + input);
         if(offsets != null)
@@ -30,6 +32,15 @@ public class HandsTests
             arguments.AddRange(new[] { "--item-offsets", Path.Combine(run.GameRoot, "offsets.json") });
         }
         return run.Run(null, arguments.Concat(more).ToArray());
+    }
+
+    private static string FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+        listener.Stop();
+        return port;
     }
 
     // Each text must appear after the one before it.
@@ -98,10 +109,7 @@ public class HandsTests
     [Fact]
     public void TheTriggerNearAnotherPlayersGrabColliderCarriesThemUntilLetGo()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
-        listener.Stop();
+        var port = FreePort();
         // The joining player stands 1 m to the right; its grab collider is at (1, 1.2, 0).
         var other = Task.Run(() => new GameHostRun().Run(null, "-bigwalkvr-non-vr", "--join", port, "--world", "10", "--frames", "330"));
         var run = World("100 right 0.8 1.3 0.1\n150-200 right trigger\n", 450, null, "--host", port);
@@ -174,6 +182,53 @@ public class HandsTests
             "[Info] Grab regression test passed");
         var missing = World("", 250, null, "-bigwalkvr-grab-regression");
         Assert.Contains("VR rendering stopped after failure: System.InvalidOperationException: Grab regression requires active saved-offset", missing.Output);
+    }
+
+    [Fact]
+    public void BinocularsAtTheEyesShowTheZoomedLensViewAndATelescopeTakesTheViewPansInItsRangeAndLeavesOnTheTrigger()
+    {
+        var run = World("15 right 0.4 1.1 0.55\n20-70 right grip\n30-40 right 0.4..0 1.1..1.7 0.55..-0.02\n45-50 right trigger\n55-65 right 0..0.2 1.7..1.1 -0.02..0.3\n" +
+            "80 right -0.6 1.5 0.4\n85-90 right trigger\n95-200 left stick=1,0\n205-210 left trigger\n", 220);
+        InOrder(run, "[Game] PlayerActions.ActionPickUpProp Binoculars", "[Game] PlayerHead.PlayTelescopeMoveSound",
+            "[GameHost] optical view from (0.00, 1.60, 0.03) turned (0, 0, 0), field of view 25, lenses 2",
+            "holding Binoculars at (0.00, 1.60, -0.02), prop in hand at (0.00, 0.00, 0.05) turned (0, 0, 0), hidden", "[Game] PlayerHead.StopTelescopeMoveSound",
+            "[GameHost] optical view off", "[Game] PeckEffectTelescope.SetActiveFor Telescope View True",
+            "[GameHost] optical view from (0.00, 1.60, 0.00) turned (5, 30, 0), field of view 25, lenses 1", "turned (5, 40, 0)",
+            "[Game] PlayerActions.ActionExitPose", "[Game] PeckEffectTelescope.SetActiveFor Telescope View False", "[GameHost] optical view off");
+        // Raised binoculars take no use, the game's masks stay off, and the telescope's stick pans 10 degrees at most and walks nowhere.
+        foreach(var text in new[] { "ActionUseHeldSwitch Binoculars", "[Game] WorldMenuManager.Set", "turned (5, 41, 0)", "PlayerMover walking" }) Assert.DoesNotContain(text, run.Output);
+    }
+
+    [Fact]
+    public void TheSticksWalkWhereTheHeadLooksSprintAndSnapTurnAsSetAndTheHeadStepsCrouchesSitsAndRecalibrates()
+    {
+        var run = new GameHostRun();
+        Directory.CreateDirectory(Path.Combine(run.GameRoot, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(run.GameRoot, "BepInEx", "config", "com.circuit.bigwalkvr.cfg"), "[BigWalkVR]\nSnapTurn = true\nSnapTurnDegrees = 30\n");
+        World(run, "20-30 head 0 1.7 0 yaw 0..90\n35-44 left stick=0,1\n45 left stick=0,1 stickclick\n46-54 left stick=0,1\n60-69 head 0..0.3 1.7 0 yaw 90\n" +
+            "75-80 right stick=1,0\n85-90 right stick=1,0\n95 right jump\n100-110 head 0.3 1.7..1.1 0 yaw 90\n111-113 head 0.3 1.1..1.22 0 yaw 90\n" +
+            "118 right stickclick\n125 left menu\n", 140);
+        InOrder(run, "[Game] PlayerMover walking Player 1", "PlayerCamera off at (0.25, 1.60, 0.00)", "[Game] PlayerMover sprinting Player 1",
+            "PlayerCamera off at (0.85, 1.60, 0.00)", "[Game] PlayerMover stopped Player 1",
+            // A step in the room carries the body along; each push of the right stick turns 30 degrees once.
+            "PlayerCamera off at (1.15, 1.60, 0.00), XR camera at (1.15, 1.60, 0.00) turned (0, 90, 0)", "turned (0, 120, 0)", "turned (0, 150, 0)",
+            "[Game] PlayerMover jump Player 1", "[Game] PlayerCroucher.UpdateLocal crouching True", "[Game] PlayerMover sitting True",
+            // Recalibrating at the seated height stands the player up again (the game's crouch toggle runs as hold).
+            "[Headset] haptic pulse right", "XR camera at (1.15, 1.60, 0.00)", "crouching False", "sitting False", "[Game] WorldMenuManager.OpenMenu pause");
+        Assert.DoesNotContain("turned (0, 180, 0)", run.Output);
+        Assert.Equal(1, run.Count("sitting False"));
+    }
+
+    [Fact]
+    public void ACarriedPlayerGetsFreeByWalkingAwayInTheRoom()
+    {
+        var port = FreePort();
+        var carried = Task.Run(() => World("230-260 head 0..0.4 1.7 0\n", 300, null, "--join", port));
+        var carrier = World("100 right 0.8 1.3 0.1\n150-380 right trigger\n", 400, null, "--host", port);
+        InOrder(carrier, "[Game] PlayerActions.ActionPickUpPlayer Player 2", "[Game] PlayerNetworking.CmdSetHolder Player 2 held by Player 1");
+        // While carried the body stays where it is; past 0.3 m the head leaves the carry and the body catches up.
+        InOrder(carried.Result, "PlayerCamera off at (1.00, 1.60, 0.00), XR camera at (1.2", "[Game] PlayerActions.ActionExitPose carried",
+            "[Game] PlayerNetworking.CmdSetHolder Player 2 held by nobody by Player 2", "PlayerCamera off at (1.3");
     }
 }
 
@@ -294,6 +349,28 @@ public class HandsRuleTests : IDisposable
         apple.kernal.position = At(0f, 1.2f, -0.25f);
         Assert.Null(VrInteraction.FindPlacementTarget(player, apple));
         Assert.Same(other.registry.backpackPocket, VrInteraction.FindPlacementTarget(player, Prop("Plum", At(1f, 1.2f, -0.25f))));
+    }
+
+    [Fact]
+    public void TheRightStickTurnsSmoothlyPastHalfwayAtTheSetSpeedUnlessSnapTurnIsSet()
+    {
+        var config = new BepInEx.Configuration.ConfigFile(Path.GetTempFileName(), false);
+        var snap = config.Bind("BigWalkVR", "SnapTurn", false, "");
+        foreach(var (field, entry) in new (string, object)[] { ("snapTurn", snap), ("snapDegrees", config.Bind("BigWalkVR", "SnapTurnDegrees", 30, "")),
+                     ("smoothSpeed", config.Bind("BigWalkVR", "SmoothTurnSpeed", 90, "")) })
+            typeof(VrSettingsMenu).GetField(field, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, entry);
+        var stick = typeof(VrLocomotion).GetField("turnInput", BindingFlags.NonPublic | BindingFlags.Static)!;
+        float Turn(float x)
+        {
+            stick.SetValue(null, x);
+            return MathF.Round(VrLocomotion.ConsumeTurnDelta(), 3);
+        }
+        // Frames of 0.01 s: 90 degrees a second is 0.9 a frame at full tilt.
+        EngineLoop.Step(0.01f);
+        Assert.Equal((0f, -0.45f, 0.9f), (Turn(0.5f), Turn(-0.75f), Turn(1f)));
+        snap.Value = true;
+        Assert.Equal((30f, 0f), (Turn(1f), Turn(1f)));
+        VrLocomotion.Reset();
     }
 
     [Fact]

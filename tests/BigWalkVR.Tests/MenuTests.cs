@@ -1,9 +1,10 @@
 /*
  * The menus in the headset, run through GameHost with headset input files: start-up shows the main
- * menu through the XR camera, the auto-continue file, menu capture, pointers, keyboard, sign text
- * and settings; then the rules they rest on, in process. Menus are laid out 1.5 m ahead of the head
- * (0, 1.7, 0), 1.2 m wide for 1920 canvas units; the keyboard hangs 0.72 m lower, 1.15 m wide for
- * 1100 units. GameHost's menu report prints what is laid out.
+ * menu through the XR camera, the auto-continue file, menu capture, pointers, keyboard, sign text,
+ * settings, the game's render scale and the cursor in game mode; then the rules they rest on, in
+ * process. Menus are laid out 1.5 m ahead of the head (0, 1.7, 0), 1.2 m wide for 1920 canvas
+ * units; the keyboard hangs 0.72 m lower, 1.15 m wide for 1100 units. GameHost's menu report prints
+ * what is laid out.
  */
 using GameHost;
 using UnityEngine;
@@ -136,6 +137,23 @@ public class MenuTests
         Assert.Contains("[Game] LocalizedText.Change 195°/s", again.Output);
         Assert.Contains("[Info] Added VR settings to the pause menu.", again.Output);
         Assert.Contains("pause controls [Reset height, Grab, Use / distance grab, Crouch / sit]", again.Output);
+    }
+
+    [Fact]
+    public void GameRenderScaleBelowTheMinimumIsRaisedAndHigherOnesPass()
+    {
+        // Settings, then the render scale row's right arrow (0.75) and left arrow (0.5).
+        var frame = 10;
+        var run = RunVr(Click(ref frame, "right", -600, -20) + Click(ref frame, "right", 450, 220) + Click(ref frame, "right", 150, 220), frame + 2);
+        Assert.Equal(new[] { "[Game] SettingsWardrobe.SetRenderScale 0.75", "[Game] SettingsWardrobe.SetRenderScale 0.7" },
+            run.Output.Split('\n').Where(line => line.StartsWith("[Game] SettingsWardrobe")));
+    }
+
+    [Fact]
+    public void EnteringGameModeFreesTheCursor()
+    {
+        var run = RunVr("", 10, null, "--world", "5");
+        Assert.Contains("[Game] WorldManager.SetToGameMode\n[Game] CursorManager.SetFree\n", run.Output);
     }
 }
 

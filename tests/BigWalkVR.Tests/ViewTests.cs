@@ -1,9 +1,10 @@
 /*
  * The headset view's jobs: each runs through GameHost in headset mode (dev camera, controller
  * tooltips, tracked arms, render pipeline fixes, stereo shader data, frame timing, quality
- * baseline), then the rules they rest on run in process against the native headset stand-in: dev
- * camera hand, tracking and mode switching, a tooltip load error, arm reach, frame index and
- * percentile rules, and when the occlusion material is replaced.
+ * baseline, idle tracking, menu sky and sky reset), then the rules they rest on run in process
+ * against the native headset stand-in: dev camera hand, tracking and mode switching, a tooltip
+ * load error, arm reach, frame index and percentile rules, when the occlusion material is
+ * replaced, and what restarts idle tracking.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -125,6 +126,28 @@ public class ViewRunTests(ViewRuns runs) : IClassFixture<ViewRuns>
         const string arms = "hands L (-0.20, 1.40, 0.60) R (0.20, 1.00, 0.30), elbows L (-0.42, 1.35, 0.30) R (0.44, 1.15, 0.15)";
         Assert.Contains(arms + ", local L (-0.20, 1.40, 0.60) R (0.20, 1.00, 0.30)", ViewRuns.Report(host, "+300 body"));
         Assert.EndsWith("remote Player 1 " + arms, ViewRuns.Report(joiner, "+400 body"));
+    }
+
+    [Fact]
+    public void AStillHeadsetPlayerIsLoggedIdleAfterTwoMinutesAndActiveAgainOnInput()
+    {
+        // Half-second frames; the head drifts 1 cm, under the 2 cm that counts as moving.
+        var run = new GameHostRun();
+        File.WriteAllText(Path.Combine(run.GameRoot, "input.txt"), "0 head 0 1.7 0 | left -0.2 1.1 0.3 | right 0.2 1.1 0.3\n30-250 head 0 1.7..1.71 0\n300 right trigger\n");
+        run.Run(null, "-bigwalkvr-vr", "-force-d3d11", "--frame-seconds", "0.5", "--world", "20", "--frames", "310", "--input", "input.txt");
+        Assert.Equal((1, 1), (run.Count("[Info] Headset player idle for 120 s."), run.Count("[Info] Headset player active again after 140 s.")));
+        Assert.True(run.Output.IndexOf("idle for 120 s") > run.Output.IndexOf("[GameHost] view +200 body"));
+    }
+
+    [Fact]
+    public void MenusShowTheMenuSkyAndTheWorldFadesFromBlackToItsOwnSkyOnceStable()
+    {
+        var output = runs.Headset.Output;
+        Assert.Contains("[GameHost] view menu sky: BigWalkVR Menu Sky, XR camera clears Skybox", output);
+        Assert.EndsWith("sky Enviro Sky, XR camera clears SolidColor", Headset("+100 materials"));
+        Assert.EndsWith("sky Enviro Sky, XR camera clears Skybox", Headset("+500 materials"));
+        Assert.InRange(output.IndexOf("[Info] Initial sky reset is stable after six XR camera renders."),
+            output.IndexOf("[Info] Initial sky reset restored both cameras to skybox"), output.IndexOf("[GameHost] view +500 body"));
     }
 }
 
@@ -267,6 +290,27 @@ public class ViewTests
         Assert.Equal(shader, material.shader);
         XrRenderPipeline.UpdateOcclusionMeshShader();
         Assert.Same(material, XRSystem.s_OcclusionMeshMaterial);
+    }
+
+    [Fact]
+    public void ActivityCountsAHandMovedTwoCentimetresAndRestartsAfterAReset()
+    {
+        var activity = new VrActivity();
+        var player = PlayerCharacter.Create("idle player", Vector3.zero, Quaternion.identity);
+        var left = client.GetControllerState(TrackedControllerRole.LeftHand);
+        bool IdleAfter(float seconds)
+        {
+            typeof(Time).GetProperty(nameof(Time.unscaledTime))!.SetValue(null, Time.unscaledTime + seconds);
+            activity.Update(player, Vector3.up, Quaternion.identity, left, default);
+            return (bool)typeof(VrActivity).GetField("idle", Private)!.GetValue(activity)!;
+        }
+        IdleAfter(0);
+        left.Pose.DeviceToAbsoluteTracking.M3 += 0.03f;
+        Assert.False(IdleAfter(100) || IdleAfter(20));
+        Assert.True(IdleAfter(101));
+        activity.Reset();
+        Assert.False(IdleAfter(0) || IdleAfter(119));
+        Assert.True(IdleAfter(2));
     }
 
     [DllImport("BigWalkVR.Native")] private static extern void HostReset();

@@ -16,7 +16,8 @@ public enum SettingsType
     lod,
     highLocoPlusFog,
     headbob,
-    squelch
+    squelch,
+    renderScale
 }
 
 public partial class SettingsMenu : MonoBehaviour
@@ -106,6 +107,8 @@ public partial class SettingsRow : MonoBehaviour
     {
         Log("ActionCycle", this, delta);
         valueIndex = Math.Max(0, valueIndex + delta);
+        // The render scale row steps by 0.25 from 0.5.
+        if (settingsType == SettingsType.renderScale) SettingsWardrobe.SetRenderScale(0.5f + 0.25f * valueIndex);
         Refresh();
     }
 

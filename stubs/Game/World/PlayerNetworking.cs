@@ -2,9 +2,10 @@
  * Stand-in for the game's PlayerNetworking (the player's Mirror behaviour) and the
  * PlayerHeldInformation it sends. Commands go to the server as Command messages: CmdPickUp picks a
  * prop up (prop net id set) or drops/throws the held one, and the server repeats it to the other
- * clients; the four gesture commands set the wave/point flags; ten times a second the local player
- * sends its position, body yaw and look, which the others apply to their copy (head bone turned to
- * the look). Each command prints one line where it is called.
+ * clients; CmdSetHolder sets who carries a player, for all; the four gesture commands set the
+ * wave/point flags; ten times a second the local player sends its position, body yaw and look,
+ * which the others apply to their copy (head bone turned to the look). Each command prints one
+ * line where it is called.
  */
 using System;
 using System.Runtime.CompilerServices;
@@ -36,6 +37,23 @@ public partial class PlayerNetworking : NetworkBehaviour
     {
         Console.WriteLine($"[Game] PlayerNetworking.CmdPickUp {Describe(heldInformation)} by {name}");
         SendCommandInternal(nameof(CmdPickUp), writer => Writer<PlayerHeldInformation>.write(writer, heldInformation), Channels.Reliable);
+    }
+
+    // Carrying: the carrier or the carried player sets who holds the target (none: nobody); the
+    // server applies it and tells every client.
+    public void CmdSetHolder(PlayerCharacter target, PlayerCharacter holder)
+    {
+        uint targetId = target.netId, holderId = holder != null ? holder.netId : 0;
+        Console.WriteLine($"[Game] PlayerNetworking.CmdSetHolder {target.name} held by {(holder != null ? holder.name : "nobody")} by {name}");
+        SendCommandInternal(nameof(CmdSetHolder), writer => { writer.WriteUInt(targetId); writer.WriteUInt(holderId); }, Channels.Reliable);
+    }
+
+    private static void SetHolder(uint targetId, uint holderId)
+    {
+        var spawned = NetworkServer.active ? NetworkServer.spawned : NetworkClient.spawned;
+        if (!spawned.TryGetValue(targetId, out NetworkIdentity target)) return;
+        target.GetComponent<PlayerCharacter>().poser.playerHoldingMe =
+            spawned.TryGetValue(holderId, out NetworkIdentity holder) ? holder.GetComponent<PlayerCharacter>() : null;
     }
 
     public void CmdSetGestureLeftWave(bool value) => SendGesture(nameof(CmdSetGestureLeftWave), value);
@@ -116,6 +134,12 @@ public partial class PlayerNetworking : NetworkBehaviour
     {
         if (functionHash == FunctionHash(nameof(CmdPickUp)))
             UserCode_CmdPickUp__PlayerHeldInformation(Reader<PlayerHeldInformation>.read(reader));
+        else if (functionHash == FunctionHash(nameof(CmdSetHolder)))
+        {
+            uint targetId = reader.ReadUInt(), holderId = reader.ReadUInt();
+            SetHolder(targetId, holderId);
+            SendRPCInternal("RpcSetHolder", writer => { writer.WriteUInt(targetId); writer.WriteUInt(holderId); }, Channels.Reliable, true);
+        }
         else if (functionHash == FunctionHash("CmdSetPose"))
         {
             int start = reader.Position;
@@ -139,6 +163,7 @@ public partial class PlayerNetworking : NetworkBehaviour
     {
         if (functionHash == FunctionHash("RpcPickUp")) ApplyHeld(Reader<PlayerHeldInformation>.read(reader));
         else if (functionHash == FunctionHash("RpcSetPose")) ReadPose(reader);
+        else if (functionHash == FunctionHash("RpcSetHolder")) SetHolder(reader.ReadUInt(), reader.ReadUInt());
         else if (functionHash == FunctionHash("RpcSetGestures")) SetGestureFlags(reader.ReadByte());
         else return false;
         return true;

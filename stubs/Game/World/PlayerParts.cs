@@ -1,10 +1,11 @@
 /*
  * Stand-in for the parts of the game's player: hands (pick up, drop, what may be picked up),
- * actions (the player's verbs: props, homes, switches, carrying players, poses), decisions (casting
- * at switches and targets, releasing a held-down switch when "use" is let go), gestures, the
- * crouch toggle, arms and their limb splines, the crosshair highlighter, the camera minder that
- * moves the world camera to the local player's camera point, head sounds, teleporting ("grease")
- * and the mover that turns Rewired input into walking, jumping, sitting and the pause menu.
+ * actions (the player's verbs: props, homes, switches, carrying players, leaving a pose or a
+ * telescope), decisions (casting at switches and targets, releasing a held-down switch when "use"
+ * is let go), gestures, the crouch toggle, arms and their limb splines, the crosshair highlighter,
+ * the camera minder that moves the world camera to the local player's camera point, head sounds,
+ * teleporting ("grease") and the mover that turns Rewired input into walking, sprinting, jumping,
+ * sitting and the pause menu.
  * Every verb prints one line naming the call.
  */
 using System;
@@ -142,22 +143,29 @@ public partial class PlayerActions : MonoBehaviour
     {
         Log(nameof(ActionPickUpPlayer), target.name);
         target.poser.playerHoldingMe = player;
+        player.playerNetworking.CmdSetHolder(target, player);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ActionDropPlayer()
     {
         Log(nameof(ActionDropPlayer), player.name);
-        foreach (PlayerCharacter held in PlayerCharacter.allPlayerCharacters.Where(other => other.poser.playerHoldingMe == player))
+        foreach (PlayerCharacter held in PlayerCharacter.allPlayerCharacters.Where(other => other.poser.playerHoldingMe == player).ToList())
+        {
             held.poser.playerHoldingMe = null;
+            player.playerNetworking.CmdSetHolder(held, null);
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ActionExitPose()
     {
-        Log(nameof(ActionExitPose), player.poser.currentPose != null ? player.poser.currentPose.name : "carried");
+        Log(nameof(ActionExitPose), player.poser.currentPose != null ? player.poser.currentPose.name : player.poser.playerHoldingMe != null ? "carried" : "no pose");
         player.poser.currentPose = null;
+        if (player.poser.playerHoldingMe != null) player.playerNetworking.CmdSetHolder(player, null);
         player.poser.playerHoldingMe = null;
+        foreach (PeckEffectTelescope telescope in FindObjectsOfType<PeckEffectTelescope>())
+            if (telescope.activeFor == player) telescope.SetActiveFor(player, false);
     }
 }
 
@@ -358,7 +366,7 @@ public partial class PlayerMover : MonoBehaviour
     private const float SprintSpeed = 5f;
 
     public PlayerCharacter player;
-    private bool walking;
+    private string gait = "stopped";
 
     public static Rewired.Player Controls => Rewired.ReInput.players.GetPlayer(0);
 
@@ -388,14 +396,11 @@ public partial class PlayerMover : MonoBehaviour
         if (!player.isLocalPlayer || player.poser.playerHoldingMe != null) return;
         Rewired.Player controls = Controls;
         var input = new Vector3(controls.GetAxis(RewiredConsts.Action.moveX), 0f, controls.GetAxis(RewiredConsts.Action.moveY));
-        bool moving = input.sqrMagnitude > 0.0001f;
-        if (moving != walking)
-        {
-            walking = moving;
-            Console.WriteLine($"[Game] PlayerMover {(moving ? "walking" : "stopped")} {player.name}");
-        }
+        bool moving = input.sqrMagnitude > 0.0001f, sprinting = moving && controls.GetButton(RewiredConsts.Action.sprint);
+        string now = sprinting ? "sprinting" : moving ? "walking" : "stopped";
+        if (now != gait) Console.WriteLine($"[Game] PlayerMover {gait = now} {player.name}");
         if (!moving) return;
-        float speed = controls.GetButton(RewiredConsts.Action.sprint) ? SprintSpeed : WalkSpeed;
+        float speed = sprinting ? SprintSpeed : WalkSpeed;
         player.rb.position += Quaternion.Euler(0f, player.kernal.eulerAngles.y, 0f) * Vector3.ClampMagnitude(input, 1f) * (speed * Time.fixedDeltaTime);
     }
 }
