@@ -175,17 +175,7 @@ public class MenuChimeRunTests
     [Fact]
     public void MenuChimeComesFromEightDirectionsAroundTheHead()
     {
-        var flag = Path.Combine(GameHostRun.HostDirectory, "bigwalkvr-auto-continue");
-        File.WriteAllText(flag, "");
-        GameHostRun run;
-        try
-        {
-            run = new GameHostRun().Run(null, "-bigwalkvr-vr", "-force-d3d11", "--frames", "600");
-        }
-        finally
-        {
-            File.Delete(flag);
-        }
+        var run = new GameHostRun().RunAutoContinued("-bigwalkvr-vr", "-force-d3d11", "--frames", "600");
         Assert.Contains("[Info] Split the menu stinger across 8 fixed spatial sources around the HMD.", run.Output);
         Vector3 Parse(Group group)
         {

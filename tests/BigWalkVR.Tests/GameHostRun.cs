@@ -45,6 +45,28 @@ internal sealed class GameHostRun
         return this;
     }
 
+    /// <summary>
+    /// Runs with the bigwalkvr-auto-continue file in GameHost's own folder, where the plugin looks
+    /// for it; FlagLeft says whether the run left it there.
+    /// </summary>
+    public GameHostRun RunAutoContinued(params string[] arguments)
+    {
+        var flag = Path.Combine(HostDirectory, "bigwalkvr-auto-continue");
+        File.WriteAllText(flag, "");
+        try
+        {
+            Run(null, arguments);
+            FlagLeft = File.Exists(flag);
+        }
+        finally
+        {
+            File.Delete(flag);
+        }
+        return this;
+    }
+
+    public bool FlagLeft { get; private set; }
+
     public int Count(string text)
     {
         var count = 0;

@@ -314,18 +314,8 @@ public class MenuAutoContinueTests
     [Fact]
     public void AutoContinueFileIsDeletedAtLoadAndContinuesTheMicrophoneCheckOnce()
     {
-        var flag = Path.Combine(GameHostRun.HostDirectory, "bigwalkvr-auto-continue");
-        File.WriteAllText(flag, "");
-        GameHostRun run;
-        try
-        {
-            run = new GameHostRun().Run(null, "-bigwalkvr-vr", "-force-d3d11", "--frames", "20");
-            Assert.False(File.Exists(flag));
-        }
-        finally
-        {
-            File.Delete(flag);
-        }
+        var run = new GameHostRun().RunAutoContinued("-bigwalkvr-vr", "-force-d3d11", "--frames", "20");
+        Assert.False(run.FlagLeft);
         Assert.Equal(1, run.Count("[Game] MicCheckMenu.ActionContinue"));
         Assert.Equal(1, run.Count("[Info] Automatically continued past the microphone check menu."));
     }

@@ -239,6 +239,8 @@ public class ViewTests
         Assert.Equal(0, rig.childCount);
         Assert.False(player.arms.rightArmLimbSpline.meshRenderer.forceRenderingOff);
         tooltips.Destroy();
+        UnityEngine.Object.DestroyImmediate(player.gameObject);
+        UnityEngine.Object.DestroyImmediate(rig.gameObject);
     }
 
     [Fact]
