@@ -7,6 +7,7 @@
  */
 using System;
 using System.Diagnostics;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
 namespace BigWalkVR;
@@ -46,7 +47,7 @@ internal sealed class SteamAudioSourceFilter : MonoBehaviour
     /// Runs on the audio thread, so it uses only System maths and its own fields. Example: a
     /// source hard right gives gains 0 and √2, and the left ear is cut above about 1.5 kHz.
     /// </summary>
-    public void OnAudioFilterRead(float[] data, int channels)
+    public void OnAudioFilterRead(Il2CppStructArray<float> data, int channels)
     {
         if (channels < 2) return;
         var start = Stopwatch.GetTimestamp();

@@ -76,7 +76,7 @@ internal sealed class SteamVrControllerModel
             root.transform.SetLocalPositionAndRotation(
                 VrRenderer.GetPosition(pose.DeviceToAbsoluteTracking),
                 VrRenderer.GetRotation(pose.DeviceToAbsoluteTracking));
-        if (hideWhenUntracked) root.SetActive(visible && pose.PoseIsValid);
+        if (hideWhenUntracked) root.SetActive(pose.PoseIsValid);
         return pose.PoseIsValid;
     }
 

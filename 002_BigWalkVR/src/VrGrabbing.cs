@@ -482,7 +482,7 @@ internal sealed class VrGrabbing
                 ? rightGrabSuppressed
                 : leftGrabSuppressed;
             // A press of the calibrate button freezes the held prop; the next saves the hand's grip.
-            bool calibratePressed = leftController.CalibrateOffsetPressed || rightController.CalibrateOffsetPressed;
+            bool calibratePressed = rightController.CalibrateOffsetPressed && holdingHand == TrackedControllerRole.RightHand;
             if (calibratePressed && !calibrateOffsetWasPressed && holdPose.IsValid)
             {
                 if (calibratingOffset) CompleteOffsetCalibration(player, holdPose);
@@ -518,7 +518,7 @@ internal sealed class VrGrabbing
         // measured frame to frame.
         leftGripWasPressed = leftGripPressed;
         rightGripWasPressed = rightGripPressed;
-        calibrateOffsetWasPressed = leftController.CalibrateOffsetPressed || rightController.CalibrateOffsetPressed;
+        calibrateOffsetWasPressed = rightController.CalibrateOffsetPressed;
     }
 
     /// <summary>

@@ -122,10 +122,8 @@ internal sealed class VrInteraction
             ? new InteractionTarget(heldProp, heldProp.GetCrosshairTransform().position)
             : rightTarget;
 
-        if (leftTextInputHeld) leftBubble.SetUnavailable();
-        else SetBubble(leftBubble, leftBubbleTarget, headPosition, headRotation, leftProgress, leftTarget.Component is PlayerCharacter);
-        if (rightTextInputHeld) rightBubble.SetUnavailable();
-        else SetBubble(rightBubble, rightBubbleTarget, headPosition, headRotation, rightProgress, rightTarget.Component is PlayerCharacter);
+        SetBubble(leftBubble, leftBubbleTarget, headPosition, headRotation, leftProgress, leftTarget.Component is PlayerCharacter);
+        SetBubble(rightBubble, rightBubbleTarget, headPosition, headRotation, rightProgress, rightTarget.Component is PlayerCharacter);
 
         if (grabbing.DistanceGrabbedHand == TrackedControllerRole.LeftHand)
         {

@@ -640,8 +640,7 @@ public static partial class VrRenderTestOverrides
     {
         if (identityCaptureDirectory != null) throw new InvalidOperationException("An identity-control capture is already active.");
         if (string.IsNullOrWhiteSpace(outputDirectory)) throw new ArgumentException("An identity-control output directory is required.", nameof(outputDirectory));
-        identityCaptureDirectory = Path.GetFullPath(outputDirectory);
-        Directory.CreateDirectory(identityCaptureDirectory);
+        identityCaptureDirectory = Directory.CreateDirectory(outputDirectory).FullName;
         identityCaptureWarmupFrames = IdentityCaptureWarmupFrames;
         identityCaptureFrameIndex = 0;
         // The original time scale is saved before the try, so the cleanup after a failure restores

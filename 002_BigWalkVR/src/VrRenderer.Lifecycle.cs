@@ -44,6 +44,7 @@ internal sealed partial class VrRenderer
         if (menuSkyMaterial != null) UnityEngine.Object.Destroy(menuSkyMaterial);
         menuSkyMaterial = null;
         menuSkyShader = null;
+        stereoShaderState.Shutdown();
         // OpenVrClient.Shutdown does nothing unless its Initialize succeeded.
         openVr.Shutdown();
     }

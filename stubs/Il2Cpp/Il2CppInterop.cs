@@ -1,7 +1,7 @@
 /*
  * Stand-in for Il2CppInterop.Runtime: type registration, Il2CppType.Of, GetIl2CppType and the
- * IL2CPP reference array. Here managed objects are the IL2CPP objects, so these only wrap
- * managed values.
+ * IL2CPP reference and struct arrays. Here managed objects are the IL2CPP objects, so these only
+ * wrap managed values.
  */
 using System;
 using System.Collections;
@@ -60,7 +60,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         public int Length => items.Length;
 
-        public T this[int index] => items[index];
+        public T this[int index] { get => items[index]; set => items[index] = value; }
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
 
@@ -74,6 +74,13 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         }
 
         public Il2CppReferenceArray(T[] array) : base((T[])array.Clone())
+        {
+        }
+    }
+
+    public partial class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
+    {
+        public Il2CppStructArray(T[] array) : base((T[])array.Clone())
         {
         }
     }

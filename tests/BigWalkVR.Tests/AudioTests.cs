@@ -7,6 +7,7 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using HarmonyLib;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -75,7 +76,7 @@ public class AudioTests
     [Fact]
     public void FilterPansByDirectionAndCountsBlocks()
     {
-        float[] Block(int channels) => Enumerable.Repeat(0.5f, 64 * channels).ToArray();
+        Il2CppStructArray<float> Block(int channels) => new(Enumerable.Repeat(0.5f, 64 * channels).ToArray());
         var filter = new GameObject("Filter").AddComponent<SteamAudioSourceFilter>();
         var ahead = Block(2);
         filter.OnAudioFilterRead(ahead, 2);

@@ -183,9 +183,12 @@ public class DriverTests
     {
         var run = new GameHostRun();
         Directory.CreateDirectory(Path.Combine(run.GameRoot, "failed", "dev-camera-0.ppm"));
+        // A folder that can't be made (a file is in its place) leaves no capture armed for the next Begin.
+        File.WriteAllText(Path.Combine(run.GameRoot, "taken"), "");
         run = Drive("140 VrRenderTestOverrides.CancelIdentityControlCapture\n140 VrRenderTestOverrides.BeginIdentityControlCapture canceled\n" +
             "140 VrRenderTestOverrides.BeginIdentityControlCapture canceled\n141 VrRenderTestOverrides.CancelIdentityControlCapture\n" +
-            "150 VrRenderTestOverrides.BeginIdentityControlCapture failed\n170 VrSettingsMenu.get_IdentityCaptureActive\n", 171, "", run);
+            "145 VrRenderTestOverrides.BeginIdentityControlCapture taken\n150 VrRenderTestOverrides.BeginIdentityControlCapture failed\n" +
+            "170 VrSettingsMenu.get_IdentityCaptureActive\n", 171, "", run);
         Assert.Equal("System.InvalidOperationException: An identity-control capture is already active.", Result(run, "VrRenderTestOverrides.BeginIdentityControlCapture", 1));
         Assert.Equal(1, run.Count("[Info] Identity control 2D capture canceled and runtime state restored."));
         Assert.Empty(Directory.GetFiles(Path.Combine(run.GameRoot, "canceled")));

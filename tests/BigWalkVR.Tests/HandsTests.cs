@@ -151,9 +151,12 @@ public class HandsTests
     [Fact]
     public void HoldingTheTriggerOnAHeldSignStartsEditing()
     {
-        var run = World("15 right 0.6 1.1 0.55\n20-120 right grip\n30-35 right trigger\n40 right 0.61 1.1 0.55\n50-110 right trigger\n", 130);
-        InOrder(run, "holding Sign at (0.61, 1.00, 0.55)", "[Game] PlayerActions.ActionUseHeldSwitch Sign", "[Game] PeckEffectTextInput.Peck Sign",
-            "[Game] PlayerActions.ActionDropPropOrPlayer Sign");
+        var run = new GameHostRun();
+        File.WriteAllText(Path.Combine(run.GameRoot, "calls.txt"), "70 show BigWalkVR Right Interaction Bubble Progress\n");
+        World(run, "15 right 0.6 1.1 0.55\n20-120 right grip\n30-35 right trigger\n40 right 0.61 1.1 0.55\n50-110 right trigger\n", 130, null, "--calls", "calls.txt");
+        // The hold-progress ring fills on the sign until editing starts.
+        InOrder(run, "holding Sign at (0.61, 1.00, 0.55)", "[GameHost] show BigWalkVR Right Interaction Bubble Progress at",
+            "[Game] PlayerActions.ActionUseHeldSwitch Sign", "[Game] PeckEffectTextInput.Peck Sign", "[Game] PlayerActions.ActionDropPropOrPlayer Sign");
         Assert.Equal(1, run.Count("PeckEffectTextInput.Peck Sign"));
         Assert.DoesNotContain("ActionDudUseHeld", run.Output);
     }
@@ -161,10 +164,13 @@ public class HandsTests
     [Fact]
     public void TheCalibrateButtonFreezesTheHeldPropAndSavesTheNewGripToTheOffsetsFile()
     {
-        var run = World("15 right 0.2 1.1 0.55\n20-120 right grip\n40 right calibrate\n45 right 0.25 1.1 0.6 yaw 90\n70 right calibrate\n", 130);
+        // Calibration is the right hand's: the left controller's button and a prop in the left hand start none.
+        var run = World("15 right 0.2 1.1 0.55\n20-120 right grip\n30 left calibrate\n40 right calibrate\n45 right 0.25 1.1 0.6 yaw 90\n70 right calibrate\n" +
+            "125 left -0.2 1.1 0.6\n130-160 left grip\n150 right calibrate\n", 170);
         InOrder(run, "holding Mug at (0.20, 1.00, 0.55), prop in hand at (0.00, 0.00, 0.05)", "[Info] Started grab offset calibration for 458b6fd0:Mug.",
             "[Info] Saved grab offset for 458b6fd0:Mug to BigWalkVR.ItemOffsets.json.",
-            "holding Mug at (0.25, 1.00, 0.60), prop in hand at (0.00, 0.00, -0.05) turned (0, -90, 0)");
+            "holding Mug at (0.25, 1.00, 0.60), prop in hand at (0.00, 0.00, -0.05) turned (0, -90, 0)", "holding Lantern at (-0.20, 1.00, 0.60)");
+        Assert.Equal(1, run.Count("Started grab offset calibration"));
         using var file = JsonDocument.Parse(File.ReadAllText(Path.Combine(run.GameRoot, "BepInEx", "plugins", "BigWalkVR", "BigWalkVR.ItemOffsets.json")));
         var mug = file.RootElement.GetProperty("items").GetProperty("458b6fd0:Mug");
         float[] Read(string name) => mug.GetProperty(name).EnumerateArray().Select(value => value.GetSingle()).ToArray();

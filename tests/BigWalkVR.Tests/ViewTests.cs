@@ -31,7 +31,7 @@ public sealed class ViewRuns
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(Headset.GameRoot, "BepInEx", "config")).FullName, "com.circuit.bigwalkvr.cfg"),
             "[BigWalkVR]\nDevCameraMode = 1\nDisableFoliageDithering = true\n");
         File.WriteAllText(Path.Combine(Headset.GameRoot, "input.txt"),
-            "0 head 0 1.7 0 | left -0.2 1.1 0.3 | right 0.2 1.1 0.3\n600 right 0 1.1 0.6\n610-900 right grip\n650 right calibrate\n750 right calibrate\n");
+            "0 head 0 1.7 0 | left -0.2 1.1 0.3 | right 0.2 1.1 0.3\n300-302 left lost\n600 right 0 1.1 0.6\n610-900 right grip\n650 right calibrate\n750 right calibrate\n");
         File.WriteAllText(Path.Combine(Headset.GameRoot, "calls.txt"), "10 VrQualityPreset.BeginProfile Preset\n400 VrQualityPreset.BeginProfile Preset\n");
         var spi = new Dictionary<string, string> { ["BIGWALKVR_RENDER_MODE"] = "spi" };
         var multipass = Task.Run(() => Multipass.Run(spi, "-bigwalkvr-vr", "-force-d3d11", "-bigwalkvr-multipass", "--world", "20", "--frames", "150"));
@@ -63,6 +63,7 @@ public class ViewRunTests(ViewRuns runs) : IClassFixture<ViewRuns>
     {
         Assert.Equal((1, 1), (runs.Headset.Count("[Headset] render model ready for the left hand"), runs.Headset.Count("[Headset] render model ready for the right hand")));
         Assert.Contains("arms hidden; tooltip models L on R on, callouts on; calibration model none", Headset("+100 body"));
+        // The left controller was lost for three frames at 300 and its model is back.
         Assert.Contains("arms hidden; tooltip models L on R on, callouts on; calibration model on", Headset("+700 body"));
         Assert.Contains("arms hidden; tooltip models L on R on, callouts on; calibration model off", Headset("+1700 body"));
         Assert.Contains("arms shown; tooltip models L off R off, callouts off", Headset("+1900 body"));
@@ -83,6 +84,7 @@ public class ViewRunTests(ViewRuns runs) : IClassFixture<ViewRuns>
     {
         Assert.Contains("[Info] Rendering mode: single pass instanced.", runs.Headset.Output);
         Assert.Contains("SPI packets queued 1950, returned 1950", runs.Headset.Output);
+        Assert.Contains("[Unity] CommandBuffer BigWalkVR eye constants released", runs.Headset.Output);
         Assert.DoesNotContain("[Error]", runs.Headset.Output);
         Assert.Contains("[Info] Rendering mode: multipass or explicit SPI diagnostic.", runs.Multipass.Output);
         Assert.Contains("SPI packets queued 0, returned 0", runs.Multipass.Output);

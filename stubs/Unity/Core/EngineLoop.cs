@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -233,17 +234,17 @@ namespace UnityEngine
         private static void FeedAudioFilters()
         {
             AudioSettings.dspTime += Time.unscaledDeltaTime;
-            var filterArguments = new[] { typeof(float[]), typeof(int) };
+            var filterArguments = new[] { typeof(Il2CppStructArray<float>), typeof(int) };
             foreach (var source in Object.live.OfType<AudioSource>().ToArray())
             {
                 if (source.core.destroyed || !source.isActiveAndEnabled) continue;
                 source.Advance(Time.unscaledDeltaTime);
                 if (!source.isPlaying) continue;
-                float[] data = null;
+                Il2CppStructArray<float> data = null;
                 foreach (var behaviour in source.gameObject.components.OfType<MonoBehaviour>().ToArray())
                 {
                     if (!behaviour.running || Find(behaviour.GetType(), "OnAudioFilterRead", filterArguments) == null) continue;
-                    data ??= source.ReadFrames(1024, 2);
+                    data ??= new(source.ReadFrames(1024, 2));
                     Call(behaviour, "OnAudioFilterRead", data, 2);
                 }
             }

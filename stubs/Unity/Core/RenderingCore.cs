@@ -83,7 +83,8 @@ namespace UnityEngine.Rendering
     }
 
     // Records the calls (by name) so a test or log can see what was issued; nothing is drawn.
-    // Executing the buffer calls its plugin events as the render thread would.
+    // Executing the buffer calls its plugin events as the render thread would; releasing it prints
+    // "[Unity] CommandBuffer <name> released".
     public partial class CommandBuffer
     {
         internal readonly List<string> commands = new List<string>();
@@ -97,7 +98,11 @@ namespace UnityEngine.Rendering
             pluginEvents.Clear();
         }
 
-        public void Release() => Clear();
+        public void Release()
+        {
+            Clear();
+            Console.WriteLine($"[Unity] CommandBuffer {name} released");
+        }
 
         internal unsafe void Execute()
         {
