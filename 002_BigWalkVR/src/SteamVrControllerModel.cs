@@ -26,7 +26,6 @@ internal sealed class SteamVrControllerModel
     private Mesh? mesh;
     private Texture2D? texture;
     private Material? material;
-    private bool visible;
 
     internal SteamVrControllerModel(OpenVrClient openVr, TrackedControllerRole role, string objectName)
     {
@@ -49,7 +48,6 @@ internal sealed class SteamVrControllerModel
     /// </summary>
     internal void Update(bool visible, Transform? rig)
     {
-        this.visible = visible;
         if (visible && root == null && rig != null && LoadError == 0)
         {
             if (data == null && !openVr.TryLoadControllerRenderModel(role, out data, out var error))

@@ -23,14 +23,19 @@ namespace GameHost
             pipeline.scriptableRenderer.rendererFeatures.Add(ScriptableObject.CreateInstance<HorizonBasedAmbientOcclusion.Universal.HBAORendererFeature>());
             GraphicsSettings.defaultRenderPipeline = pipeline;
             QualitySettings.renderPipeline = pipeline;
-            // The game's shaders come from its data files; the stand-in bundle only needs the file.
-            var bundlePath = Path.Combine(Paths.GameRootPath, "househouse_shaders");
-            File.WriteAllText(bundlePath, "");
-            var glass = new Material(AssetBundle.LoadFromFile(bundlePath).LoadAsset<Shader>("househouse/Glass")) { name = "hhGlass_window" };
+            var glass = new Material(Bundle("househouse_shaders").LoadAsset<Shader>("househouse/Glass")) { name = "hhGlass_window" };
             glass.SetColor("_Tint", new Color(0.5f, 0.6f, 0.7f, 1f));
             var effects = new GameObject("GlobalAudioEffects").AddComponent<GlobalAudioEffects>();
             Object.DontDestroyOnLoad(effects.gameObject);
             Object.DontDestroyOnLoad(new GameObject("EventSystem").AddComponent<EventSystem>().gameObject);
+        }
+
+        // The game's shaders come from its data files; the stand-in bundle only needs the file.
+        internal static AssetBundle Bundle(string name)
+        {
+            var path = Path.Combine(Paths.GameRootPath, name);
+            File.WriteAllText(path, "");
+            return AssetBundle.LoadFromFile(path);
         }
     }
 }

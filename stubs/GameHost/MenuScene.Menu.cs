@@ -64,6 +64,7 @@ internal static partial class MenuScene
         TextAt("Prompt", micCheck.transform, "MICROPHONE CHECK", 0, 40, 480, 60);
         ButtonAt("Continue", micCheck.transform, "CONTINUE", 0, -40, 300, 60).onClick.AddPersistentListener(micCheckMenu, "ActionContinue");
         root.SetActive(true);
+        if (Crosshair.instance != null) return; // the HUD, the stinger and the report live the whole run
 
         var hud = CanvasAt("HUDCanvas", null, 10).gameObject;
         Object.DontDestroyOnLoad(hud);

@@ -12,6 +12,9 @@ internal static partial class MenuScene
         BuildMenu();
     }
 
+    // The main menu scene again after leaving the world; the assets and the HUD live on.
+    public static void Rebuild() => BuildMenu();
+
     static partial void BuildAssets();
     static partial void BuildMenu();
 }

@@ -2,7 +2,7 @@
  * GameHost: stands in for the game's player and BepInEx's loader. It lays out a game folder, runs
  * the preloader as BepInEx's preloader does (an exception from a patcher is logged and the host
  * goes on), creates the plugin with its Log and Config and calls Load, builds the main menu, enters
- * the world on request, steps Unity's loop for the given number of frames and quits. Its own
+ * and leaves the world on request, steps Unity's loop for the given number of frames and quits. Its own
  * arguments are the game's command line, so the plugin's flags reach the code through
  * Environment.GetCommandLineArgs().
  */
@@ -22,6 +22,7 @@ internal static class Program
         var options = HostOptions.Parse(args);
         Console.WriteLine($"[GameHost] arguments {JsonSerializer.Serialize(args)}");
         var layout = GameLayout.Create(options.GameDirectory);
+        Directory.SetCurrentDirectory(layout.GameRoot); // the game runs in its own folder
         Paths.GameRootPath = layout.GameRoot;
         Paths.BepInExRootPath = layout.BepInExRoot;
         if(options.ItemOffsetsFile != null) File.Copy(options.ItemOffsetsFile, Path.Combine(layout.PluginDirectory, "BigWalkVR.ItemOffsets.json"), true);
@@ -37,7 +38,7 @@ internal static class Program
             input?.Apply(frame);
             if(frame == options.WorldFrame) WorldScene.Enter(options);
             GameNetwork.Poll();
-            if(frame == options.LeaveFrame) GameNetwork.Stop();
+            if(frame == options.LeaveFrame) WorldScene.Leave();
             driver?.Run(frame);
             EngineLoop.Step(options.FrameSeconds);
         }

@@ -5,6 +5,7 @@
  * printed as "[GameHost] call <Type>.<Method> -> <json>", an exception as "... threw <type>: <message>".
  * "<frame> show <GameObject name>" prints where that object is in the world, in the form
  * "[GameHost] show <name> at (x, y, z) turned (pitch, yaw, roll) time <realtimeSinceStartup>".
+ * The driver brings its shader bundle with the RenderDoc indirect-draw control's shader.
  */
 using System.Globalization;
 using System.Reflection;
@@ -23,6 +24,7 @@ internal sealed class TestDriver
     public static TestDriver Load(string path, Assembly? plugin)
     {
         var driver = new TestDriver(plugin ?? throw new InvalidOperationException("The test driver needs the plugin."));
+        MenuScene.Bundle("bigwalkvr_driver_shaders").LoadAsset<Shader>("BigWalkVR/FlatUnlit");
         foreach(var raw in File.ReadAllLines(path))
         {
             var line = raw.Split('#')[0].Trim();

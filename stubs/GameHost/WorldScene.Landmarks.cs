@@ -3,10 +3,8 @@
  * landmark (music garden, gourd monument, map room, boardwalk), the buoy lamp with its cookie, the
  * torch prop by the intro walkway, the map room's nine lamps (some off), the balloon whose NoFog
  * material the interaction pose borrows, the flare gun's smoke effect and the lobby flare lamp,
- * the dream, and particle effects for the shader audit (two chimneys share one material). The
- * indirect-draw control's shader is loaded as the driver's shader bundle would load it.
+ * the dream, and particle effects for the shader audit (two chimneys share one material).
  */
-using BepInEx;
 using UnityEngine;
 
 namespace GameHost;
@@ -15,10 +13,7 @@ internal static partial class WorldScene
 {
     static partial void BuildLandmarks()
     {
-        var bundlePath = Path.Combine(Paths.GameRootPath, "landmark_shaders");
-        File.WriteAllText(bundlePath, "");
-        var shaders = AssetBundle.LoadFromFile(bundlePath);
-        shaders.LoadAsset<Shader>("BigWalkVR/FlatUnlit");
+        var shaders = MenuScene.Bundle("landmark_shaders");
         Material Material(string name, string shader, params string[] keywords)
         {
             var material = new Material(shaders.LoadAsset<Shader>(shader)) { name = name };

@@ -4,11 +4,10 @@
  * (Flora system with templates, scene density settings, tree LOD groups whose leaf and impostor
  * materials dither, beside a house LOD group that is no foliage) and the map room's water glass.
  * Before building, it prints the sky and the XR camera's clear mode the menus left behind.
- * A report prints what the view holds every 100 world frames and once more at quit, after the
- * plugin has shut down.
+ * A report prints what the view holds every 100 frames from the world's entry, also after leaving
+ * it, and once more at quit, after the plugin has shut down.
  */
 using System.Globalization;
-using BepInEx;
 using Enviro;
 using MA.Flora;
 using UnityEngine;
@@ -25,9 +24,7 @@ internal static partial class WorldScene
     static partial void BuildView()
     {
         Console.WriteLine($"[GameHost] view menu sky: {RenderSettings.skybox?.name ?? "none"}, XR camera clears {ViewReport.XrClear()}");
-        var bundlePath = Path.Combine(Paths.GameRootPath, "world_shaders");
-        File.WriteAllText(bundlePath, "");
-        var shaders = AssetBundle.LoadFromFile(bundlePath);
+        var shaders = MenuScene.Bundle("world_shaders");
         Material Material(string name, string shader) => new(shaders.LoadAsset<Shader>(shader)) { name = name };
 
         EnviroQuality Quality(string name)
@@ -141,12 +138,13 @@ internal static partial class WorldScene
         private static string Quality()
         {
             var pipeline = (UniversalRenderPipelineAsset)GraphicsSettings.currentRenderPipeline;
-            var water = Resources.FindObjectsOfTypeAll<WaterRenderer>().Single();
+            var water = Resources.FindObjectsOfTypeAll<WaterRenderer>().SingleOrDefault(); // none once the world is left
             var camera = Named("BigWalkVR XR Camera")?.GetComponent<UniversalAdditionalCameraData>();
             return Invariant($"render scale {pipeline.renderScale:F2} xr {XRSettings.eyeTextureResolutionScale:F2}, shadows {pipeline.mainLightShadowmapResolution} x{pipeline.shadowCascadeCount}") +
                 $"{(pipeline.supportsSoftShadows ? " soft" : "")}, post {(camera == null ? "-" : camera.renderPostProcessing + " " + camera.antialiasingQuality)}, " +
                 $"SSAO {Resources.FindObjectsOfTypeAll<ScreenSpaceAmbientOcclusion>().Single().isActive}, glass pass {Resources.FindObjectsOfTypeAll<GrabGlassRendererFeature>().Single().isActive}, " +
-                $"water {water.LodResolution}/{water.LodLevels}/{water.GeometryDownSampleFactor}, enviro {Resources.FindObjectsOfTypeAll<EnviroManagerBase>().Single().Quality.Settings.defaultQuality.name}, " +
+                $"water {(water == null ? "-" : $"{water.LodResolution}/{water.LodLevels}/{water.GeometryDownSampleFactor}")}, " +
+                $"enviro {Resources.FindObjectsOfTypeAll<EnviroManagerBase>().SingleOrDefault()?.Quality.Settings.defaultQuality.name ?? "-"}, " +
                 Invariant($"flora density {FloraSceneSettings.Instance.densitySettings.GlobalDensity.value:F2}, LOD bias {QualitySettings.lodBias:F2}, ") +
                 $"flora shadows {string.Join("/", FloraSystem.Instance.templates.Select(template => template.maxShadowDistance))}";
         }

@@ -24,9 +24,10 @@ public class AudioTests
     [Fact]
     public void DiagnosticsLogTheSpatialisationCosts()
     {
-        var run = new GameHostRun().Run(null, [.. Vr, "-bigwalkvr-audio-diagnostics", "--frames", "500"]);
+        var run = new GameHostRun().Run(null, [.. Vr, "-bigwalkvr-audio-diagnostics", "--world", "5", "--frames", "500"]);
         Assert.Equal(1, run.Count("[Info] Steam Audio spatialisation started at 48000 Hz."));
-        Assert.Matches(@"Steam Audio: \d+ sources, [1-9]\d* blocks, \d+\.\d{4} ms per block, \d+\.\d{4} ms per update\.", run.Output);
+        // Entering the world while the menu stinger plays releases its eight split copies; the world's five hooked sounds remain.
+        Assert.Matches(@"Steam Audio: 5 sources, [1-9]\d* blocks, \d+\.\d{4} ms per block, \d+\.\d{4} ms per update\.", run.Output);
         Assert.Equal(1, run.Count("[Info] Steam Audio spatialisation stopped."));
     }
 

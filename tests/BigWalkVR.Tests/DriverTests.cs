@@ -19,7 +19,7 @@ public class DriverTests
         run ??= new GameHostRun();
         File.WriteAllText(Path.Combine(run.GameRoot, "calls.txt"), calls);
         File.WriteAllText(Path.Combine(run.GameRoot, "input.txt"), "0 head 0 1.7 0 | left -0.2 1.1 0.3 | right 0.2 1.1 0.3\n" + input);
-        return run.Run(null, "-bigwalkvr-vr", "-force-d3d11", "--world", "30", "--frames", frames.ToString(), "--input", "input.txt", "--calls", "calls.txt");
+        return run.Run(null, "-bigwalkvr-vr", "-force-d3d11", "--world", "30", "--frames", frames.ToString(), "--input", Path.Combine(run.GameRoot, "input.txt"), "--calls", Path.Combine(run.GameRoot, "calls.txt"));
     }
 
     // Each "show" line of the object: x, y, z, pitch, yaw, roll, seconds.
@@ -201,9 +201,11 @@ public class DriverTests
     [Fact]
     public void RenderDocRefusesASecondCaptureAndTheControlNeedsItsShader()
     {
+        // In process no driver has brought the control's shader.
+        Assert.Equal("The RenderDoc indirect-draw control shader is not loaded.", Assert.Throws<InvalidOperationException>(VrRenderTestOverrides.IssueRenderDocIndirectDrawControl).Message);
         var run = Drive("10 VrRenderTestOverrides.IssueRenderDocIndirectDrawControl\n100 VrRenderTestOverrides.BeginRenderDocCapture first\n" +
             "100 VrRenderTestOverrides.BeginRenderDocCapture second\n", 103);
-        Assert.Equal("System.InvalidOperationException: The RenderDoc indirect-draw control shader is not loaded.", Result(run, "VrRenderTestOverrides.IssueRenderDocIndirectDrawControl"));
+        Assert.Equal("null", Result(run, "VrRenderTestOverrides.IssueRenderDocIndirectDrawControl"));
         Assert.Equal("System.InvalidOperationException: Could not begin the RenderDoc capture: 1.", Result(run, "VrRenderTestOverrides.BeginRenderDocCapture", 1));
         Assert.Equal(1, run.Count("[Info] RenderDoc capture complete: "));
         Assert.True(File.Exists(Path.Combine(run.GameRoot, "first.complete")));

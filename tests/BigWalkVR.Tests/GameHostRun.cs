@@ -1,5 +1,5 @@
 /*
- * Runs GameHost as the game would be started, in a fresh game folder, and keeps what it printed.
+ * Runs GameHost as the game would be started, with a fresh game folder, and keeps what it printed.
  */
 using System.Diagnostics;
 using Xunit;
@@ -28,8 +28,7 @@ internal sealed class GameHostRun
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
-            UseShellExecute = false,
-            WorkingDirectory = GameRoot
+            UseShellExecute = false
         };
         startInfo.ArgumentList.Add("--game-dir");
         startInfo.ArgumentList.Add(GameRoot);

@@ -100,10 +100,14 @@ public class HandsTests
     [Fact]
     public void LettingGoThrowsWithTheHandsVelocityClampedToTheThrowLimit()
     {
-        // 1.8 m/s up gives 1.35 m/s; 22.5 m/s forward is held to 10 m/s (12 m/s maximum force).
-        var run = World("15 right 0 1.1 0.55\n20-40 right grip\n35-45 right 0 1.1..1.3 0.55\n48 right 0.2 1.1 0.55\n50-60 right grip\n55-65 right 0.2 1.1 0.55..3.05\n", 70);
+        // 1.8 m/s up gives 1.35 m/s; 22.5 m/s forward is held to 10 m/s (12 m/s maximum force). The body's own
+        // velocity is added: none from a still hand once a jump has landed, the walk's from a hand carried along.
+        var run = World("15 right 0 1.1 0.55\n20-40 right grip\n35-45 right 0 1.1..1.3 0.55\n48 right 0.2 1.1 0.55\n50-60 right grip\n55-65 right 0.2 1.1 0.55..3.05\n" +
+            "70 right 0.2 1.1 0.3 jump\n130 left -0.2 1.1 0.55\n135-150 left grip\n160-175 left grip\n160-180 left stick=0,1\n", 190);
         InOrder(run, "[Game] PlayerHands.Drop Apple by Player 1 (throw charge 0.11)", "velocity (0.00, 1.35, 0.00)",
-            "[Game] PlayerHands.Drop Mug by Player 1 (throw charge 0.83)", "velocity (0.00, 0.00, 10.00)");
+            "[Game] PlayerHands.Drop Mug by Player 1 (throw charge 0.83)", "velocity (0.00, 0.00, 10.00)", "[Game] PlayerMover landed Player 1",
+            "[Game] Prop.SetDropped Lantern at (-0.20, 0.92, 0.55) velocity (0.00, 0.00, 0.00)", "[Game] PlayerMover walking Player 1",
+            "[Game] Prop.SetDropped Lantern at (-0.20, 0.92, 1.00) velocity (0.00, 0.00, 1.88)");
     }
 
     [Fact]
@@ -153,7 +157,7 @@ public class HandsTests
     {
         var run = new GameHostRun();
         File.WriteAllText(Path.Combine(run.GameRoot, "calls.txt"), "70 show BigWalkVR Right Interaction Bubble Progress\n");
-        World(run, "15 right 0.6 1.1 0.55\n20-120 right grip\n30-35 right trigger\n40 right 0.61 1.1 0.55\n50-110 right trigger\n", 130, null, "--calls", "calls.txt");
+        World(run, "15 right 0.6 1.1 0.55\n20-120 right grip\n30-35 right trigger\n40 right 0.61 1.1 0.55\n50-110 right trigger\n", 130, null, "--calls", Path.Combine(run.GameRoot, "calls.txt"));
         // The hold-progress ring fills on the sign until editing starts.
         InOrder(run, "holding Sign at (0.61, 1.00, 0.55)", "[GameHost] show BigWalkVR Right Interaction Bubble Progress at",
             "[Game] PlayerActions.ActionUseHeldSwitch Sign", "[Game] PeckEffectTextInput.Peck Sign", "[Game] PlayerActions.ActionDropPropOrPlayer Sign");
@@ -213,7 +217,7 @@ public class HandsTests
         File.WriteAllText(Path.Combine(run.GameRoot, "BepInEx", "config", "com.circuit.bigwalkvr.cfg"), "[BigWalkVR]\nSnapTurn = true\nSnapTurnDegrees = 30\n");
         World(run, "20-30 head 0 1.7 0 yaw 0..90\n35-44 left stick=0,1\n45 left stick=0,1 stickclick\n46-54 left stick=0,1\n60-69 head 0..0.3 1.7 0 yaw 90\n" +
             "75-80 right stick=1,0\n85-90 right stick=1,0\n95 right jump\n100-110 head 0.3 1.7..1.1 0 yaw 90\n111-113 head 0.3 1.1..1.22 0 yaw 90\n" +
-            "118 right stickclick\n125 left menu\n", 140);
+            "175 right stickclick\n182 left menu\n", 195);
         InOrder(run, "[Game] PlayerMover walking Player 1", "PlayerCamera off at (0.25, 1.60, 0.00)", "[Game] PlayerMover sprinting Player 1",
             "PlayerCamera off at (0.85, 1.60, 0.00)", "[Game] PlayerMover stopped Player 1",
             // A step in the room carries the body along; each push of the right stick turns 30 degrees once.

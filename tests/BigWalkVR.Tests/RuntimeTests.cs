@@ -33,9 +33,11 @@ public class RuntimeTests
     public void TheWorldRigIsBuiltAroundThePlayerCameraFollowsTheHeadAndTheLocalPlayersStopLeavesTheWorld()
     {
         var run = new GameHostRun();
-        File.WriteAllText(Path.Combine(run.GameRoot, "input.txt"), "0 head 0 1.7 0\n50-55 head 0.1 1.7 0.2 yaw 30\n");
-        File.WriteAllText(Path.Combine(run.GameRoot, "calls.txt"), "59 CameraCapture.get_IsWorld\n62 CameraCapture.get_IsWorld\n");
-        run.Run(null, "-bigwalkvr-vr", "--world", "30", "--leave", "60", "--frames", "70", "--input", Path.Combine(run.GameRoot, "input.txt"),
+        var click = 170;
+        File.WriteAllText(Path.Combine(run.GameRoot, "input.txt"), "0 head 0 1.7 0\n50-55 head 0.1 1.7 0.2 yaw 30\n100 head 0 1.7 0\n" + MenuTests.Click(ref click, "right", -600, -20));
+        File.WriteAllText(Path.Combine(run.GameRoot, "calls.txt"), "59 CameraCapture.get_IsWorld\n140 VrQualityPreset.BeginProfile RenderScale\n" +
+            "140 VrPerformanceMonitor.BeginProfile\n152 CameraCapture.get_IsWorld\n160 VrPerformanceMonitor.EndProfile\n");
+        run.Run(null, "-bigwalkvr-vr", "--world", "30", "--leave", "150", "--frames", "240", "--input", Path.Combine(run.GameRoot, "input.txt"),
             "--calls", Path.Combine(run.GameRoot, "calls.txt"));
         Assert.Equal(1, run.Count("Relaunching with -force-d3d11"));
         Assert.Contains("[Info] Captured world camera for VR: ready.", run.Output);
@@ -48,6 +50,16 @@ public class RuntimeTests
         Assert.DoesNotContain("crosshair shown", run.Output);
         Assert.True(run.Output.IndexOf("call CameraCapture.get_IsWorld -> true") is var inWorld && inWorld > 0 && inWorld < stop);
         Assert.True(run.Output.IndexOf("call CameraCapture.get_IsWorld -> false") > stop);
+        // The game saves and goes back to its main menu: the profile is put back, the HUD and the menu sky return, the
+        // menus are laid out ahead of the head and clicked, and every frame reaches the headset.
+        Assert.Contains("\"pipelineRenderScale\":0.75,", run.Output);
+        Assert.True(run.Output.IndexOf("[Game] SaveManager.WriteCurrentSaveData") > stop);
+        Assert.Contains("\"saveEvents\":[{\"elapsedSeconds\":", run.Output);
+        Assert.Contains("[GameHost] view +200 quality: render scale 1.00 xr 1.00,", run.Output);
+        Assert.Matches(@"view \+200 materials: [^\n]*; sky BigWalkVR Menu Sky,", run.Output);
+        Assert.Contains("[GameHost] menu +180: crosshair hidden, menu camera off, BigWalkVR Rig/BigWalkVR XR Camera 0.00 1.70 0.00 yaw 0; overlays on [HUDCanvas]; laid out [TitleCanvas 1.50 0.00 1.20,", run.Output);
+        Assert.True(run.Output.IndexOf("[Game] TitleMenu Settings") > stop);
+        Assert.Contains("[Headset] OpenVR session ended after 240 frames", run.Output);
         Assert.DoesNotContain("OpenVR initialization failed", run.Output);
         Assert.DoesNotContain("Exception", run.Output.Replace("PlatformNotSupportedException", ""));
     }

@@ -35,7 +35,8 @@ public sealed class ViewRuns
         File.WriteAllText(Path.Combine(Headset.GameRoot, "calls.txt"), "10 VrQualityPreset.BeginProfile Preset\n400 VrQualityPreset.BeginProfile Preset\n");
         var spi = new Dictionary<string, string> { ["BIGWALKVR_RENDER_MODE"] = "spi" };
         var multipass = Task.Run(() => Multipass.Run(spi, "-bigwalkvr-vr", "-force-d3d11", "-bigwalkvr-multipass", "--world", "20", "--frames", "150"));
-        Headset.Run(spi, "-bigwalkvr-vr", "-force-d3d11", "--world", "20", "--frames", "1950", "--input", "input.txt", "--calls", "calls.txt");
+        Headset.Run(spi, "-bigwalkvr-vr", "-force-d3d11", "--world", "20", "--frames", "1950", "--input", Path.Combine(Headset.GameRoot, "input.txt"),
+            "--calls", Path.Combine(Headset.GameRoot, "calls.txt"));
         multipass.Wait();
     }
 
@@ -122,7 +123,7 @@ public class ViewRunTests(ViewRuns runs) : IClassFixture<ViewRuns>
         listener.Stop();
         var (host, joiner) = (new GameHostRun(), new GameHostRun());
         File.WriteAllText(Path.Combine(host.GameRoot, "input.txt"), "0 head 0 1.7 0 | left -0.2 1.1 0.3 | right 0.2 1.1 0.3\n100-200 left -0.2 1.1..1.5 0.3..0.6\n");
-        var hosting = Task.Run(() => host.Run(null, "-bigwalkvr-vr", "-force-d3d11", "--host", port, "--world", "20", "--frames", "500", "--input", "input.txt"));
+        var hosting = Task.Run(() => host.Run(null, "-bigwalkvr-vr", "-force-d3d11", "--host", port, "--world", "20", "--frames", "500", "--input", Path.Combine(host.GameRoot, "input.txt")));
         joiner.Run(null, "--join", port, "--world", "40", "--frames", "450");
         hosting.Wait();
         const string arms = "hands L (-0.20, 1.40, 0.60) R (0.20, 1.00, 0.30), elbows L (-0.42, 1.35, 0.30) R (0.44, 1.15, 0.15)";
@@ -136,7 +137,7 @@ public class ViewRunTests(ViewRuns runs) : IClassFixture<ViewRuns>
         // Half-second frames; the head drifts 1 cm, under the 2 cm that counts as moving.
         var run = new GameHostRun();
         File.WriteAllText(Path.Combine(run.GameRoot, "input.txt"), "0 head 0 1.7 0 | left -0.2 1.1 0.3 | right 0.2 1.1 0.3\n30-250 head 0 1.7..1.71 0\n300 right trigger\n");
-        run.Run(null, "-bigwalkvr-vr", "-force-d3d11", "--frame-seconds", "0.5", "--world", "20", "--frames", "310", "--input", "input.txt");
+        run.Run(null, "-bigwalkvr-vr", "-force-d3d11", "--frame-seconds", "0.5", "--world", "20", "--frames", "310", "--input", Path.Combine(run.GameRoot, "input.txt"));
         Assert.Equal((1, 1), (run.Count("[Info] Headset player idle for 120 s."), run.Count("[Info] Headset player active again after 140 s.")));
         Assert.True(run.Output.IndexOf("idle for 120 s") > run.Output.IndexOf("[GameHost] view +200 body"));
     }

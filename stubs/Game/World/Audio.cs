@@ -117,6 +117,7 @@ namespace AudioSystem
         {
             Console.WriteLine($"[Game] MenuAudio.PlayStinger {clip.name}");
             _stingerASC = AudioSourceController.Create("Menu Stinger");
+            UnityEngine.Object.DontDestroyOnLoad(_stingerASC.gameObject); // lives with the global audio effects
             _stingerASC.AudioSource.clip = clip;
             _stingerASC.AudioSource.Play();
         }

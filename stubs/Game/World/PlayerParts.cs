@@ -367,6 +367,7 @@ public partial class PlayerMover : MonoBehaviour
 
     public PlayerCharacter player;
     private string gait = "stopped";
+    private float? jumpFloor; // the height a jump left the ground from, while in the air
 
     public static Rewired.Player Controls => Rewired.ReInput.players.GetPlayer(0);
 
@@ -379,6 +380,7 @@ public partial class PlayerMover : MonoBehaviour
         if (controls.GetButtonDown(RewiredConsts.Action.jump))
         {
             Console.WriteLine($"[Game] PlayerMover jump {player.name}");
+            jumpFloor ??= player.rb.position.y;
             player.rb.linearVelocity += Vector3.up * 4f;
         }
         if (controls.GetButtonDown(RewiredConsts.Action.sit))
@@ -389,7 +391,8 @@ public partial class PlayerMover : MonoBehaviour
         if (controls.GetButtonDown(RewiredConsts.Action.start) && WorldMenuManager.instance != null) WorldMenuManager.instance.OpenMenu();
     }
 
-    // Walks the body along its own yaw; sprint doubles the speed.
+    // Walks the body along its own yaw at the walking velocity (sprint doubles it); a jump rises and
+    // falls back under gravity, and its upward velocity ends on the ground it left.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FixedUpdate()
     {
@@ -399,8 +402,15 @@ public partial class PlayerMover : MonoBehaviour
         bool moving = input.sqrMagnitude > 0.0001f, sprinting = moving && controls.GetButton(RewiredConsts.Action.sprint);
         string now = sprinting ? "sprinting" : moving ? "walking" : "stopped";
         if (now != gait) Console.WriteLine($"[Game] PlayerMover {gait = now} {player.name}");
-        if (!moving) return;
         float speed = sprinting ? SprintSpeed : WalkSpeed;
-        player.rb.position += Quaternion.Euler(0f, player.kernal.eulerAngles.y, 0f) * Vector3.ClampMagnitude(input, 1f) * (speed * Time.fixedDeltaTime);
+        var velocity = moving ? Quaternion.Euler(0f, player.kernal.eulerAngles.y, 0f) * Vector3.ClampMagnitude(input, 1f) * speed : Vector3.zero;
+        velocity.y = player.rb.linearVelocity.y - (jumpFloor == null ? 0f : 9.81f * Time.fixedDeltaTime);
+        var position = player.rb.position + velocity * Time.fixedDeltaTime;
+        if (jumpFloor is float floor && position.y <= floor)
+        {
+            (position.y, velocity.y, jumpFloor) = (floor, 0f, null);
+            Console.WriteLine($"[Game] PlayerMover landed {player.name}");
+        }
+        (player.rb.linearVelocity, player.rb.position) = (velocity, position);
     }
 }
