@@ -14,6 +14,7 @@ using Mirror.Authenticators;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using static GameHost.Printing;
 
 namespace GameHost;
 
@@ -21,7 +22,6 @@ internal static class GameNetwork
 {
     private const double FrameSeconds = 1.0 / 90.0;
     private static readonly Stopwatch clock = new();
-    private static readonly Dictionary<string, string> shown = new();
     private static double nextFrame;
     private static bool started;
     private static int joinPort, frame;
@@ -75,7 +75,7 @@ internal static class GameNetwork
         foreach(var menu in new MonoBehaviour?[] { connectingMenu, passwordMenu })
         {
             var status = menu != null ? menu.transform.Find("BigWalkVR Host Version") : null;
-            if(status != null) Show(menu!.name, $"{menu.name} shows \"{status.GetComponent<TMP_Text>().text}\"");
+            if(status != null) Changed(menu!.name, $"{menu.name} shows \"{status.GetComponent<TMP_Text>().text}\"");
         }
         if(password != null && passwordMenu != null && passwordMenu.gameObject.activeInHierarchy)
         {
@@ -94,28 +94,19 @@ internal static class GameNetwork
         joinPort = 0;
     }
 
-    private static void Show(string key, string text)
-    {
-        if(shown.GetValueOrDefault(key) == text) return;
-        shown[key] = text;
-        Console.WriteLine("[GameHost] " + text);
-    }
-
     private static void Report()
     {
-        static string Vector(Vector3 value) => FormattableString.Invariant($"({value.x:F2}, {value.y:F2}, {value.z:F2})");
-        static float Signed(float angle) => MathF.Round(angle > 180f ? angle - 360f : angle) + 0f;
         foreach(var player in PlayerCharacter.allPlayerCharacters.Where(player => player != null))
         {
             var (body, head, gestures) = (player.kernal, player.cameraTransform.eulerAngles, player.gestures);
             string Hand(LimbSpline arm) => Vector(body.InverseTransformPoint(arm.endTransform.position));
-            Show(player.name, FormattableString.Invariant(
+            Changed(player.name, FormattableString.Invariant(
                 $"{(player.isLocalPlayer ? "local" : "remote")} {player.name} netId {player.netId}: body yaw {Signed(body.eulerAngles.y):F0}, looking pitch {Signed(head.x):F0} yaw {Signed(head.y):F0}, ") +
                 $"left hand {Hand(player.arms.leftArmLimbSpline)}, right hand {Hand(player.arms.rightArmLimbSpline)}, " +
                 $"wave {gestures.leftWave}/{gestures.rightWave}, point {gestures.leftPoint}/{gestures.rightPoint}, " +
                 $"holding {(player.hands.heldProp != null ? player.hands.heldProp.name : "nothing")}");
         }
         foreach(var prop in Prop.allProps.Where(prop => prop != null && !prop.rb.isKinematic && prop.rb.linearVelocity != Vector3.zero))
-            Show(prop.name, $"{prop.name} released at {Vector(prop.rb.position)} moving {Vector(prop.rb.linearVelocity)} spinning {Vector(prop.rb.angularVelocity)}");
+            Changed(prop.name, $"{prop.name} released at {Vector(prop.rb.position)} moving {Vector(prop.rb.linearVelocity)} spinning {Vector(prop.rb.angularVelocity)}");
     }
 }

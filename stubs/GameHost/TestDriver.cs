@@ -11,6 +11,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
 using UnityEngine;
+using static GameHost.Printing;
 
 namespace GameHost;
 
@@ -78,10 +79,8 @@ internal sealed class TestDriver
             Console.WriteLine($"[GameHost] show {name}: not found");
             return;
         }
-        var position = target.transform.position;
         var angles = target.transform.eulerAngles;
-        static float Signed(float angle) => angle > 180f ? angle - 360f : angle;
-        Console.WriteLine(FormattableString.Invariant(
-            $"[GameHost] show {name} at ({position.x:F3}, {position.y:F3}, {position.z:F3}) turned ({Signed(angles.x):F2}, {Signed(angles.y):F2}, {Signed(angles.z):F2}) time {Time.realtimeSinceStartup:F4}"));
+        Console.WriteLine($"[GameHost] show {name} at {Vector(target.transform.position, 3)} turned " +
+            FormattableString.Invariant($"({Signed(angles.x, 2):F2}, {Signed(angles.y, 2):F2}, {Signed(angles.z, 2):F2}) time {Time.realtimeSinceStartup:F4}"));
     }
 }

@@ -16,6 +16,7 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.XR;
 using WaveHarmonic.Crest;
+using static GameHost.Printing;
 
 namespace GameHost;
 
@@ -102,8 +103,8 @@ internal static partial class WorldScene
         private static string Body()
         {
             string Arms(PlayerArms arms) =>
-                $"hands L {At(arms.leftArmLimbSpline.endTransform.position)} R {At(arms.rightArmLimbSpline.endTransform.position)}, " +
-                $"elbows L {At(arms.leftArmLimbSpline.handleTransform.position)} R {At(arms.rightArmLimbSpline.handleTransform.position)}";
+                $"hands L {Vector(arms.leftArmLimbSpline.endTransform.position)} R {Vector(arms.rightArmLimbSpline.endTransform.position)}, " +
+                $"elbows L {Vector(arms.leftArmLimbSpline.handleTransform.position)} R {Vector(arms.rightArmLimbSpline.handleTransform.position)}";
             var remote = PlayerCharacter.allPlayerCharacters.Where(player => player != null && !player.isLocalPlayer)
                 .Select(player => $"; remote {player.name} {Arms(player.arms)}");
             var rig = Named("BigWalkVR Rig");
@@ -112,13 +113,13 @@ internal static partial class WorldScene
             var arms = local.arms;
             var devCamera = Named("BigWalkVR Dev Camera");
             var desktop = Shown("BigWalkVR Dev Camera Desktop Output");
-            return Invariant($"rig {At(rig.transform.position)} yaw {rig.transform.eulerAngles.y:F0}; head {At(Named("BigWalkVR XR Camera")!.transform.position)}; ") +
-                $"{Arms(arms)}, local L {At(arms.localLeftArmSpline.endTransform.position)} R {At(arms.localRightArmSpline.endTransform.position)}, " +
+            return Invariant($"rig {Vector(rig.transform.position)} yaw {rig.transform.eulerAngles.y:F0}; head {Vector(Named("BigWalkVR XR Camera")!.transform.position)}; ") +
+                $"{Arms(arms)}, local L {Vector(arms.localLeftArmSpline.endTransform.position)} R {Vector(arms.localRightArmSpline.endTransform.position)}, " +
                 $"arms {(arms.leftArmLimbSpline.meshRenderer.forceRenderingOff ? "hidden" : "shown")}; " +
                 $"tooltip models L {Shown("BigWalkVR Tutorial Left Controller")} R {Shown("BigWalkVR Tutorial Right Controller")}, " +
                 $"callouts {Shown("BigWalkVR Left Trigger Tooltip")}; calibration model {Shown("BigWalkVR Calibration Controller")}; " +
                 (devCamera != null && devCamera.activeInHierarchy
-                    ? Invariant($"dev camera {At(devCamera.transform.position)} fov {Named("BigWalkVR Dev Capture Camera")!.GetComponent<Camera>().fieldOfView:F1}, ") +
+                    ? Invariant($"dev camera {Vector(devCamera.transform.position)} fov {Named("BigWalkVR Dev Capture Camera")!.GetComponent<Camera>().fieldOfView:F1}, ") +
                         $"preview {Shown("BigWalkVR Handheld Camera Preview")}, desktop {desktop}"
                     : $"dev camera off, desktop {desktop}") + string.Concat(remote);
         }
@@ -154,8 +155,6 @@ internal static partial class WorldScene
         private static GameObject? Named(string name) => Resources.FindObjectsOfTypeAll<GameObject>().LastOrDefault(o => o.name == name);
 
         private static string Shown(string name) => Named(name) is { } gameObject ? gameObject.activeInHierarchy ? "on" : "off" : "none";
-
-        private static string At(Vector3 value) => Invariant($"({value.x:F2}, {value.y:F2}, {value.z:F2})");
 
         private static string Invariant(FormattableString text) => text.ToString(CultureInfo.InvariantCulture);
     }

@@ -9,6 +9,7 @@
  */
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
+using static GameHost.Printing;
 
 namespace GameHost;
 
@@ -83,26 +84,21 @@ internal static partial class WorldScene
     private sealed class WorldReport : MonoBehaviour
     {
         public Camera? Camera;
-        private string view = "", hold = "", optics = "";
-        private readonly string[] beams = { "", "" };
-
-        private static string Vector(Vector3 value) => FormattableString.Invariant($"({value.x:F2}, {value.y:F2}, {value.z:F2})");
 
         private static string Angles(Quaternion value)
         {
             var angles = value.eulerAngles;
-            static float Signed(float angle) => MathF.Round(angle > 180f ? angle - 360f : angle) + 0f;
             return FormattableString.Invariant($"({Signed(angles.x)}, {Signed(angles.y)}, {Signed(angles.z)})");
         }
 
         private void Update()
         {
             var xr = GameObject.Find("BigWalkVR XR Camera");
-            Print(ref view, $"world view: PlayerCamera {(Camera != null && Camera.enabled ? "on" : "off")} at {(Camera != null ? Vector(Camera.transform.position) : "none")}, " +
+            Changed("world view", $"world view: PlayerCamera {(Camera != null && Camera.enabled ? "on" : "off")} at {(Camera != null ? Vector(Camera.transform.position) : "none")}, " +
                 (xr == null ? "no XR camera" : $"XR camera at {Vector(xr.transform.position)} turned {Angles(xr.transform.rotation)}"));
             var lens = GameObject.Find("BigWalkVR Optical View Camera")?.GetComponent<Camera>();
             var lenses = FindObjectsOfType<MeshFilter>().Count(filter => filter.name.StartsWith("BigWalkVR Optical View") && filter.sharedMesh.vertices.Length > 0);
-            Print(ref optics, lens == null || !lens.enabled ? "optical view off" : $"optical view from {Vector(lens.transform.position)} turned " +
+            Changed("optical view", lens == null || !lens.enabled ? "optical view off" : $"optical view from {Vector(lens.transform.position)} turned " +
                 $"{Angles(lens.transform.rotation)}, field of view {lens.fieldOfView:F0}, lenses {lenses}");
             var player = WorldManager.localPlayerCharacter;
             var prop = player != null ? player.hands.heldProp : null;
@@ -113,20 +109,13 @@ internal static partial class WorldScene
                 var laser = GameObject.Find($"BigWalkVR {(index == 0 ? "Left" : "Right")} Distance Grab Laser");
                 var line = laser != null ? laser.GetComponent<LineRenderer>() : null;
                 var prompt = GameObject.Find($"BigWalkVR {(index == 0 ? "Left" : "Right")} Interaction Bubble Trigger Prompt") != null ? ", TRIGGER prompt" : "";
-                Print(ref beams[index], (line == null ? $"{side} beam off" :
+                Changed(side + " beam", (line == null ? $"{side} beam off" :
                     $"{side} beam from {Vector(line.GetPosition(0))} to {Vector(line.GetPosition(1))} {(line.material.color.r < 1f ? "on a target" : "on nothing")}") + prompt);
             }
             var grasper = player.hands.grasper;
-            Print(ref hold, prop == null ? "holding nothing" : $"holding {prop.name} at {Vector(grasper.position)}, prop in hand at " +
+            Changed("holding", prop == null ? "holding nothing" : $"holding {prop.name} at {Vector(grasper.position)}, prop in hand at " +
                 $"{Vector(grasper.InverseTransformPoint(prop.kernal.position))} turned {Angles(Quaternion.Inverse(grasper.rotation) * prop.kernal.rotation)}" +
                 (prop.renderers.All(renderer => !renderer.enabled) ? ", hidden" : ""));
-        }
-
-        private static void Print(ref string last, string text)
-        {
-            if(text == last) return;
-            last = text;
-            Console.WriteLine("[GameHost] " + text);
         }
     }
 

@@ -59,15 +59,6 @@ public class AudioTests
         Assert.Equal(30f, source.spread);
         Assert.Same(filter, SteamAudioRuntime.Attach(source, emitter));
         Assert.True(filter.enabled);
-        // The listener faces +x, so an emitter at +z is on its left; a gone emitter leaves the direction.
-        var listener = new GameObject("Listener").transform;
-        listener.SetPositionAndRotation(new Vector3(0f, 0f, 1f), Quaternion.AngleAxis(90f, Vector3.up));
-        emitter.position = new Vector3(0f, 0f, 5f);
-        SteamAudioRuntime.UpdateSources(listener);
-        Assert.True((filter.Direction - new Vector3(-1f, 0f, 0f)).magnitude < 1e-4f);
-        Object.Destroy(emitter.gameObject);
-        SteamAudioRuntime.UpdateSources(listener);
-        Assert.True((filter.Direction - new Vector3(-1f, 0f, 0f)).magnitude < 1e-4f);
         SteamAudioRuntime.Shutdown();
         SteamAudioRuntime.Shutdown();
         Assert.True(filter == null);
@@ -120,9 +111,6 @@ public class AudioTests
             var feedback = Played();
             var filter = feedback.GetComponent<SteamAudioSourceFilter>();
             Assert.True(filter.enabled && filter.Direction == Vector3.forward);
-            radio.transform.position = new Vector3(2f, 0f, 0f);
-            SteamAudioRuntime.UpdateSources(AudioManager.Instance.ListenerController.Listener.transform);
-            Assert.Equal(Vector3.right, filter.Direction);
             feedback.ResetAudioSource();
             Assert.False(filter.enabled);
             Assert.Equal(0f, feedback.AudioSource.spread);

@@ -169,7 +169,8 @@ public class DriverTests
         var run = Drive("50 VrRenderTestOverrides.BeginCapturePose ShaderEffect\n51 show Player 1\n51 VrRenderTestOverrides.BeginCapturePose MapRoom\n" +
             "52 VrShaderAudit.WriteProbe probe.json\n52 VrRenderTestOverrides.EndCapturePose\n53 VrShaderAudit.WriteInventory inventory.json\n" +
             "53 VrRenderTestOverrides.BeginCapturePose ShaderEffect\n54 VrShaderAudit.WriteInventory again.json\n54 VrRenderTestOverrides.EndCapturePose\n", 55);
-        Assert.StartsWith("System.NullReferenceException", Result(run, "VrRenderTestOverrides.BeginCapturePose"));
+        // The failed pose puts the snapshot back before it throws, leaving the player where it was.
+        HandsTests.InOrder(run, "[Info] Capture pose snapshot restored and verified.", "[GameHost] call VrRenderTestOverrides.BeginCapturePose threw ");
         Near([0f, 0f, 0f], Shows(run, "Player 1")[0]);
         Assert.Equal("\"720 MapRoom\"", Result(run, "VrRenderTestOverrides.BeginCapturePose", 1));
         Assert.Equal("System.InvalidOperationException: Shader effect camera is not isolated.", Result(run, "VrShaderAudit.WriteProbe"));

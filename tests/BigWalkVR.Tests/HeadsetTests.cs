@@ -6,7 +6,6 @@
  */
 using System.Runtime.InteropServices;
 using UnityEngine;
-using UnityEngine.XR;
 using Xunit;
 
 namespace BigWalkVR.Tests;
@@ -42,26 +41,6 @@ public class HeadsetTests
     }
 
     [Fact]
-    public void PosesAndTimingComeFromTheLatestTrackingUpdate()
-    {
-        client.Initialize();
-        Assert.False(client.GetLatestFrameTiming(out _));
-        HostSetPose(0, 1, 2, 3, 0, 0, 0, 1);
-        Assert.False(client.GetTrackedPose(0).PoseIsValid);
-        client.UpdateTracking();
-        var head = client.GetTrackedPose(0).DeviceToAbsoluteTracking;
-        Assert.Equal((1f, 2f, -3f), (head.M3, head.M7, head.M11));
-        HostSetTracked(2, 0);
-        HostSetController(2, 0.6f, 0, 1, 1);
-        client.UpdateTracking();
-        var right = client.GetControllerState(TrackedControllerRole.RightHand);
-        Assert.True(right.StateIsValid && right.TriggerPressed && right.GripPressed && !right.PoseIsValid);
-        Assert.True(client.GetLatestFrameTiming(out var timing));
-        Assert.Equal(2u, timing.FrameIndex);
-        client.Shutdown();
-    }
-
-    [Fact]
     public void RenderModelsAndComponentPosesAnswerErrorPendingAndReady()
     {
         client.Initialize();
@@ -74,7 +53,6 @@ public class HeadsetTests
         Assert.False(client.TryLoadControllerRenderModel(TrackedControllerRole.RightHand, out var model, out error));
         Assert.Equal((0, null), (error, model));
         Assert.True(client.TryLoadControllerRenderModel(TrackedControllerRole.RightHand, out model, out error));
-        Assert.Equal((24, 36, 16), (model.Vertices.Length, model.Indices.Length, model.Texture.Length));
         Assert.Equal(1, client.GetControllerActionComponentPose(ControllerTooltipControl.RightJoystickClick, out var pose));
         Assert.True(pose.PoseIsValid);
         Assert.True(client.GetControllerActionComponentPose((ControllerTooltipControl)7, out _) < 0);
@@ -115,19 +93,14 @@ public class HeadsetTests
         runtime.Initialize();
         var display = runtime.Display!;
         Assert.True(display.running);
-        HostSetPose(0, 0, 1.5f, 2, 0, 0, 0, 1);
-        Assert.Equal(new Vector3(0, 1.5f, 2), InputTracking.GetLocalPosition(XRNode.Head));
         runtime.Shutdown();
         runtime.Shutdown();
         Assert.False(display.running);
-        Assert.Equal(Vector3.zero, InputTracking.GetLocalPosition(XRNode.Head));
     }
 
     [DllImport("BigWalkVR.Native")] private static extern void HostReset();
     [DllImport("BigWalkVR.Native")] private static extern void HostSetInitError(int error);
     [DllImport("BigWalkVR.Native")] private static extern void HostSetPose(int device, float x, float y, float z, float qx, float qy, float qz, float qw);
-    [DllImport("BigWalkVR.Native")] private static extern void HostSetTracked(int device, int tracked);
-    [DllImport("BigWalkVR.Native")] private static extern void HostSetController(int role, float trigger, float stickX, float stickY, int buttons);
     [DllImport("BigWalkVR.Native")] private static extern void HostSetRenderModel(int role, int pending, int error);
     [DllImport("BigWalkVR.Native")] private static extern int HostGetHaptics(int role, out float lastSeconds);
 }

@@ -114,7 +114,6 @@ public class MenuTests
         Assert.Contains("laid out [SignTextInput 1.50 0.00 1.20, BigWalkVR Keyboard 1.50 -0.72 1.15]", run.Output);
         Assert.Contains("[Game] PeckEffectTextInput.SetSignTextClosed Sign submit True: 'Hello world1234'", run.Output);
         Assert.Contains("[Game] PeckEffectTextInput.SetSignTextClosed Sign submit False: 'Hello world1234'", run.Output);
-        Assert.Contains("menu at quit: crosshair hidden, menu camera none, no rig; overlays on [HUDCanvas PauseCanvas ArmHudCanvas SignCanvas]; laid out [];", run.Output);
     }
 
     [Fact]

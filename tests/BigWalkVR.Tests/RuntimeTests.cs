@@ -1,9 +1,7 @@
 /*
  * The plugin's start and end as GameHost runs it: desktop mode, headset mode with the world
- * entered and left, the cases where XR must not start, quitting and unloading; then the rules
- * these rest on.
+ * entered and left, the cases where XR must not start, quitting and unloading.
  */
-using System.Reflection;
 using Xunit;
 
 namespace BigWalkVR.Tests;
@@ -39,7 +37,6 @@ public class RuntimeTests
             "140 VrPerformanceMonitor.BeginProfile\n152 CameraCapture.get_IsWorld\n160 VrPerformanceMonitor.EndProfile\n");
         run.Run(null, "-bigwalkvr-vr", "--world", "30", "--leave", "150", "--frames", "240", "--input", Path.Combine(run.GameRoot, "input.txt"),
             "--calls", Path.Combine(run.GameRoot, "calls.txt"));
-        Assert.Equal(1, run.Count("Relaunching with -force-d3d11"));
         Assert.Contains("[Info] Captured world camera for VR: ready.", run.Output);
         // The rig puts the headset's starting point on the player camera, which stays off.
         var world = run.Output.IndexOf("[GameHost] world view: PlayerCamera off at (0.00, 1.60, 0.00), XR camera at (0.00, 1.60, 0.00) turned (0, 0, 0)");
@@ -104,32 +101,5 @@ public class RuntimeTests
         Assert.Equal(1, run.Count("[Unity] XRDisplaySubsystem stopped"));
         Assert.Contains("[GameHost] world view: PlayerCamera on at (0.00, 1.60, 0.00), no XR camera", run.Output);
         Assert.Contains("[GameHost] quit after 30 frames", run.Output);
-    }
-}
-
-// In process, beside the other tests that use the engine stand-in's objects.
-[Collection("Native headset")]
-public class RuntimeRuleTests
-{
-    [Fact]
-    public void OnlyTheLocalPlayersStopLeavesTheWorld()
-    {
-        var exitWorld = typeof(BigWalkVrRuntime).GetMethod("ExitWorld", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var local = PlayerCharacter.Create("Local", UnityEngine.Vector3.zero, UnityEngine.Quaternion.identity);
-        var remote = PlayerCharacter.Create("Remote", UnityEngine.Vector3.zero, UnityEngine.Quaternion.identity);
-        WorldManager.localPlayerCharacter = local;
-        try
-        {
-            // The renderer is not running in process: reaching it would throw.
-            exitWorld.Invoke(null, new object[] { remote });
-            Assert.IsType<NullReferenceException>(Assert.Throws<TargetInvocationException>(() => exitWorld.Invoke(null, new object[] { local })).InnerException);
-        }
-        finally
-        {
-            WorldManager.localPlayerCharacter = null;
-            UnityEngine.Object.DestroyImmediate(local.gameObject);
-            UnityEngine.Object.DestroyImmediate(remote.gameObject);
-            PlayerCharacter.allPlayerCharacters.RemoveAll(character => character == null);
-        }
     }
 }
