@@ -2,8 +2,8 @@
  * GameHost: stands in for the game's player and BepInEx's loader. It lays out a game folder, runs
  * the preloader as BepInEx's preloader does (an exception from a patcher is logged and the host
  * goes on), creates the plugin with its Log and Config and calls Load, builds the main menu, enters
- * and leaves the world on request, steps Unity's loop for the given number of frames and quits. Its own
- * arguments are the game's command line, so the plugin's flags reach the code through
+ * and leaves the world on request, steps Unity's loop for the given number of frames and quits.
+ * Its own arguments are the game's command line, so the plugin's flags reach the code through
  * Environment.GetCommandLineArgs().
  */
 using System.Reflection;
