@@ -1,6 +1,7 @@
 /*
  * GameHost's printing helpers, shared by its reports: a vector as "(x, y, z)", an angle from -180
- * to 180 degrees, and a line printed only when it differs from the last one under its key.
+ * to 180 degrees, Euler angles as "(pitch, yaw, roll)" in that range, and a line printed only when
+ * it differs from the last one under its key.
  */
 using System.Globalization;
 using UnityEngine;
@@ -19,6 +20,9 @@ internal static class Printing
 
     // Rounded to the given digits, without a negative zero.
     public static float Signed(float angle, int digits = 0) => MathF.Round(angle > 180f ? angle - 360f : angle, digits) + 0f;
+
+    public static string Angles(Vector3 euler, int digits = 0) =>
+        Vector(new Vector3(Signed(euler.x, digits), Signed(euler.y, digits), Signed(euler.z, digits)), digits);
 
     public static void Changed(string key, string text)
     {

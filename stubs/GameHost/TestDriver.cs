@@ -79,8 +79,7 @@ internal sealed class TestDriver
             Console.WriteLine($"[GameHost] show {name}: not found");
             return;
         }
-        var angles = target.transform.eulerAngles;
-        Console.WriteLine($"[GameHost] show {name} at {Vector(target.transform.position, 3)} turned " +
-            FormattableString.Invariant($"({Signed(angles.x, 2):F2}, {Signed(angles.y, 2):F2}, {Signed(angles.z, 2):F2}) time {Time.realtimeSinceStartup:F4}"));
+        Console.WriteLine($"[GameHost] show {name} at {Vector(target.transform.position, 3)} turned {Angles(target.transform.eulerAngles, 2)} " +
+            FormattableString.Invariant($"time {Time.realtimeSinceStartup:F4}"));
     }
 }

@@ -85,21 +85,15 @@ internal static partial class WorldScene
     {
         public Camera? Camera;
 
-        private static string Angles(Quaternion value)
-        {
-            var angles = value.eulerAngles;
-            return FormattableString.Invariant($"({Signed(angles.x)}, {Signed(angles.y)}, {Signed(angles.z)})");
-        }
-
         private void Update()
         {
             var xr = GameObject.Find("BigWalkVR XR Camera");
             Changed("world view", $"world view: PlayerCamera {(Camera != null && Camera.enabled ? "on" : "off")} at {(Camera != null ? Vector(Camera.transform.position) : "none")}, " +
-                (xr == null ? "no XR camera" : $"XR camera at {Vector(xr.transform.position)} turned {Angles(xr.transform.rotation)}"));
+                (xr == null ? "no XR camera" : $"XR camera at {Vector(xr.transform.position)} turned {Angles(xr.transform.eulerAngles)}"));
             var lens = GameObject.Find("BigWalkVR Optical View Camera")?.GetComponent<Camera>();
             var lenses = FindObjectsOfType<MeshFilter>().Count(filter => filter.name.StartsWith("BigWalkVR Optical View") && filter.sharedMesh.vertices.Length > 0);
             Changed("optical view", lens == null || !lens.enabled ? "optical view off" : $"optical view from {Vector(lens.transform.position)} turned " +
-                $"{Angles(lens.transform.rotation)}, field of view {lens.fieldOfView:F0}, lenses {lenses}");
+                $"{Angles(lens.transform.eulerAngles)}, field of view {lens.fieldOfView:F0}, lenses {lenses}");
             var player = WorldManager.localPlayerCharacter;
             var prop = player != null ? player.hands.heldProp : null;
             if(player == null) return;
@@ -114,7 +108,7 @@ internal static partial class WorldScene
             }
             var grasper = player.hands.grasper;
             Changed("holding", prop == null ? "holding nothing" : $"holding {prop.name} at {Vector(grasper.position)}, prop in hand at " +
-                $"{Vector(grasper.InverseTransformPoint(prop.kernal.position))} turned {Angles(Quaternion.Inverse(grasper.rotation) * prop.kernal.rotation)}" +
+                $"{Vector(grasper.InverseTransformPoint(prop.kernal.position))} turned {Angles((Quaternion.Inverse(grasper.rotation) * prop.kernal.rotation).eulerAngles)}" +
                 (prop.renderers.All(renderer => !renderer.enabled) ? ", hidden" : ""));
         }
     }
