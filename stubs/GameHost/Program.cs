@@ -17,8 +17,14 @@ namespace GameHost;
 
 internal static class Program
 {
+    // The folder the first GameHost was started in; the preloader's relaunch starts the child in the
+    // executable's folder, and the child inherits this variable and goes back to it.
+    private const string StartFolder = "GAMEHOST_START_FOLDER";
+
     private static int Main(string[] args)
     {
+        Directory.SetCurrentDirectory(Environment.GetEnvironmentVariable(StartFolder) ?? Environment.CurrentDirectory);
+        Environment.SetEnvironmentVariable(StartFolder, Environment.CurrentDirectory);
         var options = HostOptions.Parse(args);
         Console.WriteLine($"[GameHost] arguments {JsonSerializer.Serialize(args)}");
         var layout = GameLayout.Create(options.GameDirectory);

@@ -22,6 +22,9 @@ internal sealed class GameHostRun
         GameRoot = gameRoot ?? Directory.CreateTempSubdirectory("bigwalkvr-game-").FullName;
     }
 
+    /// <summary>The folder GameHost is started in; the tests' own when null.</summary>
+    public string? StartFolder { get; init; }
+
     public GameHostRun Run(IDictionary<string, string>? environment = null, params string[] arguments)
     {
         var startInfo = new ProcessStartInfo(Path.Combine(HostDirectory, "GameHost"))
@@ -30,6 +33,7 @@ internal sealed class GameHostRun
             RedirectStandardError = true,
             UseShellExecute = false
         };
+        if(StartFolder != null) startInfo.WorkingDirectory = StartFolder;
         startInfo.ArgumentList.Add("--game-dir");
         startInfo.ArgumentList.Add(GameRoot);
         foreach(var argument in arguments) startInfo.ArgumentList.Add(argument);

@@ -34,13 +34,19 @@ public class PreloaderTests
     [Fact]
     public void VrModeRelaunchesOnceUnderDirect3D11WithTheSameArguments()
     {
-        var run = new GameHostRun().Run(null, "-bigwalkvr-vr", "two words", "say \"hi\"", @"C:\dir\ ");
+        // The input file's path is relative to the folder the test starts GameHost in, and the relaunched GameHost reads it from there.
+        var run = new GameHostRun { StartFolder = Path.GetTempPath() };
+        File.WriteAllText(Path.Combine(run.GameRoot, "input.txt"), "0 head 0 1.7 0\n");
+        var input = Path.Combine(Path.GetFileName(run.GameRoot), "input.txt");
+        run.Run(null, "-bigwalkvr-vr", "two words", "say \"hi\"", @"C:\dir\ ", "--input", input);
         Assert.Equal(1, run.Count("Relaunching with -force-d3d11 for VR mode"));
         var lines = run.Output.Split('\n').Where(line => line.StartsWith("[GameHost] arguments ")).ToList();
         Assert.Equal(2, lines.Count);
         var child = JsonSerializer.Deserialize<string[]>(lines[1]["[GameHost] arguments ".Length..])!;
-        Assert.Equal(new[] { "--game-dir", run.GameRoot, "-bigwalkvr-vr", "two words", "say \"hi\"", @"C:\dir\ ", "-force-d3d11" }, child);
+        Assert.Equal(new[] { "--game-dir", run.GameRoot, "-bigwalkvr-vr", "two words", "say \"hi\"", @"C:\dir\ ", "--input", input, "-force-d3d11" }, child);
         Assert.DoesNotContain("-force-d3d11 missing after relaunch", run.Output);
+        Assert.Contains($"[GameHost] headset input {Path.Combine(run.GameRoot, "input.txt")}: 1 parts", run.Output);
+        Assert.Contains("[GameHost] quit after 120 frames", run.Output);
     }
 
     [Fact]
