@@ -168,6 +168,8 @@ namespace BigWalkVR
                 SteamAudioRuntime.Shutdown();
                 renderer?.Shutdown();
                 if (unityXrStarted) xrRuntime.Shutdown();
+                harmony.Unpatch(AccessTools.Method(typeof(PlayerCharacter), nameof(PlayerCharacter.OnStopClient)),
+                    AccessTools.Method(typeof(BigWalkVrRuntime), nameof(ExitWorld)));
                 renderer = null;
                 xrRuntime = null;
                 VrLog.Error($"OpenVR initialization failed: {error.Message}");
@@ -228,7 +230,7 @@ namespace BigWalkVR
         {
             var sessionLock = Path.Combine(Paths.GameRootPath,
                 "UserData", "BigWalkVRInstaller", "GameSession.lock");
-            File.Delete(sessionLock);
+            if (File.Exists(sessionLock)) File.Delete(sessionLock);
         }
 
         internal static void Shutdown()

@@ -103,10 +103,12 @@ internal static class BigWalkVrRuntime
         catch (System.Exception exception)
         {
             // Rollback runs in reverse order of creation; renderer and xrRuntime are nulled so
-            // LateUpdate and Shutdown treat VR as not running.
+            // LateUpdate and Shutdown treat VR as not running, and the ExitWorld prefix goes with them.
             SteamAudioRuntime.Shutdown();
             renderer?.Shutdown();
             if (xrStarted) xrRuntime!.Shutdown();
+            harmony.Unpatch(AccessTools.Method(typeof(PlayerCharacter), "OnStopClient"),
+                AccessTools.Method(typeof(BigWalkVrRuntime), nameof(ExitWorld)));
             renderer = null;
             xrRuntime = null;
             VrLog.Error("OpenVR initialization failed: " + exception.Message);
@@ -172,7 +174,8 @@ internal static class BigWalkVrRuntime
     {
         var sessionPath = System.IO.Path.Combine(Paths.GameRootPath, "UserData",
             "BigWalkVRInstaller", "GameSession.lock");
-        System.IO.File.Delete(sessionPath);
+        // A manual install has no installer folder, where File.Delete would throw.
+        if (System.IO.File.Exists(sessionPath)) System.IO.File.Delete(sessionPath);
     }
 
     internal static void Shutdown()

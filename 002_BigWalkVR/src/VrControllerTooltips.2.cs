@@ -298,7 +298,7 @@ internal sealed class VrControllerTooltips
             float verticalOffset)
         {
             this.name = name;
-            text = $"<size=110%><b>{title}</b></size>\n<size=78%>{description}</size>";
+            text = $"<size=53><b>{title}</b></size>\n<size=37>{description}</size>";
             this.color = color;
             this.side = side;
             this.verticalOffset = verticalOffset;
@@ -335,6 +335,9 @@ internal sealed class VrControllerTooltips
             textMesh.color = Color.white;
             textMesh.richText = true;
             textRenderer = textRoot.GetComponent<MeshRenderer>();
+            // A text mesh made from script has no font, and draws nothing until one and its material are set.
+            textMesh.font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
+            textRenderer.sharedMaterial = textMesh.font.material;
             textRenderer.sortingOrder = 32767;
 
             // Dark card drawn behind the glyphs.

@@ -294,9 +294,9 @@ sealed class VrControllerTooltips
         internal Callout(string name, string title, string description, Color color, float side, float verticalOffset)
         {
             this.name = name;
-            // Unity rich text tags. The title is bold at 110% of fontSize, and the description
-            // sits on a second line at 78%.
-            text = "<size=110%><b>" + title + "</b></size>\n<size=78%>" + description + "</size>";
+            // Unity rich text tags, whose sizes a text mesh takes in pixels only. The title is bold at
+            // 53 (110% of fontSize 48), and the description sits on a second line at 37 (78%).
+            text = "<size=53><b>" + title + "</b></size>\n<size=37>" + description + "</size>";
             this.color = color;
             this.side = side;
             this.verticalOffset = verticalOffset;
@@ -335,6 +335,9 @@ sealed class VrControllerTooltips
             textMesh.color = Color.white;
             textMesh.richText = true;
             textRenderer = textRoot.GetComponent<MeshRenderer>();
+            // A text mesh made from script has no font, and draws nothing until one and its material are set.
+            textMesh.font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
+            textRenderer.sharedMaterial = textMesh.font.material;
             textRenderer.sortingOrder = 32767;
 
             backgroundRoot = GameObject.CreatePrimitive(PrimitiveType.Quad);

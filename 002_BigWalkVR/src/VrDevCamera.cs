@@ -167,7 +167,7 @@ internal sealed class VrDevCamera
         preview.SetActive(mode == DevCameraMode.Handheld);
         desktopCamera.gameObject.SetActive(true);
 
-        previousMirrorMode = display.GetPreferredMirrorBlitMode();
+        if (!mirrorModeChanged) previousMirrorMode = display.GetPreferredMirrorBlitMode();
         display.SetPreferredMirrorBlitMode(XRMirrorViewBlitMode.None);
         mirrorModeChanged = true;
     }

@@ -133,7 +133,7 @@ internal sealed class VrGestureNetworking
             setPoint(rightWave);
     }
 
-    private enum GestureState
+    internal enum GestureState
     {
         Unknown,
         Neutral,

@@ -439,7 +439,7 @@ internal sealed partial class VrRenderer
             // The XR camera copies post-processing and volume layers from the game camera; the URP
             // renderer copies depth after opaques, and any renderer feature whose IL2CPP type name
             // matches the HBAO feature is switched off.
-            sourceCamera.renderingPath = RenderingPath.Forward;
+            xrCamera.renderingPath = RenderingPath.Forward;
             xrCameraData.renderPostProcessing = sourceData.renderPostProcessing;
             xrCameraData.volumeLayerMask = sourceData.volumeLayerMask;
             xrCameraData.scriptableRenderer.TryCast<UniversalRenderer>().m_CopyDepthMode = CopyDepthMode.AfterOpaques;

@@ -115,9 +115,10 @@ public static class VrShaderAudit
         foreach (var behaviour in clone.GetComponentsInChildren<MonoBehaviour>(true)) behaviour.enabled = false;
         clone.SetActive(true);
         var systems = clone.GetComponentsInChildren<ParticleSystem>(true);
-        // Seeds 11, 12, 13 and so on, one per system, make each capture repeat exactly.
+        // Seeds 11, 12, 13 and so on, one per system, make each capture repeat exactly. A system that
+        // played on awake is stopped first, since Unity refuses seed changes while one plays.
         uint seed = 11;
-        foreach (var system in systems) { system.useAutoRandomSeed = false; system.randomSeed = seed++; }
+        foreach (var system in systems) { system.Stop(false, ParticleSystemStopBehavior.StopEmittingAndClear); system.useAutoRandomSeed = false; system.randomSeed = seed++; }
         var root = clone.GetComponent<ParticleSystem>();
         // Restarts at time zero, emits 16 particles from the root, advances to EffectTime without
         // restarting, then pauses the children too.

@@ -65,13 +65,13 @@ internal static class VrSignTextInput
     }
 
     /// <summary>
-    /// Returning false skips the platform keyboard only for the current sign field; any other field
-    /// keeps it.
+    /// Returning false skips the platform keyboard only for the sign field of an open VR session; any
+    /// other field, and that field outside a session, keeps it.
     /// </summary>
     private static bool UseGameKeyboard(MultiPlatformInputField __instance)
     {
-        var active = SignTextInput.instance;
-        return active == null || __instance != active.inputField;
+        var active = ActiveField;
+        return active == null || __instance != active;
     }
 
     /// <summary>

@@ -320,12 +320,14 @@ internal sealed class VrStereoShaderState
         // view-to-world, and inverse camera-relative clipping reproduces each provider's tracked world eye position.
         var screen = Matrix4x4.identity;
         // Maps top-left pixels to NDC. With a width of 1000, x = 0 maps to −1 and x = 1000 maps to
-        // 1. With height h, y = 0 maps to 1 and y = h maps to −1. The results are homogeneous and
-        // need a divide by w.
+        // 1. With height h, y = 0 maps to 1 and y = h maps to −1, or the other way round where the
+        // render-texture GPU projection behind the inverses flips Y. The results are homogeneous
+        // and need a divide by w.
+        var flipY = GL.GetGPUProjectionMatrix(Matrix4x4.identity, true).m11 < 0f ? -1f : 1f;
         screen.m00 = 2f / width;
-        screen.m11 = -2f / height;
+        screen.m11 = -2f / height * flipY;
         screen.m03 = -1f;
-        screen.m13 = 1f;
+        screen.m13 = flipY;
         left = state.leftInverseViewProjection * screen;
         right = state.rightInverseViewProjection * screen;
         return true;

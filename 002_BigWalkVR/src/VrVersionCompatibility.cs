@@ -49,7 +49,7 @@ internal static class VrVersionCompatibility
             typeof(VrVersionCompatibility), nameof(UpdatePasswordScreen)));
     }
 
-    private static void AttachHostVersion(HouseAuthenticator.AuthResponseMessage value)
+    private static void AttachHostVersion(ref HouseAuthenticator.AuthResponseMessage value)
     {
         if (!NetworkServer.active || value.code != Authenticated && value.code != PasswordRequired) return;
 
@@ -57,7 +57,7 @@ internal static class VrVersionCompatibility
         value.message = (value.message ?? string.Empty) + MarkerPrefix + BigWalkVrPlugin.Version + "]";
     }
 
-    private static void ReceiveHostVersion(HouseAuthenticator.AuthResponseMessage msg)
+    private static void ReceiveHostVersion(ref HouseAuthenticator.AuthResponseMessage msg)
     {
         string text = msg.message ?? string.Empty;
         int markerStart = text.LastIndexOf(MarkerPrefix, StringComparison.Ordinal);

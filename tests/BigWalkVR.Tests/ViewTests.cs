@@ -4,7 +4,7 @@
  * baseline, idle tracking, menu sky and sky reset), then the rules they rest on run in process
  * against the native headset stand-in: dev camera hand, tracking and mode switching, a tooltip
  * load error, arm reach, frame index and percentile rules, when the occlusion material is
- * replaced, and what restarts idle tracking.
+ * replaced, what restarts idle tracking, and the stereo screen-to-world pixel mapping.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -316,6 +316,23 @@ public class ViewTests
         activity.Reset();
         Assert.False(IdleAfter(0) || IdleAfter(119));
         Assert.True(IdleAfter(2));
+    }
+
+    [Fact]
+    public void StereoScreenToWorldTakesTopLeftPixelsUnderTheFlippedGpuProjection()
+    {
+        var requested = typeof(VrStereoShaderState).GetProperty(nameof(VrStereoShaderState.IsRequested), Private)!;
+        requested.SetValue(null, true);
+        var state = new VrStereoShaderState();
+        var camera = new GameObject("stereo camera").AddComponent<Camera>();
+        state.Update(camera, default);
+        Assert.True(VrStereoShaderState.TryGetScreenToWorld(camera, 200, 100, out var left, out _));
+        // The top row's middle lies above the view's centre and the left column's middle to its left.
+        var (top, side, centre) = (left.MultiplyPoint(new Vector3(100, 0, 0.5f)), left.MultiplyPoint(new Vector3(0, 50, 0.5f)), left.MultiplyPoint(new Vector3(100, 50, 0.5f)));
+        Assert.True(top.y > centre.y && side.x < centre.x, $"top {top}, left {side}, centre {centre}");
+        state.Shutdown();
+        requested.SetValue(null, false);
+        UnityEngine.Object.DestroyImmediate(camera.gameObject);
     }
 
     [DllImport("BigWalkVR.Native")] private static extern void HostReset();

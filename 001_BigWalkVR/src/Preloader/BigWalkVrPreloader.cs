@@ -206,8 +206,8 @@ public sealed class BigWalkVrPreloader : BasePatcher
         var builder = new StringBuilder();
         foreach(var argument in arguments)
         {
-            // An argument with no space, tab or quote goes through as is.
-            if(argument.IndexOfAny(new[] { ' ', '\t', '"' }) < 0)
+            // A non-empty argument with no space, tab or quote goes through as is; an empty one is quoted.
+            if(argument.Length > 0 && argument.IndexOfAny(new[] { ' ', '\t', '"' }) < 0)
             {
                 builder.Append(argument).Append(' ');
                 continue;

@@ -3,8 +3,9 @@
  * camera events), Light, Renderer and its kinds, MeshFilter, Mesh, Material (values kept per
  * property), Shader (Find knows the shaders loaded, Unity's built-ins and the game's URP ones),
  * textures (blank pixel storage of the right size), Graphics, GL, QualitySettings,
- * RenderSettings, Screen, SystemInfo and Resources. Camera, Renderer and LineRenderer keep their
- * state in an object shared with wrappers made from their Pointer.
+ * RenderSettings, Screen, SystemInfo and Resources (with the built-in legacy font). Camera,
+ * Renderer and LineRenderer keep their state in an object shared with wrappers made from their
+ * Pointer.
  */
 using System;
 using System.Collections.Generic;
@@ -335,6 +336,14 @@ namespace UnityEngine
         public float characterSize { get; set; } = 1f;
         public Color color { get; set; } = Color.white;
         public bool richText { get; set; } = true;
+        public Font font { get; set; }
+    }
+
+    public partial class Font : Object
+    {
+        public Font(string name) => core.name = name;
+
+        public Material material { get; set; }
     }
 
     public partial class Mesh : Object
@@ -366,7 +375,7 @@ namespace UnityEngine
     public partial class Shader : Object
     {
         private static readonly Dictionary<string, int> propertyIds = new Dictionary<string, int>();
-        private static readonly string[] builtIn = { "UI/Default", "Sprites/Default", "Hidden/Internal-Colored", "Skybox/Procedural", "Universal Render Pipeline/" };
+        private static readonly string[] builtIn = { "UI/Default", "Sprites/Default", "Hidden/Internal-Colored", "GUI/Text Shader", "Skybox/Procedural", "Universal Render Pipeline/" };
 
         internal Shader(string name)
         {
@@ -679,5 +688,12 @@ namespace UnityEngine
     public static partial class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.live.OfType<T>().ToArray();
+
+        private static Font legacyRuntimeFont;
+
+        // Unity's built-in legacy font, with the text material its glyphs draw with.
+        public static T GetBuiltinResource<T>(string path) where T : Object => path == "LegacyRuntime.ttf"
+            ? (T)(Object)(legacyRuntimeFont ??= new Font(path) { material = new Material(Shader.Find("GUI/Text Shader")) })
+            : null;
     }
 }

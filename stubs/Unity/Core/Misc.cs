@@ -102,6 +102,17 @@ namespace UnityEngine
         public void Pause(bool withChildren)
         {
         }
+
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
+        {
+            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) particleCount = 0;
+        }
+    }
+
+    public enum ParticleSystemStopBehavior
+    {
+        StopEmittingAndClear,
+        StopEmitting
     }
 
     public enum ParticleSystemRenderMode
