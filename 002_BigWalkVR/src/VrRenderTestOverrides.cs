@@ -436,10 +436,12 @@ public static partial class VrRenderTestOverrides
                 SetWorldPosition(worldPosition.x, worldPosition.y + 8f, worldPosition.z);
                 placementProbe.transform.SetPositionAndRotation(worldPosition + target.transform.rotation * new Vector3(0f, -1f, 5f), target.transform.rotation * Quaternion.Euler(-30f, 0f, 0f));
                 var emitter = placementProbe.GetComponent<ParticleSystem>();
-                // Fixed seeds 11, 12, 13… in child order make every run emit the same particles.
+                // Fixed seeds 11, 12, 13… in child order make every run emit the same particles; a
+                // clone that played on awake is stopped first, as seeds cannot change while it plays.
                 uint seed = 11;
                 foreach (var particle in placementProbe.GetComponentsInChildren<ParticleSystem>(true))
                 {
+                    particle.Stop(false, ParticleSystemStopBehavior.StopEmittingAndClear);
                     particle.useAutoRandomSeed = false;
                     particle.randomSeed = seed++;
                 }
