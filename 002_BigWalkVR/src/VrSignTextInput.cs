@@ -70,8 +70,7 @@ internal static class VrSignTextInput
     /// </summary>
     private static bool UseGameKeyboard(MultiPlatformInputField __instance)
     {
-        var active = ActiveField;
-        return active == null || __instance != active;
+        return !IsActiveField(__instance);
     }
 
     /// <summary>
