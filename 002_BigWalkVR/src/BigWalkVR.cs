@@ -22,7 +22,6 @@ using BigWalkVR;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppMirror;
 using MA.Flora;
 using Rewired;
 using UnityEngine;
@@ -41,8 +40,7 @@ namespace BigWalkVR
 		internal const int PreviewLayer = 30;
 
 		/// <summary>
-		/// Bit mask 1 &lt;&lt; 30, matching PreviewLayer; the methods below use this literal
-		/// directly.
+		/// Bit mask 1 &lt;&lt; 30, matching PreviewLayer.
 		/// </summary>
 		internal const int PreviewLayerMask = 1073741824;
 
@@ -61,9 +59,8 @@ namespace BigWalkVR
 		internal const int IdentityControlLayerMask = 536870912;
 
 		/// <summary>
-		/// These limits match the literals in Update and Activate: zoom is clamped to 15..90
-		/// degrees and moves at 45 degrees per second of full stick, and the smoothing time
-		/// constants reach 0.25 s and 0.2 s at 100 percent.
+		/// Zoom is clamped to 15..90 degrees and moves at 45 degrees per second of full stick, and
+		/// the smoothing time constants reach 0.25 s and 0.2 s at 100 percent.
 		/// </summary>
 		private const float MinimumFieldOfView = 15f;
 
@@ -168,7 +165,7 @@ namespace BigWalkVR
 		/// Width over height of the current view texture, so for example 1920x1080 gives about
 		/// 1.78.
 		/// </summary>
-		private float ViewAspect => (float)((Texture)viewTexture).width / (float)((Texture)viewTexture).height;
+		private float ViewAspect => (float)viewTexture.width / viewTexture.height;
 
 		internal VrDevCamera(UnityEngine.XR.XRDisplaySubsystem display)
 		{
@@ -234,18 +231,18 @@ namespace BigWalkVR
 				{
 					// Pushing the right stick up narrows the field of view (zoom in). For example,
 					// a full deflection at 90 fps removes 45/90 = 0.5 degrees per frame.
-					float num = VrLocomotion.ApplyAxisDeadzone(rightController.Joystick.y, 0.5f);
-					fieldOfView = Mathf.Clamp(fieldOfView - num * 45f * Time.unscaledDeltaTime, 15f, 90f);
+					float zoom = VrLocomotion.ApplyAxisDeadzone(rightController.Joystick.y, ZoomDeadzone);
+					fieldOfView = Mathf.Clamp(fieldOfView - zoom * ZoomDegreesPerSecond * Time.unscaledDeltaTime, MinimumFieldOfView, MaximumFieldOfView);
 				}
 				// Lets the wearer see the preview quad in the headset.
-				xrCamera.cullingMask |= 1073741824;
+				xrCamera.cullingMask |= PreviewLayerMask;
 			}
 			else
 			{
 				// First person takes the field of view from settings every frame, so stick zoom
 				// does not apply here.
 				fieldOfView = VrSettingsMenu.FirstPersonFieldOfView;
-				UpdateFirstPersonPose(((Component)xrCamera).transform);
+				UpdateFirstPersonPose(xrCamera.transform);
 			}
 			// The texture is resized before the capture is configured, so ViewAspect reflects the
 			// current screen.
@@ -268,10 +265,10 @@ namespace BigWalkVR
 			active = true;
 			activeMode = mode;
 			activeHand = hand;
-			fieldOfView = ((mode == DevCameraMode.FirstPerson) ? VrSettingsMenu.FirstPersonFieldOfView : Mathf.Clamp(sourceFieldOfView, 15f, 90f));
+			fieldOfView = ((mode == DevCameraMode.FirstPerson) ? VrSettingsMenu.FirstPersonFieldOfView : Mathf.Clamp(sourceFieldOfView, MinimumFieldOfView, MaximumFieldOfView));
 			hasPose = false;
 			preview.SetActive(mode == DevCameraMode.Handheld);
-			((Component)desktopCamera).gameObject.SetActive(true);
+			desktopCamera.gameObject.SetActive(true);
 			if (!mirrorModeChanged) previousMirrorMode = display.GetPreferredMirrorBlitMode();
 			display.SetPreferredMirrorBlitMode(-6);
 			mirrorModeChanged = true;
@@ -287,7 +284,7 @@ namespace BigWalkVR
 			{
 				RestoreIdentityCaptureSettings();
 				cameraRoot.SetActive(false);
-				((Component)desktopCamera).gameObject.SetActive(false);
+				desktopCamera.gameObject.SetActive(false);
 				if (mirrorModeChanged)
 				{
 					display.SetPreferredMirrorBlitMode(previousMirrorMode);
@@ -307,7 +304,7 @@ namespace BigWalkVR
 		{
 			Vector3 position = rig.TransformPoint(VrRenderer.GetPosition(controller.Pose.DeviceToAbsoluteTracking));
 			Quaternion rotation = rig.rotation * VrRenderer.GetRotation(controller.Pose.DeviceToAbsoluteTracking);
-			Vector3 val = position + Vector3.up * 0.12f + rotation * Vector3.forward * 0.04f;
+			Vector3 cameraPosition = position + Vector3.up * 0.12f + rotation * Vector3.forward * 0.04f;
 			if (!hasPose)
 			{
 				stabilizedRotation = rotation;
@@ -319,12 +316,12 @@ namespace BigWalkVR
 				// depend on frame rate. For example, 50% gives tau 0.125 s, and at dt 0.011 s the
 				// blend is about 0.084. 0% uses a blend of 1 (no smoothing) and avoids dividing by
 				// zero.
-				float num = VrSettingsMenu.CameraStabilizationPercent / 100f * 0.25f;
-				float num2 = ((num == 0f) ? 1f : (1f - Mathf.Exp((0f - Time.unscaledDeltaTime) / num)));
-				stabilizedRotation = Quaternion.Slerp(stabilizedRotation, rotation, num2);
+				float seconds = VrSettingsMenu.CameraStabilizationPercent / 100f * MaximumStabilizationSeconds;
+				float blend = seconds == 0f ? 1f : 1f - Mathf.Exp(-Time.unscaledDeltaTime / seconds);
+				stabilizedRotation = Quaternion.Slerp(stabilizedRotation, rotation, blend);
 			}
 			cameraRoot.SetActive(true);
-			cameraRoot.transform.SetPositionAndRotation(val, stabilizedRotation);
+			cameraRoot.transform.SetPositionAndRotation(cameraPosition, stabilizedRotation);
 		}
 
 		/// <summary>
@@ -343,10 +340,10 @@ namespace BigWalkVR
 			{
 				// Same exponential blend as the handheld mode, with tau = percent/100 x 0.2 s, so
 				// 100% gives 0.2 s.
-				float num = VrSettingsMenu.FirstPersonSmoothingPercent / 100f * 0.2f;
-				float num2 = ((num == 0f) ? 1f : (1f - Mathf.Exp((0f - Time.unscaledDeltaTime) / num)));
-				stabilizedPosition = Vector3.Lerp(stabilizedPosition, head.localPosition, num2);
-				stabilizedRotation = Quaternion.Slerp(stabilizedRotation, head.localRotation, num2);
+				float seconds = VrSettingsMenu.FirstPersonSmoothingPercent / 100f * MaximumFirstPersonSmoothingSeconds;
+				float blend = seconds == 0f ? 1f : 1f - Mathf.Exp(-Time.unscaledDeltaTime / seconds);
+				stabilizedPosition = Vector3.Lerp(stabilizedPosition, head.localPosition, blend);
+				stabilizedRotation = Quaternion.Slerp(stabilizedRotation, head.localRotation, blend);
 			}
 			cameraRoot.SetActive(true);
 			cameraRoot.transform.SetLocalPositionAndRotation(stabilizedPosition, stabilizedRotation);
@@ -359,22 +356,22 @@ namespace BigWalkVR
 		private void ConfigureCaptureCamera(UnityEngine.Camera sourceCamera)
 		{
 			captureCamera.CopyFrom(sourceCamera);
-			((Component)captureCamera).transform.SetLocalPositionAndRotation(Vector3.zero, Quaternion.identity);
+			captureCamera.transform.SetLocalPositionAndRotation(Vector3.zero, Quaternion.identity);
 			captureCamera.targetTexture = viewTexture;
 			// Removes the preview layer bit (~(1 << 30)) from the copied mask.
-			captureCamera.cullingMask = sourceCamera.cullingMask & -1073741825;
+			captureCamera.cullingMask = sourceCamera.cullingMask & ~PreviewLayerMask;
 			captureCamera.fieldOfView = fieldOfView;
 			captureCamera.aspect = ViewAspect;
 			captureCamera.nearClipPlane = 0.01f;
 			captureCamera.ResetProjectionMatrix();
-			UnityEngine.Rendering.Universal.UniversalAdditionalCameraData component = ((Component)sourceCamera).GetComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>();
+			UnityEngine.Rendering.Universal.UniversalAdditionalCameraData sourceCameraData = sourceCamera.GetComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>();
 			bool identityCaptureActive = VrSettingsMenu.IdentityCaptureActive;
 			// On the first frame of identity capture, the settings are snapshotted and both
 			// cameras are unparented, so that they can be placed at absolute world poses.
 			if (identityCaptureActive && !identityCaptureWasActive)
 			{
 				identityCaptureWasActive = true;
-				identityCaptureRestorePostProcessing = component.renderPostProcessing;
+				identityCaptureRestorePostProcessing = sourceCameraData.renderPostProcessing;
 				// The restore value for dithering is fixed at true rather than read from the
 				// camera.
 				identityCaptureRestoreDithering = true;
@@ -386,40 +383,40 @@ namespace BigWalkVR
 				identityCaptureRestoreNearClipPlane = captureCamera.nearClipPlane;
 				identityCaptureRestoreFarClipPlane = captureCamera.farClipPlane;
 				identityCaptureRestoreAspect = captureCamera.aspect;
-				identityCaptureRestoreParent = ((Component)captureCamera).transform.parent;
-				((Component)captureCamera).transform.SetParent(null, false);
-				identityCaptureRestoreDesktopParent = ((Component)desktopCamera).transform.parent;
-				identityCaptureRestoreDesktopLocalPosition = ((Component)desktopCamera).transform.localPosition;
-				identityCaptureRestoreDesktopLocalRotation = ((Component)desktopCamera).transform.localRotation;
-				identityCaptureRestoreDesktopLocalScale = ((Component)desktopCamera).transform.localScale;
-				((Component)desktopCamera).transform.SetParent(null, false);
+				identityCaptureRestoreParent = captureCamera.transform.parent;
+				captureCamera.transform.SetParent(null, false);
+				identityCaptureRestoreDesktopParent = desktopCamera.transform.parent;
+				identityCaptureRestoreDesktopLocalPosition = desktopCamera.transform.localPosition;
+				identityCaptureRestoreDesktopLocalRotation = desktopCamera.transform.localRotation;
+				identityCaptureRestoreDesktopLocalScale = desktopCamera.transform.localScale;
+				desktopCamera.transform.SetParent(null, false);
 			}
 			// Identity capture renders only layer 29 with an orthographic view 2 units tall from
 			// the world origin over a fixed solid background. The desktop camera is moved to its
 			// fixed world spot.
 			if (identityCaptureActive)
 			{
-				((Component)captureCamera).transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
+				captureCamera.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
 				captureCamera.clearFlags = CameraClearFlags.SolidColor;
 				captureCamera.backgroundColor = new Color(0.0625f, 0.125f, 0.1875f, 1f);
-				captureCamera.cullingMask = 536870912;
+				captureCamera.cullingMask = IdentityControlLayerMask;
 				captureCamera.orthographic = true;
 				captureCamera.orthographicSize = 1f;
 				captureCamera.nearClipPlane = 0.1f;
 				captureCamera.farClipPlane = 10f;
 				captureCamera.aspect = ViewAspect;
 				captureCamera.ResetProjectionMatrix();
-				((Component)desktopCamera).transform.SetPositionAndRotation(IdentityDesktopPosition, Quaternion.identity);
-				((Component)desktopCamera).transform.localScale = Vector3.one;
+				desktopCamera.transform.SetPositionAndRotation(IdentityDesktopPosition, Quaternion.identity);
+				desktopCamera.transform.localScale = Vector3.one;
 			}
 			// Post-processing follows the game camera except during identity capture. The volume
 			// trigger is the capture transform, so volumes blend at the capture camera's position.
-			captureCameraData.renderPostProcessing = !identityCaptureActive && component.renderPostProcessing;
-			captureCameraData.volumeLayerMask = component.volumeLayerMask;
-			captureCameraData.volumeTrigger = ((Component)captureCamera).transform;
+			captureCameraData.renderPostProcessing = !identityCaptureActive && sourceCameraData.renderPostProcessing;
+			captureCameraData.volumeLayerMask = sourceCameraData.volumeLayerMask;
+			captureCameraData.volumeTrigger = captureCamera.transform;
 			captureCameraData.dithering = !identityCaptureActive;
-			captureCameraData.stopNaN = component.stopNaN;
-			((Behaviour)captureCamera).enabled = true;
+			captureCameraData.stopNaN = sourceCameraData.stopNaN;
+			captureCamera.enabled = true;
 			// Runs on every normal frame but does nothing unless a snapshot is pending.
 			if (!identityCaptureActive)
 			{
@@ -433,11 +430,11 @@ namespace BigWalkVR
 		/// </summary>
 		private void OnBeginCameraRendering(UnityEngine.Rendering.ScriptableRenderContext _, UnityEngine.Camera camera)
 		{
-			if (!(camera != captureCamera) && activeMode == DevCameraMode.FirstPerson && !VrSettingsMenu.IdentityCaptureActive)
+			if (camera == captureCamera && activeMode == DevCameraMode.FirstPerson && !VrSettingsMenu.IdentityCaptureActive)
 			{
-				UnityEngine.Rendering.Universal.ChromaticAberration component = UnityEngine.Rendering.VolumeManager.instance.stack.GetComponent<UnityEngine.Rendering.Universal.ChromaticAberration>();
-				((UnityEngine.Rendering.VolumeComponent)component).active = true;
-				((UnityEngine.Rendering.VolumeParameter<float>)(object)component.intensity).Override(0.06f);
+				UnityEngine.Rendering.Universal.ChromaticAberration chromaticAberration = UnityEngine.Rendering.VolumeManager.instance.stack.GetComponent<UnityEngine.Rendering.Universal.ChromaticAberration>();
+				chromaticAberration.active = true;
+				chromaticAberration.intensity.Override(FirstPersonChromaticAberration);
 			}
 		}
 
@@ -454,7 +451,7 @@ namespace BigWalkVR
 			UnityEngine.GameObject gameObject = new UnityEngine.GameObject("BigWalkVR Dev Capture Camera");
 			gameObject.transform.SetParent(cameraRoot.transform, false);
 			captureCamera = gameObject.AddComponent<UnityEngine.Camera>();
-			((Behaviour)captureCamera).enabled = false;
+			captureCamera.enabled = false;
 			captureCameraData = gameObject.AddComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>();
 			captureCameraData.allowXRRendering = false;
 			UnityEngine.Rendering.Universal.CameraExtensions.SetVolumeFrameworkUpdateMode(captureCamera, UnityEngine.Rendering.Universal.VolumeFrameworkUpdateMode.EveryFrame);
@@ -473,12 +470,11 @@ namespace BigWalkVR
 				depthStencilFormat = UnityEngine.Experimental.Rendering.GraphicsFormat.D24_UNorm_S8_UInt,
 				sRGB = false
 			};
-			VrDevCamera vrDevCamera = this;
 			RenderTexture renderTexture = new RenderTexture(desc);
-			((UnityEngine.Object)renderTexture).name = "BigWalkVR Dev Camera View";
-			((Texture)renderTexture).filterMode = UnityEngine.FilterMode.Bilinear;
-			((Texture)renderTexture).wrapMode = UnityEngine.TextureWrapMode.Clamp;
-			vrDevCamera.viewTexture = renderTexture;
+			renderTexture.name = "BigWalkVR Dev Camera View";
+			renderTexture.filterMode = UnityEngine.FilterMode.Bilinear;
+			renderTexture.wrapMode = UnityEngine.TextureWrapMode.Clamp;
+			viewTexture = renderTexture;
 			viewTexture.Create();
 		}
 
@@ -489,11 +485,11 @@ namespace BigWalkVR
 		/// </summary>
 		private void UpdateViewTexture()
 		{
-			if (((Texture)viewTexture).width != Screen.width || ((Texture)viewTexture).height != Screen.height)
+			if (viewTexture.width != Screen.width || viewTexture.height != Screen.height)
 			{
 				captureCamera.targetTexture = null;
 				viewTexture.Release();
-				DestroyObject((UnityEngine.Object)viewTexture);
+				DestroyObject(viewTexture);
 				CreateViewTexture();
 				captureCamera.targetTexture = viewTexture;
 				viewMaterial.mainTexture = (Texture)viewTexture;
@@ -532,17 +528,17 @@ namespace BigWalkVR
 			gameObject.transform.SetParent(rig.transform, false);
 			gameObject.transform.localPosition = new Vector3(0f, -10000f, 0f);
 			desktopCamera = gameObject.AddComponent<UnityEngine.Camera>();
-			((Behaviour)desktopCamera).enabled = false;
+			desktopCamera.enabled = false;
 			gameObject.AddComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>().allowXRRendering = false;
 			desktopCamera.clearFlags = CameraClearFlags.SolidColor;
 			desktopCamera.backgroundColor = Color.black;
-			desktopCamera.cullingMask = 1073741824;
+			desktopCamera.cullingMask = PreviewLayerMask;
 			desktopCamera.orthographic = true;
 			desktopCamera.orthographicSize = 0.5f;
 			desktopCamera.nearClipPlane = 0.01f;
 			desktopCamera.farClipPlane = 2f;
 			desktopCamera.depth = 100f;
-			((Behaviour)desktopCamera).enabled = true;
+			desktopCamera.enabled = true;
 			desktopQuad = CreateScreenQuad("BigWalkVR Dev Camera Desktop Quad", gameObject.transform);
 			desktopQuad.transform.localPosition = Vector3.forward;
 			gameObject.SetActive(false);
@@ -555,11 +551,11 @@ namespace BigWalkVR
 		private UnityEngine.GameObject CreateScreenQuad(string name, UnityEngine.Transform parent)
 		{
 			UnityEngine.GameObject gameObject = UnityEngine.GameObject.CreatePrimitive(UnityEngine.PrimitiveType.Quad);
-			((UnityEngine.Object)gameObject).name = name;
-			gameObject.layer = 30;
+			gameObject.name = name;
+			gameObject.layer = PreviewLayer;
 			gameObject.transform.SetParent(parent, false);
-			((Renderer)gameObject.GetComponent<MeshRenderer>()).sharedMaterial = viewMaterial;
-			DestroyObject((UnityEngine.Object)gameObject.GetComponent<Collider>());
+			gameObject.GetComponent<MeshRenderer>().sharedMaterial = viewMaterial;
+			DestroyObject(gameObject.GetComponent<Collider>());
 			return gameObject;
 		}
 
@@ -571,14 +567,14 @@ namespace BigWalkVR
 		/// </summary>
 		private void UpdateDesktopQuad()
 		{
-			float num = (float)Screen.width / (float)Screen.height;
-			if (num >= ViewAspect)
+			float screenAspect = (float)Screen.width / Screen.height;
+			if (screenAspect >= ViewAspect)
 			{
 				desktopQuad.transform.localScale = new Vector3(ViewAspect, 1f, 1f);
 			}
 			else
 			{
-				desktopQuad.transform.localScale = new Vector3(num, num / ViewAspect, 1f);
+				desktopQuad.transform.localScale = new Vector3(screenAspect, screenAspect / ViewAspect, 1f);
 			}
 		}
 
@@ -589,13 +585,13 @@ namespace BigWalkVR
 		/// </summary>
 		private void RestoreIdentityCaptureSettings()
 		{
-			if (identityCaptureWasActive && !(captureCameraData == null))
+			if (identityCaptureWasActive && captureCameraData != null)
 			{
 				captureCameraData.renderPostProcessing = identityCaptureRestorePostProcessing;
 				captureCameraData.dithering = identityCaptureRestoreDithering;
-				((Component)captureCamera).transform.SetParent(identityCaptureRestoreParent, false);
+				captureCamera.transform.SetParent(identityCaptureRestoreParent, false);
 				identityCaptureRestoreParent = null;
-				((Component)captureCamera).transform.SetLocalPositionAndRotation(Vector3.zero, Quaternion.identity);
+				captureCamera.transform.SetLocalPositionAndRotation(Vector3.zero, Quaternion.identity);
 				captureCamera.clearFlags = identityCaptureRestoreClearFlags;
 				captureCamera.backgroundColor = identityCaptureRestoreBackgroundColor;
 				captureCamera.cullingMask = identityCaptureRestoreCullingMask;
@@ -605,12 +601,12 @@ namespace BigWalkVR
 				captureCamera.farClipPlane = identityCaptureRestoreFarClipPlane;
 				captureCamera.aspect = identityCaptureRestoreAspect;
 				captureCamera.ResetProjectionMatrix();
-				((Component)desktopCamera).transform.SetParent(identityCaptureRestoreDesktopParent, false);
-				((Component)desktopCamera).transform.SetLocalPositionAndRotation(identityCaptureRestoreDesktopLocalPosition, identityCaptureRestoreDesktopLocalRotation);
-				((Component)desktopCamera).transform.localScale = identityCaptureRestoreDesktopLocalScale;
+				desktopCamera.transform.SetParent(identityCaptureRestoreDesktopParent, false);
+				desktopCamera.transform.SetLocalPositionAndRotation(identityCaptureRestoreDesktopLocalPosition, identityCaptureRestoreDesktopLocalRotation);
+				desktopCamera.transform.localScale = identityCaptureRestoreDesktopLocalScale;
 				identityCaptureRestoreDesktopParent = null;
 				identityCaptureWasActive = false;
-				VrLog.Info($"Identity control dev camera settings restored: postProcessing={captureCameraData.renderPostProcessing}, dithering={captureCameraData.dithering}, cullingMask={captureCamera.cullingMask}, orthographic={captureCamera.orthographic}, desktopParentRestored={((Component)desktopCamera).transform.parent != null}");
+				VrLog.Info($"Identity control dev camera settings restored: postProcessing={captureCameraData.renderPostProcessing}, dithering={captureCameraData.dithering}, cullingMask={captureCamera.cullingMask}, orthographic={captureCamera.orthographic}, desktopParentRestored={desktopCamera.transform.parent != null}");
 			}
 		}
 
@@ -631,13 +627,13 @@ namespace BigWalkVR
 		{
 			Deactivate();
 			DestroyObject(cameraRoot);
-			DestroyObject((desktopCamera == null) ? null : ((Component)desktopCamera).gameObject);
+			DestroyObject((desktopCamera == null) ? null : desktopCamera.gameObject);
 			if (viewTexture != null)
 			{
 				viewTexture.Release();
 			}
-			DestroyObject((UnityEngine.Object)viewTexture);
-			DestroyObject((UnityEngine.Object)(object)viewMaterial);
+			DestroyObject(viewTexture);
+			DestroyObject(viewMaterial);
 			cameraRoot = null;
 			preview = null;
 			desktopQuad = null;
@@ -740,7 +736,7 @@ namespace BigWalkVR
 		/// </summary>
 		private static void TrackPeckedTimer(PeckEffectTimer __instance)
 		{
-			if (!(__instance != heldTimer) && !(__instance.GetTimeRemaining() <= 0f))
+			if (__instance == heldTimer && !(__instance.GetTimeRemaining() <= 0f))
 			{
 				reloadTimers.Add(__instance);
 				waitingTimers.Remove(__instance);
@@ -774,10 +770,10 @@ namespace BigWalkVR
 		/// </summary>
 		private static void CompleteOnPickup(Prop prop)
 		{
-			PeckEffectTimer componentInChildren = ((Component)(object)prop).GetComponentInChildren<PeckEffectTimer>(true);
-			if (reloadTimers.Contains(componentInChildren) && !(componentInChildren.GetTimeRemaining() > 0f))
+			PeckEffectTimer timer = prop.GetComponentInChildren<PeckEffectTimer>(true);
+			if (reloadTimers.Contains(timer) && !(timer.GetTimeRemaining() > 0f))
 			{
-				Complete(componentInChildren);
+				Complete(timer);
 			}
 		}
 	}
@@ -797,8 +793,7 @@ namespace BigWalkVR
 
 		/// <summary>
 		/// Up needs 0.25 m to enter while the others need 0.35 m. The 0.05 m hysteresis lets the
-		/// current gesture hold slightly below its threshold. The methods below use these as
-		/// literals.
+		/// current gesture hold slightly below its threshold.
 		/// </summary>
 		private const float GestureEnterDistance = 0.25f;
 
@@ -816,10 +811,10 @@ namespace BigWalkVR
 		/// </summary>
 		internal void Update(PlayerCharacter player, VrControllerState leftController, VrControllerState rightController, Transform rig, TrackedControllerRole? holdingHand)
 		{
-			GestureState state = GetState(leftController, rig, player.arms.leftArmLimbSpline.startTransform.position, leftState, holdingHand.GetValueOrDefault() == TrackedControllerRole.LeftHand, -1f);
-			GestureState state2 = GetState(rightController, rig, player.arms.rightArmLimbSpline.startTransform.position, rightState, holdingHand.GetValueOrDefault() == TrackedControllerRole.RightHand, 1f);
-			SetLeftState(player.playerNetworking, state);
-			SetRightState(player.playerNetworking, state2);
+			GestureState newLeftState = GetState(leftController, rig, player.arms.leftArmLimbSpline.startTransform.position, leftState, holdingHand == TrackedControllerRole.LeftHand, -1f);
+			GestureState newRightState = GetState(rightController, rig, player.arms.rightArmLimbSpline.startTransform.position, rightState, holdingHand == TrackedControllerRole.RightHand, 1f);
+			SetLeftState(player.playerNetworking, newLeftState);
+			SetRightState(player.playerNetworking, newRightState);
 		}
 
 		internal void Reset()
@@ -846,49 +841,49 @@ namespace BigWalkVR
 				return GestureState.Up;
 			}
 			Vector3 position = rig.TransformPoint(VrRenderer.GetPosition(controller.Pose.DeviceToAbsoluteTracking));
-			Vector3 vector = rig.InverseTransformDirection(position - shoulderPosition);
-			float num = vector.z;
-			float num2 = vector.x * side;
-			float num3 = vector.y;
-			GestureState gestureState = GestureState.Forward;
-			float num4 = num;
-			if (num2 > num4)
+			Vector3 localOffset = rig.InverseTransformDirection(position - shoulderPosition);
+			float forwardDistance = localOffset.z;
+			float outwardDistance = localOffset.x * side;
+			float upwardDistance = localOffset.y;
+			GestureState bestState = GestureState.Forward;
+			float bestDistance = forwardDistance;
+			if (outwardDistance > bestDistance)
 			{
-				gestureState = GestureState.Outward;
-				num4 = num2;
+				bestState = GestureState.Outward;
+				bestDistance = outwardDistance;
 			}
-			if (num3 > num4)
+			if (upwardDistance > bestDistance)
 			{
-				gestureState = GestureState.Up;
-				num4 = num3;
+				bestState = GestureState.Up;
+				bestDistance = upwardDistance;
 			}
-			float enterDistance = GetEnterDistance(gestureState);
-			bool num5 = num4 >= enterDistance;
+			float enterDistance = GetEnterDistance(bestState);
+			bool enterGesture = bestDistance >= enterDistance;
 			// Keeps the previous gesture while its own score stays within 0.05 of its threshold,
 			// unless a new gesture has entered and beats it by more than 0.05. For example, with
 			// Forward at 0.32 and outward at 0.36, 0.32 + 0.05 >= 0.36 keeps Forward.
-			if (previousState != 0 && previousState != GestureState.Neutral)
+			if (previousState != GestureState.Unknown && previousState != GestureState.Neutral)
 			{
-				float score = GetScore(previousState, num, num2, num3);
-				if (score >= GetEnterDistance(previousState) - 0.05f && (!num5 || score + 0.05f >= num4))
+				float score = GetScore(previousState, forwardDistance, outwardDistance, upwardDistance);
+				if (score >= GetEnterDistance(previousState) - GestureHysteresis && (!enterGesture || score + GestureHysteresis >= bestDistance))
 				{
 					return previousState;
 				}
 			}
-			if (!num5)
+			if (!enterGesture)
 			{
 				return GestureState.Neutral;
 			}
-			return gestureState;
+			return bestState;
 		}
 
 		private static float GetEnterDistance(GestureState state)
 		{
 			if (state != GestureState.Up)
 			{
-				return 0.35f;
+				return HorizontalGestureEnterDistance;
 			}
-			return 0.25f;
+			return GestureEnterDistance;
 		}
 
 		/// <summary>
@@ -937,17 +932,17 @@ namespace BigWalkVR
 		/// </summary>
 		private static void SetState(GestureState state, GestureState previousState, Action<bool> setWave, Action<bool> setPoint)
 		{
-			bool flag = state == GestureState.Up || state == GestureState.Outward;
-			bool flag2 = state == GestureState.Forward || state == GestureState.Outward;
-			bool flag3 = previousState == GestureState.Up || previousState == GestureState.Outward;
-			bool flag4 = previousState == GestureState.Forward || previousState == GestureState.Outward;
-			if (previousState == GestureState.Unknown || flag != flag3)
+			bool wave = state == GestureState.Up || state == GestureState.Outward;
+			bool point = state == GestureState.Forward || state == GestureState.Outward;
+			bool previousWave = previousState == GestureState.Up || previousState == GestureState.Outward;
+			bool previousPoint = previousState == GestureState.Forward || previousState == GestureState.Outward;
+			if (previousState == GestureState.Unknown || wave != previousWave)
 			{
-				setWave?.Invoke(flag);
+				setWave?.Invoke(wave);
 			}
-			if (previousState == GestureState.Unknown || flag2 != flag4)
+			if (previousState == GestureState.Unknown || point != previousPoint)
 			{
-				setPoint?.Invoke(flag2);
+				setPoint?.Invoke(point);
 			}
 		}
 	}

@@ -2,8 +2,7 @@
  * Stand-in for the game's Mirror authenticator (namespace Mirror.Authenticators): the client sends
  * an auth request (with a password once the player has typed one) once connected, the server
  * answers through the generated writer code 100 ("Success"), or 150 while its password is set and
- * not given by a remote client, and the client proceeds on 100 and shows the password menu on 150. Also declares the Il2CppMirror namespace
- * (the interop name of Mirror under IL2CPP) that BigWalkVR.cs imports.
+ * not given by a remote client, and the client proceeds on 100 and shows the password menu on 150.
  */
 using System;
 using System.Runtime.CompilerServices;
@@ -51,12 +50,5 @@ namespace Mirror.Authenticators
             if (msg.code == 100) NetworkClient.OnAuthenticated();
             else if (msg.code == 150) MainMenuManager.instance.ShowPasswordMenu();
         }
-    }
-}
-
-namespace Il2CppMirror
-{
-    internal static partial class InteropNamespace
-    {
     }
 }
