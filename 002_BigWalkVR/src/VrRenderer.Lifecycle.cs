@@ -54,7 +54,7 @@ internal sealed partial class VrRenderer
         xrCamera.CopyFrom(sourceCamera);
         xrCamera.transform.SetLocalPositionAndRotation(headPosition, headRotation);
         xrCamera.targetTexture = null;
-        xrCamera.cullingMask |= int.MinValue | CameraCapture.MenuCullingMask;
+        xrCamera.cullingMask |= VrViewTakeover.OverlayLayerMask | CameraCapture.MenuCullingMask;
         if (!CameraCapture.IsWorld)
         {
             xrCamera.clearFlags = CameraClearFlags.Skybox;

@@ -207,7 +207,7 @@ internal sealed partial class VrRenderer
         openVr.UpdateTracking();
         // OpenVR device index 0 is the headset; without a valid head pose the rest of the frame,
         // including rig placement, is skipped.
-        var headPose = openVr.GetTrackedPose(0u);
+        var headPose = openVr.GetTrackedPose(OpenVrClient.HmdDeviceIndex);
         if (!headPose.PoseIsValid) return;
         var headPosition = GetPosition(headPose.DeviceToAbsoluteTracking);
         var headRotation = GetRotation(headPose.DeviceToAbsoluteTracking);
@@ -487,19 +487,18 @@ internal sealed partial class VrRenderer
     /// </summary>
     internal void UpdateAudioListener()
     {
-        var characterDream = CameraCapture.IsWorld
+        var character = CameraCapture.IsWorld
             ? WorldManager.localPlayerCharacter
             : null;
-        var dream = characterDream == null ? null : characterDream.dreamer.currentDream;
+        var dream = character == null ? null : character.dreamer.currentDream;
         // Outside the world the character is null, so this is always true there.
         var shouldUseXrListener = dream == null || dream.activeCameraGuide == null ||
             dream.currentCameraIndex == 6;
-        var usesXrListener = shouldUseXrListener;
-        if (xrListenerMover.enabled != usesXrListener) xrListenerMover.enabled = usesXrListener;
+        if (xrListenerMover.enabled != shouldUseXrListener) xrListenerMover.enabled = shouldUseXrListener;
         // Steam Audio sources are pointed at the same transform whose listener was chosen above.
         SteamAudioRuntime.UpdateSources(shouldUseXrListener
             ? xrCamera.transform
-            : characterDream.cameraMinder.listenerMover.transform);
+            : character.cameraMinder.listenerMover.transform);
     }
 
     /// <summary>
@@ -704,14 +703,14 @@ internal sealed partial class VrRenderer
         // normalised; for the right arm about (0.89 right, 0.45 down).
         var elbowDirection = (axis * side + Vector3.down * 0.5f).normalized;
         // Length of each of the two equal bones, 0.375 m.
-        const float armLength = TwoBoneArmLength * 0.5f;
+        const float boneLength = TwoBoneArmLength * 0.5f;
         // Half the shoulder-to-hand distance, capped at half the bone total so the square root
         // below never gets a negative argument.
         var halfChord = Mathf.Min(clampedHand.magnitude, TwoBoneArmLength) * 0.5f;
         // Right-triangle height of the elbow over the shoulder-hand midpoint, floored at
         // MinimumElbowBend.
         var elbowBend = Mathf.Max(MinimumElbowBend,
-            Mathf.Sqrt(armLength * armLength - halfChord * halfChord));
+            Mathf.Sqrt(boneLength * boneLength - halfChord * halfChord));
         // The handle sits at the midpoint of the clamped arm, pushed along the elbow direction.
         arm.handleTransform.position = shoulderPosition + clampedHand * 0.5f
             + elbowDirection * elbowBend;
@@ -934,7 +933,7 @@ internal sealed partial class VrRenderer
         if (CanvasListsMatch(menuCanvases, allCanvases)) return;
         // Computed against the old list before it is cleared: true when the lists differ only in
         // keyboard canvases.
-        var activeKeyboardMenu = menuCanvases.Count > 0
+        var keyboardOnlyChanged = menuCanvases.Count > 0
             && CanvasListsMatchWithoutKeyboard(menuCanvases, allCanvases);
         menuCanvases.Clear();
         // With no menus, pointers are hidden but kept for reuse.
@@ -973,7 +972,7 @@ internal sealed partial class VrRenderer
                 && menuCanvas.transform.parent.GetComponentInParent<Canvas>(true) != null) continue;
             var isKeyboard = VrKeyboard.IsCanvas(menuCanvas);
             // When only the keyboard changed, non-keyboard canvases keep their current placement.
-            if (activeKeyboardMenu && !isKeyboard) continue;
+            if (keyboardOnlyChanged && !isKeyboard) continue;
             menuCanvas.renderMode = RenderMode.WorldSpace;
             menuCanvas.worldCamera = pointerCamera;
             var rectTransform = new RectTransform(menuCanvas.transform.Pointer);
@@ -982,7 +981,7 @@ internal sealed partial class VrRenderer
             var uiWidth = isKeyboard ? 1.15f : 1.2f;
             // The keyboard is hung 0.72 m below the root canvas of the field being edited, with
             // that canvas's rotation.
-            if (isKeyboard && activeKeyboardMenu)
+            if (isKeyboard && keyboardOnlyChanged)
             {
                 // Keep the shared fullscreen panel still; only the keyboard child moves.
                 var sourceCanvas = keyboardField.GetComponentInParent<Canvas>(true).rootCanvas;
