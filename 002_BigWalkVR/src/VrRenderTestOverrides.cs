@@ -208,8 +208,8 @@ public static partial class VrRenderTestOverrides
             throw new InvalidOperationException("A capture pose is already active.");
         // The three dream poses share the music garden landmark and are handled by their own dream
         // branch, not by the landmark-focus block further down.
-        bool unknownDreamPose = pose == "DreamBlur" || pose == "DreamClear" || pose == "DreamBlink";
-        string landmark = unknownDreamPose || pose == "MusicGarden" || pose == "Interaction" || pose == "Tooltips" || pose == "ShaderEffect" || pose == "FlareSmoke" || pose == "Beacon" || pose == "BeaconOccluded" ? "music garden" : pose == "RiverWater" ? "002 intro gourd monument" : pose == "MapRoom" || pose == "MapRoomLit" ? "720 MapRoom" : pose == "Underwater" || pose == "WaterSurface" || pose == "WaterAbove" || pose == "Buoy" || pose == "BuoyFar" || pose == "BuoyTorch" ? "002b boardwalk" : throw new ArgumentException("Unknown capture pose.", nameof(pose));
+        bool dreamPose = pose == "DreamBlur" || pose == "DreamClear" || pose == "DreamBlink";
+        string landmark = dreamPose || pose == "MusicGarden" || pose == "Interaction" || pose == "Tooltips" || pose == "ShaderEffect" || pose == "FlareSmoke" || pose == "Beacon" || pose == "BeaconOccluded" ? "music garden" : pose == "RiverWater" ? "002 intro gourd monument" : pose == "MapRoom" || pose == "MapRoomLit" ? "720 MapRoom" : pose == "Underwater" || pose == "WaterSurface" || pose == "WaterAbove" || pose == "Buoy" || pose == "BuoyFar" || pose == "BuoyTorch" ? "002b boardwalk" : throw new ArgumentException("Unknown capture pose.", nameof(pose));
         TeleportPoint target = null;
         // The first loaded point whose custom name contains the landmark text, ignoring case,
         // wins. For example, "MapRoom" matches any point whose name includes "720 maproom".
@@ -285,7 +285,7 @@ public static partial class VrRenderTestOverrides
             // The teleport happens inside the try, so even a failed teleport rolls back through
             // EndCapturePose.
             grease.Teleport(target.transform);
-            if (unknownDreamPose)
+            if (dreamPose)
             {
                 var dream = RentaNex.Dream.Dream.Instance;
                 // Refuses to stage over a dream the player is already in, because restoreDream
@@ -359,7 +359,7 @@ public static partial class VrRenderTestOverrides
             // Landmark-focus poses look along the teleport point's own facing from 1.6 units above
             // it. ShaderEffect and FlareSmoke pass through here too, and then adjust this position
             // themselves.
-            if (!unknownDreamPose && (pose == "MapRoom" || pose == "MapRoomLit" || pose == "FlareSmoke" || pose == "MusicGarden" || pose == "Interaction" || pose == "Tooltips" || pose == "ShaderEffect"))
+            if (!dreamPose && (pose == "MapRoom" || pose == "MapRoomLit" || pose == "FlareSmoke" || pose == "MusicGarden" || pose == "Interaction" || pose == "Tooltips" || pose == "ShaderEffect"))
             {
                 var focus = target.transform.position + new Vector3(0f, 1.6f, 0f);
                 SetWorldPosition(focus.x, focus.y, focus.z);
@@ -465,8 +465,8 @@ public static partial class VrRenderTestOverrides
                 var lamp = new GameObject("BigWalkVR Beacon Mesh") { layer = source.gameObject.layer };
                 lamp.transform.SetParent(placementProbe.transform, false);
                 var center = new Vector3(350.3f, 76.2f, -481.1f);
-                var lamRotation = Quaternion.Euler(0f, 45f, 0f);
-                lamp.transform.SetPositionAndRotation(center + lamRotation * new Vector3(1.5f, 1.2f, 3f), source.transform.rotation);
+                var lampRotation = Quaternion.Euler(0f, 45f, 0f);
+                lamp.transform.SetPositionAndRotation(center + lampRotation * new Vector3(1.5f, 1.2f, 3f), source.transform.rotation);
                 // lossyScale is copied as local scale; the parent probe sits at the origin with
                 // unit scale, so the world size matches.
                 lamp.transform.localScale = source.transform.lossyScale;
@@ -483,7 +483,7 @@ public static partial class VrRenderTestOverrides
                 SetWorldPosition(center.x, center.y, center.z);
                 // Looks along a 45-degree yaw from the fixed center; the lamp sits 3 ahead, 1.2 up
                 // and 1.5 right in that frame, so it is in view.
-                headRotation = Quaternion.Inverse(Resources.FindObjectsOfTypeAll<Camera>().Single(c => c.name == "BigWalkVR XR Camera").transform.parent.rotation) * lamRotation;
+                headRotation = Quaternion.Inverse(Resources.FindObjectsOfTypeAll<Camera>().Single(c => c.name == "BigWalkVR XR Camera").transform.parent.rotation) * lampRotation;
                 hasHeadRotation = true;
                 if (pose == "BeaconOccluded")
                 {
@@ -704,7 +704,7 @@ public static partial class VrRenderTestOverrides
             // origin with identity rotation, within 0.0001 units and 0.001 degrees.
             if (devCamera.transform.parent != null ||
                 !devCamera.orthographic ||
-                devCamera.cullingMask != 1 << 29 ||
+                devCamera.cullingMask != VrDevCamera.IdentityControlLayerMask ||
                 devCamera.transform.position.sqrMagnitude > 0.00000001f ||
                 Quaternion.Angle(devCamera.transform.rotation, Quaternion.identity) > 0.001f)
                 throw new InvalidOperationException($"The dev capture camera did not retain the deterministic control state: orthographic={devCamera.orthographic}, mask={devCamera.cullingMask}, position={devCamera.transform.position}, rotation={devCamera.transform.rotation.eulerAngles}.");
@@ -773,12 +773,12 @@ public static partial class VrRenderTestOverrides
         // being unloaded with the scene.
         identityControlSceneRoot = new GameObject("BigWalkVR Identity Control Scene")
         {
-            layer = 29,
+            layer = VrDevCamera.IdentityControlLayer,
             hideFlags = HideFlags.HideAndDontSave
         };
         var lightObject = new GameObject("BigWalkVR Identity Control Light")
         {
-            layer = 29,
+            layer = VrDevCamera.IdentityControlLayer,
             hideFlags = HideFlags.HideAndDontSave
         };
         lightObject.transform.SetParent(identityControlSceneRoot.transform, false);
@@ -788,7 +788,7 @@ public static partial class VrRenderTestOverrides
         directionalLight.intensity = 1.5f;
         // The light affects only layer 29, so world objects are unlit by it and the panels take no
         // other light through this mask.
-        directionalLight.cullingMask = 1 << 29;
+        directionalLight.cullingMask = VrDevCamera.IdentityControlLayerMask;
         directionalLight.shadows = LightShadows.None;
         directionalLight.renderMode = LightRenderMode.ForcePixel;
         var colors = new[] { new Color(0.75f, 0.25f, 0.5f, 1f), new Color(0.25f, 0.75f, 0.5f, 1f), new Color(0.25f, 0.5f, 0.75f, 1f) };
@@ -799,7 +799,7 @@ public static partial class VrRenderTestOverrides
             // its parent.
             var panel = GameObject.CreatePrimitive(PrimitiveType.Cube);
             panel.name = $"BigWalkVR Identity Control Panel {index}";
-            panel.layer = 29;
+            panel.layer = VrDevCamera.IdentityControlLayer;
             panel.hideFlags = HideFlags.HideAndDontSave;
             panel.transform.SetParent(identityControlSceneRoot.transform, false);
             // Panels sit 2 units ahead at x −1.05, 0 and 1.05. The middle one is raised to 0.15

@@ -57,7 +57,7 @@ internal sealed class VrStereoShaderState
     /// <summary>
     /// The last uploaded right and left remaps, kept for change detection.
     /// </summary>
-    private Matrix4x4 previous;
+    private Matrix4x4 previousRight;
     private Matrix4x4 previousLeft;
     private bool initialized;
 
@@ -94,9 +94,9 @@ internal sealed class VrStereoShaderState
         preparedState = this;
         // Only the rotation is applied, so the offsets become world-oriented directions relative
         // to the camera position.
-        var transform = camera.transform.rotation;
-        leftOffset = transform * leftOffset;
-        rightOffset = transform * rightOffset;
+        var rotation = camera.transform.rotation;
+        leftOffset = rotation * leftOffset;
+        rightOffset = rotation * rightOffset;
         cameraOffsets[0] = leftOffset.x; cameraOffsets[1] = leftOffset.y; cameraOffsets[2] = leftOffset.z;
         cameraOffsets[4] = rightOffset.x; cameraOffsets[5] = rightOffset.y; cameraOffsets[6] = rightOffset.z;
         inputView = camera.worldToCameraMatrix;
@@ -114,7 +114,7 @@ internal sealed class VrStereoShaderState
         var changed = !initialized;
         for (var row = 0; row < 4; row++)
             for (var column = 0; column < 4; column++)
-                changed |= Mathf.Abs(rightTransform[row, column] - previous[row, column]) > 0.000001f ||
+                changed |= Mathf.Abs(rightTransform[row, column] - previousRight[row, column]) > 0.000001f ||
                            Mathf.Abs(leftTransform[row, column] - previousLeft[row, column]) > 0.000001f;
         if (changed)
         {
@@ -125,7 +125,7 @@ internal sealed class VrStereoShaderState
                     remapValues[16 + row * 4 + column] = leftTransform[row, column];
                 }
 
-            previous = rightTransform;
+            previousRight = rightTransform;
             previousLeft = leftTransform;
         }
 
@@ -176,7 +176,7 @@ internal sealed class VrStereoShaderState
     {
         // Culling is intentionally the union of both providers' exact asymmetric frusta. The per-eye frusta
         // remain exact in the depth-independent eye matrices used for VRS and SPI clip-space remapping.
-        float right = 0f, vertical = 0f;
+        float horizontal = 0f, vertical = 0f;
         for (var eye = 0; eye < 2; eye++)
         {
             if (BigWalkVR_GetEyeRenderData(eye, nearClip, farClip, projectionValues, poseValues) == 0)
@@ -195,13 +195,13 @@ internal sealed class VrStereoShaderState
                     (projectionValues[2] + (corner % 2 == 0 ? -1f : 1f)) / projectionValues[0],
                     (projectionValues[6] + (corner < 2 ? -1f : 1f)) / projectionValues[5],
                     1f);
-                right = Mathf.Max(right, Mathf.Abs(eyeSpace.x) / eyeSpace.z + Mathf.Abs(poseValues[0]) / 0.1f);
+                horizontal = Mathf.Max(horizontal, Mathf.Abs(eyeSpace.x) / eyeSpace.z + Mathf.Abs(poseValues[0]) / 0.1f);
                 vertical = Mathf.Max(vertical, Mathf.Abs(eyeSpace.y) / eyeSpace.z + Mathf.Abs(poseValues[1]) / 0.1f);
             }
         }
 
         // Matrix4x4.Perspective intentionally produces a centered, opposed FOV.
-        return Matrix4x4.Perspective(2f * Mathf.Atan(vertical) * Mathf.Rad2Deg, right / vertical, nearClip, farClip);
+        return Matrix4x4.Perspective(2f * Mathf.Atan(vertical) * Mathf.Rad2Deg, horizontal / vertical, nearClip, farClip);
     }
     /// <summary>
     /// Unlike BindInputMatrices, this checks only the frame, not the camera. Flipped targets get
@@ -243,8 +243,8 @@ internal sealed class VrStereoShaderState
         }
         for (var i = 0; i < 96; i++)
         {
-            var multiplyProjection = i >= 64 ? i % 16 / 4 == 1 : i >= 32 && i % 4 == 1;
-            unflippedEyeMatrices[i] = multiplyProjection ? -eyeMatrices[i] : eyeMatrices[i];
+            var negate = i >= 64 ? i % 16 / 4 == 1 : i >= 32 && i % 4 == 1;
+            unflippedEyeMatrices[i] = negate ? -eyeMatrices[i] : eyeMatrices[i];
         }
     }
 
