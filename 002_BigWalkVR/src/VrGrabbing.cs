@@ -402,7 +402,7 @@ internal sealed class VrGrabbing
             bool rightGrabPressed = rightGripPressed && !rightGrabSuppressed;
 
             // The left hand is checked first and the right only when the left did not pick up a
-            // player, so one frame grabs at most one thing; the grip parameter here receives the
+            // player, so one frame grabs at most one thing; playerGrabInput here is the
             // trigger-based player input.
             UpdatePlayerGrab(
                 player,
@@ -839,12 +839,12 @@ internal sealed class VrGrabbing
     private void UpdatePlayerGrab(
         PlayerCharacter player,
         HandPose handPose,
-        bool gripPressed,
+        bool playerGrabInput,
         TrackedControllerRole hand,
         ref PlayerCharacter target,
         ref float startTime)
     {
-        PlayerCharacter nextTarget = gripPressed && handPose.IsValid
+        PlayerCharacter nextTarget = playerGrabInput && handPose.IsValid
             ? FindPlayerGrabTarget(player, handPose.Position, out _)
             : null;
         if (nextTarget != target)
@@ -1047,15 +1047,15 @@ internal sealed class VrGrabbing
     /// </summary>
     private void BeginGrab(
         PlayerCharacter player,
-        Prop closest,
+        Prop prop,
         HandPose handPose,
         TrackedControllerRole hand,
         Vector3 grabbedPoint)
     {
         // Preserve the wrist's hold angle.
-        heldRotationOffset = Quaternion.Inverse(handPose.Rotation) * closest.rb.rotation;
+        heldRotationOffset = Quaternion.Inverse(handPose.Rotation) * prop.rb.rotation;
 
-        string itemKey = GetItemKey(closest);
+        string itemKey = GetItemKey(prop);
         // A saved offset wins over both other modes and replaces the wrist-angle offset just
         // computed.
         if (itemOffsets.TryGetValue(itemKey, out ItemOffset offset))
@@ -1072,17 +1072,17 @@ internal sealed class VrGrabbing
             // Authored mode holds the prop at its customCrosshairPoint, free mode at the grabbed
             // point; both are stored in the local space of the prop's rb transform, which
             // InverseTransformPoint returns with scale removed.
-            grabMode = closest.customCrosshairPoint != null
+            grabMode = prop.customCrosshairPoint != null
                 ? GrabMode.Authored
                 : GrabMode.Free;
             grabPointLocalPosition = grabMode == GrabMode.Authored
-                ? closest.rb.transform.InverseTransformPoint(
-                    closest.customCrosshairPoint.position)
-                : closest.rb.transform.InverseTransformPoint(grabbedPoint);
+                ? prop.rb.transform.InverseTransformPoint(
+                    prop.customCrosshairPoint.position)
+                : prop.rb.transform.InverseTransformPoint(grabbedPoint);
         }
 
-        player.actions.ActionPickUpProp(closest, handPose.Position);
-        heldProp = closest;
+        player.actions.ActionPickUpProp(prop, handPose.Position);
+        heldProp = prop;
         // Cannonball props follow a lagged copy of the hand, starting exactly at the hand.
         cannonBallLagActive = heldProp.MatchesGroup(PropGroup.cannonBall);
         laggedHoldingPose = handPose;
@@ -1334,10 +1334,9 @@ internal sealed class VrGrabbing
         Vector3 releasePosition = heldProp.rb.position;
         Quaternion releaseRotation = heldProp.rb.rotation;
 
-        PlayerActions actions = player.actions;
         // Takes the next action number from the game's counter, so the custom message and the game
         // command share one number.
-        int actionNumber = ++actions.heldActionNumber;
+        int actionNumber = ++player.actions.heldActionNumber;
 
         // BepInEx/HarmonyX prefix failures can be swallowed by the game's thread
         // wrapper, so send our patched event before the original command.

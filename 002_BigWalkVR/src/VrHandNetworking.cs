@@ -240,8 +240,7 @@ internal static class VrHandNetworking
     internal static void ApplyHeldPropPose(Prop heldProp, Vector3 kernalLocalPosition,
         Quaternion kernalLocalRotation)
     {
-        Transform propTransform = heldProp.kernal;
-        propTransform.SetLocalPositionAndRotation(kernalLocalPosition, kernalLocalRotation);
+        heldProp.kernal.SetLocalPositionAndRotation(kernalLocalPosition, kernalLocalRotation);
 
         heldProp.transform.SetLocalPositionAndRotation(
             Vector3.zero, Quaternion.identity);

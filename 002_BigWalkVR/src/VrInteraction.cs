@@ -232,7 +232,7 @@ internal sealed class VrInteraction
     static InteractionTarget FindTarget(
         PlayerCharacter player,
         Prop heldProp,
-        bool holdingHand,
+        bool holdingProp,
         bool allowPlayerGrab,
         Vector3 handPosition)
     {
@@ -240,7 +240,7 @@ internal sealed class VrInteraction
         // Compared against squared distances.
         var bestDistance = HandProximityRadius * HandProximityRadius;
 
-        if (!holdingHand)
+        if (!holdingProp)
         {
             var propTarget = VrGrabbing.FindHeldPropGrabTarget(player, handPosition, out var propDistance);
             if (propTarget != null)
@@ -261,7 +261,7 @@ internal sealed class VrInteraction
             }
         }
 
-        var brush = holdingHand ? heldProp.GetComponent<SalonBrush>() : null;
+        var brush = holdingProp ? heldProp.GetComponent<SalonBrush>() : null;
         var nozzlePosition = brush != null
             ? brush.onChangeParticle.transform.position
             : handPosition;
@@ -279,10 +279,10 @@ internal sealed class VrInteraction
             var prop = VrGrabbing.GetColliderProp(collider);
             if (prop != null)
             {
-                if (holdingHand || collider.isTrigger
+                if (holdingProp || collider.isTrigger
                     || !VrGrabbing.CanGrabProp(player, prop)) continue;
                 var distance = (collider.ClosestPoint(handPosition) - handPosition).sqrMagnitude;
-                if (distance < 0.1f * 0.1f && distance < bestDistance)
+                if (distance < VrGrabbing.PropGrabGraceDistance * VrGrabbing.PropGrabGraceDistance && distance < bestDistance)
                 {
                     bestDistance = distance;
                     result = new InteractionTarget(prop, prop.GetCrosshairTransform().position);
@@ -293,7 +293,7 @@ internal sealed class VrInteraction
             // With a prop in hand, a switch is checked before any castable
             // target on the same object.
             var peckSwitch = collider.GetComponentInParent<PeckSwitch>(true);
-            if (holdingHand && peckSwitch != null)
+            if (holdingProp && peckSwitch != null)
             {
                 var distance = (collider.ClosestPoint(nozzlePosition) - nozzlePosition).sqrMagnitude;
                 if (player.decisions.IsSafeToUseSwitch(peckSwitch) && distance < bestDistance)
@@ -330,7 +330,7 @@ internal sealed class VrInteraction
             }
         }
 
-        if (result.Component == null && holdingHand)
+        if (result.Component == null && holdingProp)
         {
             // With nothing else in reach, a carried prop can be placed in a
             // nearby free home.
@@ -610,12 +610,12 @@ internal sealed class VrInteraction
             return;
         }
 
-        var awayFromHead = (headPosition - target.Point).normalized;
+        var towardHead = (headPosition - target.Point).normalized;
         // The bubble takes the head's orientation, so it faces the player.
         // The small offset toward the head keeps it out of the target's
         // surface.
         bubble.SetPose(
-            target.Point + awayFromHead * 0.01f,
+            target.Point + towardHead * 0.01f,
             headRotation,
             progress,
             showTriggerPrompt);

@@ -107,7 +107,7 @@ internal sealed class VrKeyboard
 
     private void CreateBottomRow(float y)
     {
-        const float width = 180f + 10f + 560f + 10f + 180f;
+        const float width = 180f + KeyGap + 560f + KeyGap + 180f;
         float start = -width * 0.5f;
         CreateButton("CANCEL", new Vector2(start + 90f, y), new Vector2(180f, KeyHeight), () => CancelRequested = true);
         start += 190f;
