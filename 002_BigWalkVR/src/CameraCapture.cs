@@ -90,7 +90,7 @@ internal static class CameraCapture
         RestoreSuppressedCanvases();
         IsWorld = false;
         IsWorldMenuOpen = false;
-        Set(__instance.myCamera, "main menu");
+        UseCamera(__instance.myCamera, "main menu");
         CaptureMenuCanvases(__instance);
     }
 
@@ -98,7 +98,7 @@ internal static class CameraCapture
     {
         RestoreSuppressedCanvases();
         var menuManager = __instance.GetComponentInParent<MainMenuManager>(true);
-        Set(menuManager.myCamera, "title menu");
+        UseCamera(menuManager.myCamera, "title menu");
         CaptureMenuCanvases(menuManager);
     }
 
@@ -109,7 +109,7 @@ internal static class CameraCapture
         RestoreMenuCanvases();
         IsWorld = true;
         IsWorldMenuOpen = false;
-        Set(__instance.playerCameraReferences.playerCamera, "world");
+        UseCamera(__instance.playerCameraReferences.playerCamera, "world");
         canvases.Clear();
         MenuCullingMask = 0;
         SuppressDesktopCanvases();
@@ -195,7 +195,7 @@ internal static class CameraCapture
         {
             if (!camera.enabled || !camera.gameObject.activeInHierarchy ||
                 camera.gameObject.name == "BigWalkVR XR Camera") continue;
-            Set(camera, "active menu");
+            UseCamera(camera, "active menu");
             return;
         }
     }
@@ -276,7 +276,7 @@ internal static class CameraCapture
         canvasStates.Clear();
     }
 
-    private static void Set(Camera? camera, string source)
+    private static void UseCamera(Camera? camera, string source)
     {
         // A null camera is only logged and leaves the previous Current in place.
         if (camera != null) Current = camera;

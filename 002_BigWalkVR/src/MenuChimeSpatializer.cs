@@ -24,9 +24,9 @@ internal static class MenuChimeSpatializer
         1.635f, 1.944f, 2.251f, 2.568f, 2.891f, 3.189f, 3.515f, 3.819f
     };
 
-    private static readonly Vector3[] positions = new Vector3[8];
-    private static readonly AudioSource?[] chimeSources = new AudioSource?[8];
-    private static readonly SteamAudioSourceFilter?[] chimeFilters = new SteamAudioSourceFilter?[8];
+    private static readonly Vector3[] positions = new Vector3[ChimeCount];
+    private static readonly AudioSource?[] chimeSources = new AudioSource?[ChimeCount];
+    private static readonly SteamAudioSourceFilter?[] chimeFilters = new SteamAudioSourceFilter?[ChimeCount];
     private static readonly System.Random random = new();
     private static AudioSourceController? controller;
     private static AudioSource? originalSource;
@@ -89,11 +89,11 @@ internal static class MenuChimeSpatializer
     private static void CreateChimeSources(Transform listener)
     {
         var original = controller!.AudioSource;
-        // DSP time at which the clip's position zero would have played, so scheduling at now plus
+        // DSP time at which the clip's position zero would have played, so scheduling at clipZeroTime plus
         // an offset keeps each segment in step with the original's play head. Example: dspTime
-        // 100.0 and PlayHead 0.5 give now 99.5; chime 1 starts at 99.5 + 1.605 = 101.105 with its
+        // 100.0 and PlayHead 0.5 give clipZeroTime 99.5; chime 1 starts at 99.5 + 1.605 = 101.105 with its
         // clip position at 1.605.
-        var now = AudioSettings.dspTime - controller.PlayHead;
+        var clipZeroTime = AudioSettings.dspTime - controller.PlayHead;
         for (var index = 0; index < ChimeCount; index++)
         {
             var gameObject = new GameObject($"BigWalkVR Menu Chime {index + 1}");
@@ -107,10 +107,10 @@ internal static class MenuChimeSpatializer
             // the clip's end, is stopped at the next segment's start.
             var clipStart = chimeTimes[index] - SegmentLeadTime;
             source.time = clipStart;
-            source.PlayScheduled(now + clipStart);
+            source.PlayScheduled(clipZeroTime + clipStart);
             // Stop every segment independently.
             if (index < 7)
-                source.SetScheduledEndTime(now + chimeTimes[index + 1] - SegmentLeadTime);
+                source.SetScheduledEndTime(clipZeroTime + chimeTimes[index + 1] - SegmentLeadTime);
             chimeSources[index] = source;
         }
     }
@@ -233,12 +233,12 @@ internal static class MenuChimeSpatializer
     private static Quaternion NextRotation()
     {
         // This mapping samples all unit quaternions uniformly.
-        var word = NextFloat(0f, 1f);
+        var weight = NextFloat(0f, 1f);
         var a = NextFloat(0f, Mathf.PI * 2f);
         var b = NextFloat(0f, Mathf.PI * 2f);
         return new Quaternion(
-            Mathf.Sqrt(1f - word) * Mathf.Sin(a), Mathf.Sqrt(1f - word) * Mathf.Cos(a),
-            Mathf.Sqrt(word) * Mathf.Sin(b), Mathf.Sqrt(word) * Mathf.Cos(b));
+            Mathf.Sqrt(1f - weight) * Mathf.Sin(a), Mathf.Sqrt(1f - weight) * Mathf.Cos(a),
+            Mathf.Sqrt(weight) * Mathf.Sin(b), Mathf.Sqrt(weight) * Mathf.Cos(b));
     }
 
     private static float NextFloat(float minimum, float maximum) =>

@@ -200,10 +200,10 @@ sealed class VrControllerTooltips
     /// </summary>
     int LoadComponentPositions()
     {
-        int error = openVr.GetControllerActionComponentPose(ControllerTooltipControl.LeftTrigger, out TrackedDevicePose leftPose);
-        if (error <= 0) return error;
-        error = openVr.GetControllerActionComponentPose(ControllerTooltipControl.RightJoystickClick, out TrackedDevicePose rightPose);
-        if (error <= 0) return error;
+        int status = openVr.GetControllerActionComponentPose(ControllerTooltipControl.LeftTrigger, out TrackedDevicePose leftPose);
+        if (status <= 0) return status;
+        status = openVr.GetControllerActionComponentPose(ControllerTooltipControl.RightJoystickClick, out TrackedDevicePose rightPose);
+        if (status <= 0) return status;
         leftTriggerPosition = VrRenderer.GetPosition(leftPose.DeviceToAbsoluteTracking);
         rightJoystickPosition = VrRenderer.GetPosition(rightPose.DeviceToAbsoluteTracking);
         componentPositionsLoaded = true;

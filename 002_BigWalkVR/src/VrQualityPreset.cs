@@ -513,15 +513,15 @@ internal static class VrQualityPreset
         // Fixed byte offsets for the reads below. The first leads from the manager structure to a
         // second structure, the next two give that structure's template count and mask array, and
         // the last two give the mask pointer and word count inside that array.
-        const int flagsOffset = 616, catalogueOffset = 24, bitmasksOffset = 56;
+        const int flagsOffset = 616, countOffset = 24, bitmasksOffset = 56;
         const int bitmasksPointerOffset = 0, bitmasksCountOffset = 8;
         // Calling a pointer-returning method through reflection yields a boxed Pointer, which
         // Pointer.Unbox turns back into an address.
         var structure = (IntPtr)Pointer.Unbox(unsafePointerMethod.Invoke(instanceManager, null));
-        var bitmasks = Marshal.ReadIntPtr(structure, flagsOffset);
-        if (bitmasks == IntPtr.Zero) return false;
-        var count = Marshal.ReadInt32(bitmasks, catalogueOffset);
-        var maskArray = Marshal.ReadIntPtr(bitmasks, bitmasksOffset);
+        var flags = Marshal.ReadIntPtr(structure, flagsOffset);
+        if (flags == IntPtr.Zero) return false;
+        var count = Marshal.ReadInt32(flags, countOffset);
+        var maskArray = Marshal.ReadIntPtr(flags, bitmasksOffset);
         if (count is < 0 or > 65_536)
             throw new InvalidOperationException("The installed Flora TemplateManager layout changed.");
         if (count == 0 || maskArray == IntPtr.Zero) return false;

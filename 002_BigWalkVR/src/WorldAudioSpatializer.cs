@@ -119,8 +119,7 @@ internal static class WorldAudioSpatializer
 	private static void ConfigureSpatialSource(AudioSource source, Transform emitter)
 	{
 		Transform listener = AudioManager.Instance.ListenerController.Listener.transform;
-		SteamAudioSourceFilter audio = SteamAudioRuntime.Attach(source, emitter);
-		audio.SetDirection(listener.InverseTransformPoint(emitter.position));
+		SteamAudioRuntime.Attach(source, emitter).SetDirection(listener.InverseTransformPoint(emitter.position));
 	}
 
 	private static void DisableSource(AudioSourceController __instance)

@@ -98,10 +98,10 @@ public sealed class BigWalkVrPreloader : BasePatcher
         // Repair is on whenever SPI routing is requested, so a plain VR launch with no SPI flags
         // turns on both repair and lift, while -bigwalkvr-spi-identity alone leaves both off.
         var pixelRepair = BigWalkVrLaunch.IsSpiRoutingRequested(arguments) || BigWalkVrLaunch.HasArgument(arguments, "-bigwalkvr-spi-pixel-repair");
-        var configure = Marshal.GetDelegateForFunctionPointer<SetSpiPixelLiftDelegate>(
+        var configureLift = Marshal.GetDelegateForFunctionPointer<SetSpiPixelLiftDelegate>(
             NativeLibrary.GetExport(nativeModule, "SetSpiPixelLift"));
         // Lift is on whenever repair is on, because either flag enables it.
-        configure(pixelLift || pixelRepair ? 1 : 0);
+        configureLift(pixelLift || pixelRepair ? 1 : 0);
         var configureRepair = Marshal.GetDelegateForFunctionPointer<SetSpiPixelRepairDelegate>(
             NativeLibrary.GetExport(nativeModule, "SetSpiPixelRepair"));
         configureRepair(pixelRepair ? 1 : 0);
