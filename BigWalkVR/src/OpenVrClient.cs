@@ -1,7 +1,7 @@
 /*
  * The OpenVR client the plugin reads the headset through (over NativeVr), the controller render
  * model it loads, and the blittable pose and controller-state structs. Moved unchanged out of
- * BigWalkVR.2.cs, which holds older copies of other classes and is left out of the build.
+ * BigWalkVR.OlderCopies.cs, which holds older copies of other classes and is left out of the build.
  */
 using System;
 
