@@ -89,10 +89,10 @@ internal static class MenuChimeSpatializer
     private static void CreateChimeSources(Transform listener)
     {
         var original = controller!.AudioSource;
-        // DSP time at which the clip's position zero would have played, so scheduling at clipZeroTime plus
-        // an offset keeps each segment in step with the original's play head. Example: dspTime
-        // 100.0 and PlayHead 0.5 give clipZeroTime 99.5; chime 1 starts at 99.5 + 1.605 = 101.105 with its
-        // clip position at 1.605.
+        // DSP time at which the clip's position zero would have played, so scheduling at
+        // clipZeroTime plus an offset keeps each segment in step with the original's play head.
+        // Example: dspTime 100.0 and PlayHead 0.5 give clipZeroTime 99.5; chime 1 starts at
+        // 99.5 + 1.605 = 101.105 with its clip position at 1.605.
         var clipZeroTime = AudioSettings.dspTime - controller.PlayHead;
         for (var index = 0; index < ChimeCount; index++)
         {
