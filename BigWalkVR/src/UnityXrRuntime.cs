@@ -7,7 +7,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.XR;
-using Il2CppDescriptors = Il2CppSystem.Collections.Generic;
+using Il2CppCollections = Il2CppSystem.Collections.Generic;
 
 namespace BigWalkVR;
 
@@ -19,11 +19,11 @@ internal sealed class UnityXrRuntime
 
     internal void Initialize()
     {
-        var displays = new Il2CppDescriptors.List<XRDisplaySubsystemDescriptor>();
+        var displays = new Il2CppCollections.List<XRDisplaySubsystemDescriptor>();
         SubsystemManager.GetSubsystemDescriptors(displays);
         if (displays.Count == 0)
             throw new InvalidOperationException("No Unity XR display subsystem is registered.");
-        var inputs = new Il2CppDescriptors.List<XRInputSubsystemDescriptor>();
+        var inputs = new Il2CppCollections.List<XRInputSubsystemDescriptor>();
         SubsystemManager.GetSubsystemDescriptors(inputs);
         if (inputs.Count == 0)
             throw new InvalidOperationException("No Unity XR input subsystem is registered.");
