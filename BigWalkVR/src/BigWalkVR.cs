@@ -172,7 +172,7 @@ namespace BigWalkVR
 			this.display = display;
 			// Hooks every URP camera render so the first-person capture can get its own chromatic
 			// aberration.
-			UnityEngine.Rendering.RenderPipelineManager.beginCameraRendering += (Il2CppSystem.Action<UnityEngine.Rendering.ScriptableRenderContext, UnityEngine.Camera>)new System.Action<UnityEngine.Rendering.ScriptableRenderContext, UnityEngine.Camera>(OnBeginCameraRendering);
+			UnityEngine.Rendering.RenderPipelineManager.beginCameraRendering += new System.Action<UnityEngine.Rendering.ScriptableRenderContext, UnityEngine.Camera>(OnBeginCameraRendering);
 		}
 
 		/// <summary>
@@ -684,13 +684,13 @@ namespace BigWalkVR
 		/// </summary>
 		internal static void Install(Harmony harmony)
 		{
-			harmony.Patch((MethodBase)AccessTools.Method(typeof(PeckEffectTimer), "Peck", (Type[])null, (Type[])null), (HarmonyMethod)null, new HarmonyMethod(typeof(VrFlareReload), "TrackPeckedTimer", (Type[])null), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
-			harmony.Patch((MethodBase)AccessTools.Method(typeof(PeckEffectTimer), "OccasionalUpdate", (Type[])null, (Type[])null), new HarmonyMethod(typeof(VrFlareReload), "WaitForFlick", (Type[])null), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
-			harmony.Patch((MethodBase)AccessTools.Method(typeof(PlayerHands), "PickUp", new Type[2]
+			harmony.Patch(AccessTools.Method(typeof(PeckEffectTimer), "Peck"), null, new HarmonyMethod(typeof(VrFlareReload), "TrackPeckedTimer"), null, null, null);
+			harmony.Patch(AccessTools.Method(typeof(PeckEffectTimer), "OccasionalUpdate"), new HarmonyMethod(typeof(VrFlareReload), "WaitForFlick"), null, null, null, null);
+			harmony.Patch(AccessTools.Method(typeof(PlayerHands), "PickUp", new Type[2]
 			{
 				typeof(Prop),
 				typeof(bool)
-			}, (Type[])null), (HarmonyMethod)null, new HarmonyMethod(typeof(VrFlareReload), "CompleteOnPickup", (Type[])null), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+			}), null, new HarmonyMethod(typeof(VrFlareReload), "CompleteOnPickup"), null, null, null);
 		}
 
 		internal static void SetHeldTimer(PeckEffectTimer timer)
